@@ -54,9 +54,9 @@ public static class MusicPlayer
     {
         // When disabled, the current track keeps playing; only a new start is refused.
         if (!Enabled) return false;
-        // An id of zero or below stops whatever is playing, so it also serves as a "no music"
-        // request.
-        if (id <= 0) { Stop(); return false; }
+        // An id of zero or below that is not a built-in track stops whatever is playing, so it
+        // also serves as a "no music" request.
+        if (id <= 0 && !Soundtrack.IsBuiltIn(id)) { Stop(); return false; }
         var path = await EnsureAsync(id);
         if (path == null) return false;
         return PlayFile(path, startSec, volume, loop, id);

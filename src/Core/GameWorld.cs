@@ -109,7 +109,7 @@ public class GameWorld
             var t = o.Trigger;
             // Only these trigger types change an object's geometry. Their target and centre groups
             // make member objects dynamic, and group 0 means none.
-            if (t.Type is TriggerType.MoveRotation or TriggerType.RotateTo or TriggerType.ScaleTo or TriggerType.Alpha or TriggerType.Follow or TriggerType.Pickup or TriggerType.Keyframe)
+            if (t.Type is TriggerType.Move or TriggerType.Rotate or TriggerType.Scale or TriggerType.Alpha or TriggerType.Follow or TriggerType.Pickup or TriggerType.Keyframe)
             {
                 if (t.TargetGroup != 0) movedGroups.Add(t.TargetGroup);
                 if (t.CenterGroup != 0) movedGroups.Add(t.CenterGroup);
@@ -161,6 +161,7 @@ public class GameWorld
         _trigPtr = 0;
         CoinsGot = 0; CoinsCollected.Clear();
         DualMode = Level.Settings.StartDual;
+        Reverse = Level.Settings.ReverseGameplay;
         double y0 = 15, x0 = 0;
         if (Practice && Checkpoints.Count > 0)
         {
@@ -221,8 +222,9 @@ public class GameWorld
 
         // Triggers fire by P1's X only. P2's position never schedules them.
         FireTriggersByX(P1.X);
-        // Max(1, …) guards against dividing by zero when the level has no width.
-        Progress = Math.Clamp(P1.X / Math.Max(1, RightEdge), 0, 1);
+        // Max(1, …) guards against dividing by zero when the level has no width. A finish reached
+        // in this step keeps the 1 that Finish set.
+        if (!Finished) Progress = Math.Clamp(P1.X / Math.Max(1, RightEdge), 0, 1);
         Cam.Follow(P1, dt, GroundY, RoofY);
 
         foreach (var s in St)
@@ -349,7 +351,8 @@ public class GameWorld
             double ppY = prevY - p.Size / 2, ppY2 = prevY + p.Size / 2;
             // A 0.6 tolerance lets a player resting exactly on a face still count as arriving from
             // that side.
-            bool fromAbove = ppY >= hr.Top - 0.6, fromBelow = ppY2 <= hr.Bottom + 0.6;
+            // The world is Y-up, so a block's upper face is hr.Bottom and its lower face hr.Top.
+            bool fromAbove = ppY >= hr.Bottom - 0.6, fromBelow = ppY2 <= hr.Top + 0.6;
             bool speedPen = p.Mode is GameMode.Cube or GameMode.Ball or GameMode.Robot or GameMode.Spider;
             if (fromAbove && p.VY <= 0.0001)
             {
@@ -357,7 +360,7 @@ public class GameWorld
                 // side opposite their gravity, for example flipped gravity landing on a block top
                 // at speed.
                 if (p.GravityDir < 0 && speedPen && Math.Abs(p.VY) > 40) { Die(p); return; }
-                p.Y = hr.Top + p.Size / 2; p.VY = 0;
+                p.Y = hr.Bottom + p.Size / 2; p.VY = 0;
                 if (p.GravityDir > 0) { p.OnGround = true; p.RobotJumping = false; }
                 else p.OnCeiling = true;
             }
@@ -365,7 +368,7 @@ public class GameWorld
             {
                 if (d.TopOnly) continue;
                 if (p.GravityDir > 0 && speedPen && Math.Abs(p.VY) > 40) { Die(p); return; }
-                p.Y = hr.Bottom - p.Size / 2; p.VY = 0;
+                p.Y = hr.Top - p.Size / 2; p.VY = 0;
                 if (p.GravityDir < 0) { p.OnGround = true; p.RobotJumping = false; }
                 else p.OnCeiling = true;
             }
@@ -406,7 +409,7 @@ public class GameWorld
     {
         // Teleports toward the opposite bound and stops at the nearest solid face in the path,
         // then flips gravity.
-        int gd = -p.GravityDir;
+        int gd = p.GravityDir;
         double hs = p.Size / 2, oldY = p.Y;
         double target = gd > 0 ? RoofY - hs : GroundY + hs;
         var probe = new RectangleF((float)(p.X - hs + 2), (float)Math.Min(oldY, target) - 2,
@@ -421,14 +424,14 @@ public class GameWorld
             if (hr.Right <= p.X - hs + 1 || hr.Left >= p.X + hs - 1) continue;
             if (gd > 0)
             {
-                double face = hr.Bottom - hs;
+                double face = hr.Top - hs;
                 // A face must be more than 1 unit past the start, so the block the spider stands
                 // on is not chosen.
                 if (face > oldY + 1 && face < target) target = face;
             }
             else
             {
-                double face = hr.Top + hs;
+                double face = hr.Bottom + hs;
                 if (face < oldY - 1 && face > target) target = face;
             }
         }

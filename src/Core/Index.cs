@@ -51,6 +51,7 @@ public enum PortalKind
     /// </summary>
     SpeedSlow, SpeedNormal, SpeedFast, SpeedFaster, SpeedFastest, SpeedHyper, SpeedUltra,
     Teleport,
+    NormalSize,
 }
 
 /// <summary>Horizontal speed tiers.</summary>

@@ -660,7 +660,7 @@ public static class Renderer
         // Degenerate rectangles are skipped so the gradient brush is never built from a zero-sized
         // area.
         if (r.Width < 1 || r.Height < 1) return;
-        double t = System.Environment.TickCount64 / 1000.0;
+        double t = System.Environment.TickCount / 1000.0;
         var deep = lava ? Dr.Color.FromArgb(255, 150, 40) : Dr.Color.FromArgb(90, 190, 255);
         var bottom = lava ? Dr.Color.FromArgb(170, 30, 10) : Dr.Color.FromArgb(20, 70, 180);
         int al = System.Math.Clamp(alpha, 0, 255);

@@ -295,11 +295,11 @@ public class AdminForm : GdForm
     {
         Header(g, "АДМИНКА", "пользователь Syvifen");
         using Font f = Gd.Bold(11f);
-        Gd.Outlined(g, "Игроки", f, new RectangleF(24, 104, 300, 24), Gd.Paper, outline: 2.2f);
-        Gd.Outlined(g, "Уровни", f, new RectangleF(460, 104, 300, 24), Gd.Paper, outline: 2.2f);
-        Gd.Outlined(g, "Сложность для оценки:", f, new RectangleF(460, 420, 300, 24), Gd.Paper, outline: 2.2f);
+        Gd.Outlined(g, "Игроки", f, new RectangleF(24, 104, 300, 24), Gd.Paper, thick: 2.2f);
+        Gd.Outlined(g, "Уровни", f, new RectangleF(460, 104, 300, 24), Gd.Paper, thick: 2.2f);
+        Gd.Outlined(g, "Сложность для оценки:", f, new RectangleF(460, 420, 300, 24), Gd.Paper, thick: 2.2f);
         if (!string.IsNullOrEmpty(_msg))
             Gd.Outlined(g, _msg, f, new RectangleF(24, ClientSize.Height - 44, 1000, 24),
-                Gd.Gold, outline: 2.2f);
+                Gd.Gold, thick: 2.2f);
     }
 }

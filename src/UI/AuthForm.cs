@@ -154,23 +154,23 @@ public class AuthForm : GdForm
     {
         using (Font title = Gd.Title(40f))
             Gd.Outlined(g, "GEO DASH", title, new RectangleF(0, 44, ClientSize.Width, 56),
-                Gd.Paper, StringAlignment.Center, outline: 5f);
+                Gd.Paper, StringAlignment.Center, thick: 5f);
         using Font sub = Gd.Bold(11f);
         Gd.Outlined(g, "вход в аккаунт · " + AppConfig.Settings.ServerHost + ":" + AppConfig.Settings.ServerPort, sub,
             new RectangleF(0, 104, ClientSize.Width, 22),
-            Color.FromArgb(230, 230, 245, 255), StringAlignment.Center, outline: 2.4f);
+            Color.FromArgb(230, 230, 245, 255), StringAlignment.Center, thick: 2.4f);
 
         var card = new RectangleF(170, 150, 380, 330);
         Gd.Glass(g, card, 20f);
         using Font lb = Gd.Bold(11.5f);
-        Gd.Outlined(g, "Имя", lb, new RectangleF(190, 232, 90, 24), Gd.Paper, outline: 2.2f);
-        Gd.Outlined(g, "Пароль", lb, new RectangleF(190, 292, 90, 24), Gd.Paper, outline: 2.2f);
+        Gd.Outlined(g, "Имя", lb, new RectangleF(190, 232, 90, 24), Gd.Paper, thick: 2.2f);
+        Gd.Outlined(g, "Пароль", lb, new RectangleF(190, 292, 90, 24), Gd.Paper, thick: 2.2f);
         Gd.Outlined(g, "вход запоминается — дальше игра заходит сама", lb,
-            new RectangleF(card.X, card.Y + 22, card.Width, 24), Gd.Gold, StringAlignment.Center, outline: 2.2f);
+            new RectangleF(card.X, card.Y + 22, card.Width, 24), Gd.Gold, StringAlignment.Center, thick: 2.2f);
 
         if (!string.IsNullOrEmpty(_msg))
             Gd.Outlined(g, _msg, lb, new RectangleF(30, 492, ClientSize.Width - 60, 44),
-                _busy ? Color.FromArgb(230, 235, 245, 255) : Gd.Gold, StringAlignment.Center, outline: 2.4f);
+                _busy ? Color.FromArgb(230, 235, 245, 255) : Gd.Gold, StringAlignment.Center, thick: 2.4f);
     }
 
     /// <summary>Запуск игры: true — можно заходить.</summary>

@@ -40,7 +40,7 @@ public class EditorForm : Form
     {
         _lv = lv;
         Text = "GEO DASH — Редактор — " + lv.Settings.Name;
-        BackColor = Gd.Deep; ForeColor = Gd.Paper; Font = Gd.Reg();
+        BackColor = Gd.Deep; ForeColor = Gd.Paper; Font = Gd.Reg(10);
         ClientSize = new Size(1440, 860); WindowState = FormWindowState.Maximized;
         KeyPreview = true;
         BuildUi();
@@ -496,7 +496,7 @@ public class EditorForm : Form
         // Mouse handlers that convert coordinates rely on the values set by the last paint.
         _v.Client = _canvas.ClientSize;
         _v.CamX = _camX; _v.CamY = _camY; _v.Zoom = _zoom;
-        Renderer.Draw(g, _preview, _v, editorLook: true);
+        Renderer.Draw(g, _preview, _v, editor: true);
 
         // сетка
         DrawGrid(g);

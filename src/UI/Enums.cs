@@ -4,7 +4,7 @@ public enum GdIcon
 {
     None, Play, Edit, Online, Profile, Friends, Settings, Admin, Music, Save, Back,
     Coin, Star, Lock, Download, Daily, Weekly, Search, Plus, Trash, Copy, Upload,
-    Refresh, Info, Check, Cross,
+    Refresh, Info, Check, Cross, Rate,
 }
 
 public enum LevelListMode { My, Saved }

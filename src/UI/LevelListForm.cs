@@ -156,7 +156,7 @@ public class LevelListForm : GdForm
         if (s.CopyMode == 0) { GdDialog.Info(this, "Копирование запрещено", "Автор закрыл копирование этого уровня."); return; }
         if (s.CopyMode == 1)
         {
-            var p = GdDialog.Prompt(this, "Копирование", "Уровень копируется по паролю. Введи пароль автора:", "", masked: true);
+            var p = GdDialog.Prompt(this, "Копирование", "Уровень копируется по паролю. Введи пароль автора:", "", password: true);
             if (p == null) return;
             if (!string.Equals(p.Trim(), s.CopyPassword, StringComparison.Ordinal))
             {

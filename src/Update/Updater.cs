@@ -55,8 +55,8 @@ public static class Updater
             {
                 if (!resp.IsSuccessStatusCode) { prog?.Report("Сервер обновлений ответил " + (int)resp.StatusCode); return false; }
                 var total = resp.Content.Headers.ContentLength ?? 0L; long done = 0;
-                await using var src = await resp.Content.ReadAsStreamAsync();
-                await using (var dst = new FileStream(newPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                using var src = await resp.Content.ReadAsStreamAsync();
+                using (var dst = new FileStream(newPath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     var buf = new byte[256 * 1024]; int n; var last = DateTime.MinValue;
                     while ((n = await src.ReadAsync(buf)) > 0)
@@ -78,7 +78,7 @@ public static class Updater
             var info2 = new FileInfo(newPath);
             if (!info2.Exists || info2.Length < 1_000_000) { prog?.Report("Файл обновления повреждён"); try { File.Delete(newPath); } catch { } return false; }
             // проверяем, что это настоящий EXE, а не страничка-ошибка
-            { await using var sig = File.OpenRead(newPath); if (sig.ReadByte() != 'M' || sig.ReadByte() != 'Z') { prog?.Report("Скачался не тот файл — обновление отменено"); sig.Close(); try { File.Delete(newPath); } catch { } return false; } }
+            { using var sig = File.OpenRead(newPath); if (sig.ReadByte() != 'M' || sig.ReadByte() != 'Z') { prog?.Report("Скачался не тот файл — обновление отменено"); sig.Close(); try { File.Delete(newPath); } catch { } return false; } }
             prog?.Report("Готовлю замену файла…");
             var bat = Path.Combine(Path.GetTempPath(), "geodash_update.bat");
             await File.WriteAllTextAsync(bat,
