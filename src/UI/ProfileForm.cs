@@ -5,7 +5,7 @@ namespace GEO_DASH.UI
 {
     public class ProfileForm : GdForm
     {
-        private readonly string _user;
+        private string _user;
         private AccountDto? _acc;
         private readonly ListView _list;
         private List<LevelDto> _levels = new();
@@ -34,7 +34,7 @@ namespace GEO_DASH.UI
             // The player's own profile, or an empty name, offers login; any other user offers a
             // friend request instead.
             if (string.IsNullOrEmpty(_user) || _user == AppConfig.Settings.UserName)
-                Add2("ВОЙТИ / СМЕНИТЬ АККАУНТ", GdIcon.Profile, Color.FromArgb(120, 190, 255), Color.FromArgb(30, 90, 190), async (_, _) => { using (var f = new LoginForm()) f.ShowDialog(this); await Reload(); });
+                Add2("ВОЙТИ / СМЕНИТЬ АККАУНТ", GdIcon.Profile, Color.FromArgb(120, 190, 255), Color.FromArgb(30, 90, 190), async (_, _) => { using (var f = new LoginForm()) f.ShowDialog(this); _user = AppConfig.Settings.UserName; await Reload(); });
             else
                 Add2("ДОБАВИТЬ В ДРУЗЬЯ", GdIcon.Friends, Color.FromArgb(255, 150, 200), Color.FromArgb(160, 50, 110), async (_, _) => { var r = await ApiClient.FriendRequestAsync(_user); _msg = r.Ok ? "Запрос отправлен" : r.Error; Content.Invalidate(); });
             Add2("ОБНОВИТЬ", GdIcon.Refresh, Color.FromArgb(160, 170, 210), Color.FromArgb(70, 80, 130), async (_, _) => await Reload());

@@ -1,0 +1,188 @@
+using System.Net;
+using System.Net.Sockets;
+using GameServerStub;
+using GEO_DASH.Audio;
+using GEO_DASH.Core;
+using GEO_DASH.Net;
+using Xunit;
+
+namespace GEO_DASH.Tests;
+
+/// <summary>The game server's stand-in on a free loopback port, with the client's settings pointed at it.</summary>
+public sealed class OnlineServer : IDisposable
+{
+    public readonly int Port = FreePort();
+    public readonly GameServer Server;
+
+    public OnlineServer()
+    {
+        TestEnv.Init();
+        Server = new GameServer(Port);
+        Server.Start();
+        UseServer();
+    }
+
+    public void UseServer() => AppConfig.Settings.ServerPort = Port;
+
+    public static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// <summary>Registers (or logs in) and keeps the token, as AuthForm does.</summary>
+    public static async Task<LoginResult> SignIn(string name, string pass = "secret")
+    {
+        var r = await ApiClient.RegisterAsync(name, pass);
+        if (!r.Ok) r = await ApiClient.LoginAsync(name, pass);
+        Assert.True(r.Ok, r.Error);
+        AppConfig.Settings.Token = r.Data!.Token;
+        AppConfig.Settings.UserName = r.Data.Account!.Name;
+        return r.Data;
+    }
+
+    public static LevelData Level(string name)
+    {
+        var lv = TestEnv.Level((5, 0), (6, 0));
+        lv.Settings.Name = name;
+        return lv;
+    }
+
+    public void Dispose() => Server.Dispose();
+}
+
+public class OnlineTests : IClassFixture<OnlineServer>
+{
+    readonly OnlineServer _srv;
+
+    public OnlineTests(OnlineServer srv) { _srv = srv; srv.UseServer(); }
+
+    [Fact]
+    public async Task RegisterLoginMeAndWrongPassword()
+    {
+        var reg = await OnlineServer.SignIn("alice");
+        Assert.True(reg.Ok);
+        Assert.False(string.IsNullOrEmpty(reg.Token));
+
+        var me = await ApiClient.MeAsync();
+        Assert.True(me.Ok);
+        Assert.Equal("alice", me.Data!.Name);
+
+        var bad = await ApiClient.LoginAsync("alice", "wrong");
+        Assert.False(bad.Ok);
+        Assert.False(string.IsNullOrEmpty(bad.Error));
+        Assert.True((await ApiClient.LoginAsync("ALICE", "secret")).Ok);
+    }
+
+    [Fact]
+    public async Task UploadSearchAndDownloadToSaved()
+    {
+        await OnlineServer.SignIn("bob");
+        var lv = OnlineServer.Level("Bob's Blue Cave");
+        lv.Settings.Version = 3;
+        var up = await ApiClient.UploadLevelAsync(lv, 0, "pw");
+        Assert.True(up.Ok, up.Error);
+
+        var found = await ApiClient.LevelsAsync("blue cave", "recent", -1, "bob", 0);
+        var dto = Assert.Single(found.Data!);
+        Assert.Equal(up.Data!.Id, dto.Id);
+        Assert.Equal(3, dto.Version);
+
+        var saved = await LocalStore.DownloadAsync(dto.Id, false);
+        Assert.NotNull(saved);
+        Assert.True(LocalStore.IsSaved(dto.Id));
+        Assert.Equal(dto.Id, saved!.Settings.ServerId);
+        Assert.Equal(lv.Objects.Count, LevelData.Load(LocalStore.SavedPath(dto.Id)).Objects.Count);
+    }
+
+    [Fact]
+    public async Task UploadQueuedWhileServerIsDownIsReplayedWhenItIsUp()
+    {
+        await OnlineServer.SignIn("carol");
+        var lv = OnlineServer.Level("Queued level");
+        AppConfig.Settings.ServerPort = OnlineServer.FreePort();
+        var r = await ApiClient.UploadLevelAsync(lv, 0, "");
+        Assert.False(r.Ok);
+        Assert.Contains(LocalStore.Queue, q => q.Tag == "upload:" + lv.Settings.LocalId);
+
+        _srv.UseServer();
+        Assert.True(await LocalStore.FlushQueueAsync() >= 1);
+        Assert.Empty(LocalStore.Queue);
+        var found = await ApiClient.LevelsAsync("Queued level", "recent", -1, "carol", 0);
+        Assert.Single(found.Data!);
+    }
+
+    [Fact]
+    public async Task FriendRequestThenAccept()
+    {
+        await OnlineServer.SignIn("erin");
+        await OnlineServer.SignIn("dave");
+        Assert.True((await ApiClient.FriendRequestAsync("erin")).Ok);
+
+        await OnlineServer.SignIn("erin");
+        var req = Assert.Single((await ApiClient.FriendRequestsAsync()).Data!);
+        Assert.Equal("dave", req.From);
+        Assert.True((await ApiClient.FriendAcceptAsync("dave")).Ok);
+
+        Assert.Empty((await ApiClient.FriendRequestsAsync()).Data!);
+        Assert.Equal("dave", Assert.Single((await ApiClient.FriendsAsync()).Data!).Name);
+        Assert.Equal(1, (await ApiClient.MeAsync()).Data!.FriendCount);
+    }
+
+    [Fact]
+    public async Task CommentAddThenDelete()
+    {
+        await OnlineServer.SignIn("frank");
+        var id = (await ApiClient.UploadLevelAsync(OnlineServer.Level("Talk"), 0, "")).Data!.Id;
+        var c = await ApiClient.AddCommentAsync(id, "nice level");
+        Assert.True(c.Ok, c.Error);
+        var list = (await ApiClient.CommentsAsync(id)).Data!;
+        Assert.Equal("nice level", Assert.Single(list).Text);
+
+        Assert.True((await ApiClient.DeleteCommentAsync(id, list[0].Id)).Ok);
+        Assert.Empty((await ApiClient.CommentsAsync(id)).Data!);
+    }
+
+    [Fact]
+    public async Task AdminCallIsRefusedForNonAdmin()
+    {
+        await OnlineServer.SignIn("grace");
+        var r = await ApiClient.AdminUsersAsync();
+        Assert.False(r.Ok);
+        Assert.False(string.IsNullOrEmpty(r.Error));
+        Assert.False((await ApiClient.AdminBroadcastAsync("hi")).Ok);
+    }
+
+    [Fact]
+    public async Task UploadedSongIsCachedByEnsure()
+    {
+        await OnlineServer.SignIn("heidi");
+        var bytes = new byte[8192];
+        new Random(1).NextBytes(bytes);
+        var up = await ApiClient.UploadSongAsync(bytes, "Мой трек");
+        Assert.True(up.Ok, up.Error);
+        int id = up.Data.GetProperty("id").GetInt32();
+
+        Assert.Equal("Мой трек", (await ApiClient.SongInfoAsync(id)).Data!.Name);
+        var path = await MusicPlayer.EnsureAsync(id);
+        Assert.NotNull(path);
+        Assert.True(MusicPlayer.IsCached(id));
+        Assert.Equal(bytes, File.ReadAllBytes(path!));
+    }
+
+    [Fact]
+    public async Task DailySetByAdminIsRead()
+    {
+        await OnlineServer.SignIn(AppConfig.AdminUser);
+        var id = (await ApiClient.UploadLevelAsync(OnlineServer.Level("Daily pick"), 0, "")).Data!.Id;
+        Assert.True((await ApiClient.AdminSetDailyAsync(id)).Ok);
+
+        var d = await ApiClient.DailyAsync();
+        Assert.Equal(id, d.Data!.Level!.Id);
+        Assert.True(d.Data.Level.Daily);
+        Assert.InRange(d.Data.SecondsLeft, 1, 86400);
+    }
+}
