@@ -78,6 +78,9 @@ public class GameForm : Form
     // ---------------- frame ----------------
     private void Tick()
     {
+        // The timer waits for the frame's paint (OnPaint starts it again), so a slow paint is
+        // never put off by the next tick.
+        _timer.Stop();
         // The measured frame time is capped at 1/30 s, so a stall slows the game down instead of
         // letting the player pass through blocks.
         double dt = Math.Min(_clock.Elapsed.TotalSeconds, 1 / 30.0);
@@ -222,6 +225,7 @@ public class GameForm : Form
         }
         else DrawWorld(g, size);
         DrawGui(g);
+        if (Visible && _clock.IsRunning) _timer.Start();
     }
 
     private void DrawWorld(Graphics g, Size size)

@@ -34,7 +34,9 @@ public class MainForm : GdForm
         Resize += (_, _) => Layout2();
         // Startup runs on Shown, not in the constructor, so the window is already visible while
         // the soundtrack and levels are prepared.
-        Shown += async (_, _) => await StartupAsync();
+        // Layout2 runs again once the window is shown: before that every button reports Visible as
+        // false, so the bottom row would be stacked in one slot.
+        Shown += async (_, _) => { Layout2(); await StartupAsync(); };
         _poll.Tick += async (_, _) => await RefreshAccountAsync();
         _poll.Start();
         // Sound resources are released only when the main window closes, because the main window

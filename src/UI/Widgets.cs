@@ -220,10 +220,11 @@ public class GdForm : Form
         Controls.Add(Content);
         // Drawing happens on Content, not the form, because Content fills the form and would cover
         // anything painted on the form itself.
-        Content.Paint += (_, e) => { Gd.Background(e.Graphics, Content.ClientRectangle, T, BgId, GroundId, BgA, BgB.A == 0 ? GdBackdrop.GroundOf(BgA) : BgB); OnRender(e.Graphics); };
+        Content.Paint += (_, e) => { Gd.Background(e.Graphics, Content.ClientRectangle, T, BgId, GroundId, BgA, BgB.A == 0 ? GdBackdrop.GroundOf(BgA) : BgB); OnRender(e.Graphics); if (Visible) _anim.Start(); };
         // The whole panel is invalidated without children; the children repaint themselves over
-        // it.
-        _anim.Tick += (_, _) => { T += 0.033; Content.Invalidate(false); };
+        // it. The timer waits for that paint: under Mono a paint slower than the interval would
+        // otherwise be put off by the next tick, again and again, and the window never drawn.
+        _anim.Tick += (_, _) => { _anim.Stop(); T += 0.033; Content.Invalidate(false); };
         // The animation starts only once the window is shown and stops on close, so a hidden or
         // closed window doesn't keep ticking.
         Shown += (_, _) => _anim.Start();
