@@ -138,6 +138,15 @@ public static class Renderer
             g.RotateTransform((float)(-(o.Rotation + (st?.Rot ?? 0))));
             g.TranslateTransform(-(r.X + r.Width / 2), -(r.Y + r.Height / 2));
         }
+        // A flipped object (negative scale) gives a rectangle of negative size, which the fills
+        // below would skip. It is drawn as the mirror image of the rectangle put in order.
+        if (r.Width < 0 || r.Height < 0)
+        {
+            g.TranslateTransform(r.X + r.Width / 2, r.Y + r.Height / 2);
+            g.ScaleTransform(r.Width < 0 ? -1 : 1, r.Height < 0 ? -1 : 1);
+            g.TranslateTransform(-(r.X + r.Width / 2), -(r.Y + r.Height / 2));
+            r = Dr.RectangleF.FromLTRB(System.Math.Min(r.Left, r.Right), System.Math.Min(r.Top, r.Bottom), System.Math.Max(r.Left, r.Right), System.Math.Max(r.Top, r.Bottom));
+        }
         switch (def.Style)
         {
             case DrawStyle.Block:

@@ -25,7 +25,7 @@ public class EditorForm : Form
     readonly List<int> _sel = new();
     List<LevelObject> _clipboard = new();
     PointF _dragStart; PointF _lastMouse; bool _panning;
-    bool _movingSel, _boxSelect; RectangleF _selBox;
+    bool _movingSel, _boxSelect, _dragSnapshot; RectangleF _selBox;
     bool _swiping;
     BuildPiece? _piece;
     readonly List<string> _undo = new(), _redo = new();
@@ -505,7 +505,7 @@ public class EditorForm : Form
         {
             if (i < 0 || i >= _lv.Objects.Count) continue;
             var o = _lv.Objects[i];
-            var b = ObjectCatalog.Bounds(o);
+            var b = Ordered(ObjectCatalog.Bounds(o));
             var r = _v.WorldRect(b.X, b.Y, b.Width, b.Height);
             using var pen = new Pen(Gd.Gold, 2.5f);
             g.DrawRectangle(pen, r.X - 1, r.Y - 1, r.Width + 2, r.Height + 2);
@@ -677,6 +677,9 @@ public class EditorForm : Form
             // selection jumps from cell to cell. With snap off, the threshold is 1 world unit.
             if (Math.Abs(dx) >= (_snap ? _grid : 1) || Math.Abs(dy) >= (_snap ? _grid : 1))
             {
+                // Like every other edit, a drag takes its snapshot before it changes anything:
+                // once, before its first step.
+                if (!_dragSnapshot) { PushUndo(); _dragSnapshot = true; }
                 foreach (int i in _sel) { _lv.Objects[i].X += dx; _lv.Objects[i].Y += dy; }
                 // Only the part of the drag that was actually applied is added to the start point.
                 // At grid 30 with snap on, a 44-unit drag moves the objects 30, and the remaining
@@ -712,11 +715,7 @@ public class EditorForm : Form
                     if (!_sel.Contains(i)) _sel.Add(i);
             }
         }
-        // A drag moves objects during MouseMove with no snapshot taken. The snapshot is pushed
-        // here, when the mouse is released, so that it holds the state after the drag. This
-        // differs from the other edits, which snapshot before they change anything.
-        if (_movingSel) PushUndo();
-        _panning = false; _movingSel = false;
+        _panning = false; _movingSel = false; _dragSnapshot = false;
         UpdateStatus();
         _canvas.Invalidate();
     }
@@ -724,14 +723,17 @@ public class EditorForm : Form
     int HitTest(PointF w)
     {
         // The loop scans from the end of the list, so the object added last, which is presumably
-        // drawn on top, wins when objects overlap. Bounds are inclusive on all four edges.
+        // drawn on top, wins when objects overlap. Bounds are inclusive on all four edges, which
+        // are put in order first: a flipped object's bounds have a negative width or height.
         for (int i = _lv.Objects.Count - 1; i >= 0; i--)
         {
-            var o = _lv.Objects[i]; var b = ObjectCatalog.Bounds(o);
+            var o = _lv.Objects[i]; var b = Ordered(ObjectCatalog.Bounds(o));
             if (w.X >= b.X && w.X <= b.Right && w.Y >= b.Y && w.Y <= b.Bottom) return i;
         }
         return -1;
     }
+
+    static RectangleF Ordered(RectangleF b) => RectangleF.FromLTRB(Math.Min(b.Left, b.Right), Math.Min(b.Top, b.Bottom), Math.Max(b.Left, b.Right), Math.Max(b.Top, b.Bottom));
 
     async Task PickImage()
     {
@@ -843,17 +845,17 @@ public class EditorForm : Form
     }
     void Undo()
     {
-        // Undo needs at least two entries, because the last one is the state being restored. When
-        // only the baseline is left, there is nothing earlier to go back to.
+        // The top entry is the state from before the latest edit, so it is restored and then
+        // dropped. The baseline pushed by the constructor stays as the floor.
         if (_undo.Count < 2) return;
         // The current state goes to redo before the snapshot is popped, so Redo can bring it back
         // exactly.
         _redo.Add(_lv.ToJson(false));
-        _undo.RemoveAt(_undo.Count - 1);
         // Undo replaces _lv with a freshly parsed object. Anything holding the old LevelData keeps
         // the discarded copy, and every index in _sel becomes stale, which is why the selection is
         // cleared.
         _lv = LevelData.FromJson(_undo[^1]);
+        _undo.RemoveAt(_undo.Count - 1);
         _sel.Clear(); RebuildPreview();
     }
     void Redo()

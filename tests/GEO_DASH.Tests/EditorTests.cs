@@ -1,0 +1,53 @@
+using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+using GEO_DASH.Core;
+using GEO_DASH.UI;
+using Xunit;
+
+namespace GEO_DASH.Tests;
+
+public class EditorTests
+{
+    public EditorTests() => TestEnv.Init();
+
+    static object? Call(EditorForm f, string method, params object[] args) =>
+        typeof(EditorForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(f, args);
+
+    static LevelData Level(EditorForm f) =>
+        (LevelData)typeof(EditorForm).GetField("_lv", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f)!;
+
+    static void Key(EditorForm f, Keys k) => Call(f, "Keys_", f, new KeyEventArgs(k));
+
+    [Fact]
+    public void EachUndoTakesBackOneEditAndRedoBringsThemBack()
+    {
+        using var f = new EditorForm(TestEnv.Level());
+        foreach (var x in new[] { 60f, 90f, 120f }) Call(f, "PlaceObject", new PointF(x, 0));
+        Assert.Equal(3, Level(f).Objects.Count);
+
+        Key(f, Keys.Control | Keys.Z);
+        Assert.Equal(new[] { 60.0, 90.0 }, Level(f).Objects.Select(o => o.X));
+        Key(f, Keys.Control | Keys.Z);
+        Assert.Single(Level(f).Objects);
+        Key(f, Keys.Control | Keys.Z);
+        Key(f, Keys.Control | Keys.Z);
+        Assert.Empty(Level(f).Objects);
+
+        Key(f, Keys.Control | Keys.Y);
+        Key(f, Keys.Control | Keys.Y);
+        Assert.Equal(new[] { 60.0, 90.0 }, Level(f).Objects.Select(o => o.X));
+    }
+
+    [Fact]
+    public void FlippedObjectIsHitByAClick()
+    {
+        var lv = TestEnv.Level();
+        lv.Add(new LevelObject { TypeId = 1, X = 300, ScaleX = -1 });
+        lv.Add(new LevelObject { TypeId = 1, X = 600, ScaleY = -1 });
+        using var f = new EditorForm(lv);
+        Assert.Equal(0, Call(f, "HitTest", new PointF(285, 15)));
+        Assert.Equal(1, Call(f, "HitTest", new PointF(615, -15)));
+        Assert.Equal(-1, Call(f, "HitTest", new PointF(315, 15)));
+    }
+}
