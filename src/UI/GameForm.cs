@@ -26,6 +26,10 @@ public class GameForm : Form
     private int _coins, _fpsFrames;
     private bool _completed;
     private Bitmap? _buf;
+    private string? _room;
+    private bool _mpBusy;
+    private double _mpClock;
+    private List<MpPlayerDto> _others = new();
 
     public GameForm(LevelData lv, bool practice = false, bool editorTest = false)
     {
@@ -53,8 +57,8 @@ public class GameForm : Form
 
         _timer.Interval = Math.Max(1, 1000 / Math.Max(1, s.Fps));
         _timer.Tick += (_, _) => Tick();
-        Shown += (_, _) => { StartMusic(); _clock.Start(); _timer.Start(); };
-        FormClosed += (_, _) => { _timer.Stop(); MusicPlayer.Stop(); RecordSession(); };
+        Shown += async (_, _) => { StartMusic(); _clock.Start(); _timer.Start(); await JoinRoomAsync(); };
+        FormClosed += (_, _) => { _timer.Stop(); MusicPlayer.Stop(); RecordSession(); if (_room != null) _ = ApiClient.MpLeaveAsync(_room); };
     }
 
     private GdButton Button(string text, GdIcon ic, Color c1, Color c2, Action click)
@@ -88,6 +92,9 @@ public class GameForm : Form
         _fpsFrames++; _fpsTime += dt;
         if (_fpsTime >= 0.5) { _fps = _fpsFrames / _fpsTime; _fpsFrames = 0; _fpsTime = 0; }
         if (!_paused) Step(dt);
+        // The state goes out while paused too, so the room keeps this player.
+        _mpClock += dt;
+        if (_room != null && !_mpBusy && _mpClock >= 0.2) { _mpClock = 0; _ = SendStateAsync(); }
         Invalidate();
     }
 
@@ -120,6 +127,33 @@ public class GameForm : Form
         // Practice runs and editor tests leave the level's record alone.
         if (_practice || _editorTest) return;
         LocalStore.RecordRun(_lv, _best * 100, World.Attempts, _coins, _completed);
+    }
+
+    // ---------------- multiplayer ----------------
+    /// <summary>
+    /// A published multiplayer level played while logged in joins a room; offline, on an error or
+    /// on any other level the run stays alone.
+    /// </summary>
+    private async Task JoinRoomAsync()
+    {
+        var s = _lv.Settings;
+        if (!s.Multiplayer || s.ServerId <= 0 || !AppConfig.LoggedIn) return;
+        var r = await ApiClient.MpJoinAsync(s.ServerId, s.MaxPlayers);
+        if (r.Ok && r.Data is { Ok: true } join)
+        {
+            if (IsDisposed) _ = ApiClient.MpLeaveAsync(join.Room);
+            else _room = join.Room;
+        }
+    }
+
+    /// <summary>Sends P1's state a few times a second without waiting for it in the frame.</summary>
+    private async Task SendStateAsync()
+    {
+        _mpBusy = true;
+        var p = World.P1;
+        var r = await ApiClient.MpStateAsync(_room!, p.X, p.Y, (int)p.Mode, p.GravityDir, p.Mini, World.Dead, World.Progress * 100, World.Colors.Eff(1005).ToArgb());
+        _mpBusy = false;
+        if (r.Ok && r.Data != null) _others = r.Data.Players;
     }
 
     // ---------------- pause / finish ----------------
@@ -243,6 +277,14 @@ public class GameForm : Form
             g.TranslateTransform(-size.Width / 2f, -size.Height / 2f);
         }
         Renderer.Draw(g, World, view, false);
+        using (var f = Gd.Bold(9))
+            foreach (var o in _others)
+            {
+                var p = new Player { X = o.X, Y = o.Y, Mode = (GameMode)o.Mode, GravityDir = o.Dir, Mini = o.Mini };
+                Renderer.DrawPlayer(g, view, p, Color.FromArgb(o.Color), World);
+                var at = view.W2S(o.X, o.Y + p.Size);
+                Gd.Outlined(g, o.Name, f, new RectangleF(at.X - 80, at.Y - 22, 160, 20), Gd.Paper, StringAlignment.Center, StringAlignment.Center, 2f);
+            }
         if (_practice)
             using (var br = new SolidBrush(Color.FromArgb(200, Gd.Lime)))
                 foreach (var cp in World.Checkpoints)

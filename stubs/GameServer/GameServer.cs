@@ -45,6 +45,8 @@ public sealed class GameServer(int port, string? imagesDir = null) : IDisposable
     sealed class Comment { public string Id = "", Author = "", Text = "", Created = ""; }
     sealed class Pair { public string A = "", B = "", Created = ""; }
     sealed class Song { public int Id; public string Name = "", Artist = ""; public byte[] Data = Array.Empty<byte>(); }
+    sealed class Room { public string Id = ""; public int LevelId, Max; public readonly Dictionary<string, MpState> Players = new(StringComparer.OrdinalIgnoreCase); }
+    sealed class MpState { public double X, Y, Percent; public int Mode, Dir = 1, Color; public bool Mini, Dead; public DateTime Seen = DateTime.UtcNow; }
     sealed class Reply { public int Code = 200; public object? Json; public byte[]? Raw; public string Type = "application/octet-stream"; }
 
     const int PageSize = 50;
@@ -59,7 +61,8 @@ public sealed class GameServer(int port, string? imagesDir = null) : IDisposable
     readonly List<Pair> _friends = new(), _requests = new();       // requests go from A to B
     readonly SortedDictionary<int, Song> _songs = new();
     readonly List<string> _broadcasts = new();
-    int _lastLevel, _lastComment, _daily, _weekly;
+    readonly List<Room> _rooms = new();
+    int _lastLevel, _lastComment, _daily, _weekly, _lastRoom;
 
     public IReadOnlyList<string> Broadcasts { get { lock (_gate) return _broadcasts.ToList(); } }
 
@@ -136,6 +139,7 @@ public sealed class GameServer(int port, string? imagesDir = null) : IDisposable
             case "music": return Music(method, s, headers, raw, me);
             case "images" when get: return Images(s);
             case "admin": return Admin(method, s, b, Admin(me));
+            case "mp" when post && s.Length == 3: return Multiplayer(s[2], b, Auth(me));
         }
         throw NotFound();
     }
@@ -406,6 +410,48 @@ public sealed class GameServer(int port, string? imagesDir = null) : IDisposable
         if (s.Length == 4 && s[3] == "file" && int.TryParse(s[2], out var id) && id >= 1 && id <= files.Count)
             return new Reply { Raw = File.ReadAllBytes(files[id - 1]) };
         throw NotFound("Картинка не найдена");
+    }
+
+    // ---------------- multiplayer ----------------
+    /// <summary>
+    /// A player joins a room of the level with a free place, or a new one; each state call stores
+    /// the sender's state and answers with the others. A player silent for 5 s drops out.
+    /// </summary>
+    Reply Multiplayer(string call, JsonElement b, Account me)
+    {
+        foreach (var r in _rooms)
+            foreach (var n in r.Players.Where(p => DateTime.UtcNow - p.Value.Seen > TimeSpan.FromSeconds(5)).Select(p => p.Key).ToList()) r.Players.Remove(n);
+        if (call == "join") foreach (var r in _rooms) r.Players.Remove(me.Name);
+        _rooms.RemoveAll(r => r.Players.Count == 0);
+        Room? room;
+        switch (call)
+        {
+            case "join":
+                int level = Int(b, "levelId");
+                room = _rooms.FirstOrDefault(r => r.LevelId == level && r.Players.Count < r.Max);
+                if (room == null) _rooms.Add(room = new Room { Id = "r" + ++_lastRoom, LevelId = level, Max = Math.Max(1, Int(b, "maxPlayers")) });
+                room.Players[me.Name] = new MpState();
+                break;
+            case "state":
+                room = _rooms.FirstOrDefault(r => r.Id == Str(b, "room") && r.Players.ContainsKey(me.Name)) ?? throw NotFound("Комната не найдена");
+                room.Players[me.Name] = new MpState
+                {
+                    X = Dbl(b, "x"), Y = Dbl(b, "y"), Mode = Int(b, "mode"), Dir = Int(b, "dir"), Mini = Bool(b, "mini"),
+                    Dead = Bool(b, "dead"), Percent = Dbl(b, "percent"), Color = Int(b, "color"),
+                };
+                break;
+            case "leave":
+                foreach (var r in _rooms.Where(r => r.Id == Str(b, "room"))) r.Players.Remove(me.Name);
+                _rooms.RemoveAll(r => r.Players.Count == 0);
+                return Done;
+            default: throw NotFound();
+        }
+        return Ok(new
+        {
+            ok = true, room = room.Id, max = room.Max,
+            players = room.Players.Where(p => !Names.Equals(p.Key, me.Name)).Select(p => new
+            { name = p.Key, x = p.Value.X, y = p.Value.Y, mode = p.Value.Mode, dir = p.Value.Dir, mini = p.Value.Mini, dead = p.Value.Dead, percent = p.Value.Percent, color = p.Value.Color }).ToList(),
+        });
     }
 
     // ---------------- admin ----------------

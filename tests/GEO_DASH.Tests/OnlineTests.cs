@@ -185,4 +185,37 @@ public class OnlineTests : IClassFixture<OnlineServer>
         Assert.True(d.Data.Level.Daily);
         Assert.InRange(d.Data.SecondsLeft, 1, 86400);
     }
+
+    [Fact]
+    public async Task TwoPlayersOfOneLevelSeeEachOther()
+    {
+        await OnlineServer.SignIn("mia");
+        var mia = AppConfig.Settings.Token;
+        var room = (await ApiClient.MpJoinAsync(40, 4)).Data!.Room;
+        await OnlineServer.SignIn("noah");
+        var noah = AppConfig.Settings.Token;
+        Assert.Equal(room, (await ApiClient.MpJoinAsync(40, 4)).Data!.Room);
+        await ApiClient.MpStateAsync(room, 300, 45, (int)GameMode.Ship, -1, true, false, 12.5, -16711681);
+
+        AppConfig.Settings.Token = mia;
+        var seen = Assert.Single((await ApiClient.MpStateAsync(room, 100, 15, 0, 1, false, true, 5, -1)).Data!.Players);
+        Assert.Equal(("noah", 300.0, 45.0, (int)GameMode.Ship, -1, true, false, -16711681), (seen.Name, seen.X, seen.Y, seen.Mode, seen.Dir, seen.Mini, seen.Dead, seen.Color));
+
+        AppConfig.Settings.Token = noah;
+        var back = Assert.Single((await ApiClient.MpStateAsync(room, 330, 45, 1, -1, true, false, 13, 0)).Data!.Players);
+        Assert.Equal(("mia", 100.0, true), (back.Name, back.X, back.Dead));
+    }
+
+    [Fact]
+    public async Task FullRoomSendsTheNextPlayerToANewRoom()
+    {
+        await OnlineServer.SignIn("olga");
+        var room = (await ApiClient.MpJoinAsync(41, 2)).Data!.Room;
+        await OnlineServer.SignIn("pete");
+        Assert.Equal(room, (await ApiClient.MpJoinAsync(41, 2)).Data!.Room);
+        await OnlineServer.SignIn("quinn");
+        var next = await ApiClient.MpJoinAsync(41, 2);
+        Assert.True(next.Data!.Ok);
+        Assert.NotEqual(room, next.Data.Room);
+    }
 }
