@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using GEO_DASH.Core;
+using GEO_DASH.Render;
 using GEO_DASH.UI;
 using Xunit;
 
@@ -49,5 +50,20 @@ public class EditorTests
         Assert.Equal(0, Call(f, "HitTest", new PointF(285, 15)));
         Assert.Equal(1, Call(f, "HitTest", new PointF(615, -15)));
         Assert.Equal(-1, Call(f, "HitTest", new PointF(315, 15)));
+    }
+
+    [Fact]
+    public void FlippedBlockIsDrawnMirrored()
+    {
+        var lv = TestEnv.Level();
+        lv.Add(new LevelObject { TypeId = 1, X = 60, ScaleX = -1 });
+        var w = new GameWorld();
+        w.Init(lv);
+        using var bmp = new Bitmap(400, 300);
+        using (var g = Graphics.FromImage(bmp))
+            Renderer.Draw(g, w, new ViewTransform { Client = bmp.Size, CamX = 0, CamY = 0 }, true);
+        var inside = new ViewTransform { Client = bmp.Size }.W2S(45, 15);
+        var c = bmp.GetPixel((int)inside.X, (int)inside.Y);
+        Assert.True(c.R + c.G + c.B < 60, c.ToString());
     }
 }
