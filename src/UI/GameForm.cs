@@ -212,7 +212,6 @@ public class GameForm : Form
     private static void Jump(ref PlayerInput i, bool down)
     {
         if (down && !i.Hold) i.Pressed = true;
-        i.Released = !down && i.Hold;
         i.Hold = down;
     }
 
