@@ -348,8 +348,8 @@ public sealed class GameServer(int port, string? imagesDir = null) : IDisposable
         bool Between(Pair p, string x, string y) => Names.Equals(p.A, x) && Names.Equals(p.B, y) || Names.Equals(p.A, y) && Names.Equals(p.B, x);
         if (method == "GET" && s.Length == 2)
             return Ok(_friends.Where(p => Names.Equals(p.A, me.Name) || Names.Equals(p.B, me.Name))
-                .Select(p => Names.Equals(p.A, me.Name) ? p.B : p.A)
-                .Select(n => new { name = n, stars = AccountJson(_accounts[n]).stars, since = _friends.First(p => Between(p, me.Name, n)).Created }).ToList());
+                .Select(p => (Name: Names.Equals(p.A, me.Name) ? p.B : p.A, p.Created))
+                .Select(f => new { name = f.Name, stars = AccountJson(_accounts[f.Name]).stars, since = f.Created }).ToList());
         if (method == "GET" && s.Length == 3 && s[2] == "requests")
             return Ok(_requests.Where(p => Names.Equals(p.A, me.Name) || Names.Equals(p.B, me.Name)).Select(p => new { from = p.A, to = p.B, created = p.Created }).ToList());
         if (method != "POST" || s.Length != 3) throw NotFound();
