@@ -64,8 +64,6 @@ public sealed class GameServer(int port, string? imagesDir = null) : IDisposable
     readonly List<Room> _rooms = new();
     int _lastLevel, _lastComment, _daily, _weekly, _lastRoom;
 
-    public IReadOnlyList<string> Broadcasts { get { lock (_gate) return _broadcasts.ToList(); } }
-
     public void Start()
     {
         _http.Prefixes.Add($"http://127.0.0.1:{port}/");
