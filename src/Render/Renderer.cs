@@ -145,7 +145,7 @@ public static class Renderer
             g.TranslateTransform(r.X + r.Width / 2, r.Y + r.Height / 2);
             g.ScaleTransform(r.Width < 0 ? -1 : 1, r.Height < 0 ? -1 : 1);
             g.TranslateTransform(-(r.X + r.Width / 2), -(r.Y + r.Height / 2));
-            r = Dr.RectangleF.FromLTRB(System.Math.Min(r.Left, r.Right), System.Math.Min(r.Top, r.Bottom), System.Math.Max(r.Left, r.Right), System.Math.Max(r.Top, r.Bottom));
+            r = Ordered(r);
         }
         switch (def.Style)
         {
@@ -607,6 +607,9 @@ public static class Renderer
     { new Dr.PointF(r.X, r.Y + r.Height / 2), new Dr.PointF(r.X + r.Width / 2, r.Y), new Dr.PointF(r.Right, r.Y + r.Height / 2), new Dr.PointF(r.X + r.Width / 2, r.Bottom) };
 
     public static Dr.RectangleF Inflate(Dr.RectangleF r, float d) { var rr = r; rr.Inflate(d, d); return rr; }
+
+    /// <summary>The same rectangle with its sides put in order, so a negative width or height becomes positive.</summary>
+    public static Dr.RectangleF Ordered(Dr.RectangleF b) => Dr.RectangleF.FromLTRB(System.Math.Min(b.Left, b.Right), System.Math.Min(b.Top, b.Bottom), System.Math.Max(b.Left, b.Right), System.Math.Max(b.Top, b.Bottom));
 
     private static Dr.Font Gd_Font() => new Dr.Font("Segoe UI", 8, Dr.FontStyle.Bold);
 

@@ -505,7 +505,7 @@ public class EditorForm : Form
         {
             if (i < 0 || i >= _lv.Objects.Count) continue;
             var o = _lv.Objects[i];
-            var b = Ordered(ObjectCatalog.Bounds(o));
+            var b = Renderer.Ordered(ObjectCatalog.Bounds(o));
             var r = _v.WorldRect(b.X, b.Y, b.Width, b.Height);
             using var pen = new Pen(Gd.Gold, 2.5f);
             g.DrawRectangle(pen, r.X - 1, r.Y - 1, r.Width + 2, r.Height + 2);
@@ -727,13 +727,11 @@ public class EditorForm : Form
         // are put in order first: a flipped object's bounds have a negative width or height.
         for (int i = _lv.Objects.Count - 1; i >= 0; i--)
         {
-            var o = _lv.Objects[i]; var b = Ordered(ObjectCatalog.Bounds(o));
+            var o = _lv.Objects[i]; var b = Renderer.Ordered(ObjectCatalog.Bounds(o));
             if (w.X >= b.X && w.X <= b.Right && w.Y >= b.Y && w.Y <= b.Bottom) return i;
         }
         return -1;
     }
-
-    static RectangleF Ordered(RectangleF b) => RectangleF.FromLTRB(Math.Min(b.Left, b.Right), Math.Min(b.Top, b.Bottom), Math.Max(b.Left, b.Right), Math.Max(b.Top, b.Bottom));
 
     async Task PickImage()
     {
