@@ -91,7 +91,7 @@ public class AdminForm : GdForm
         return lv;
     }
 
-    private async Task Reload()
+    private async Task Reload(string? msg = null)
     {
         // Only the flag in AppConfig gates this screen; without it nothing is fetched and the
         // lists keep whatever they last held.
@@ -125,7 +125,7 @@ public class AdminForm : GdForm
                 Difficulties.Label((Difficulty)l.Difficulty), mark]));
         }
         // The "from cache" note reflects only the user fetch, not the level fetch.
-        _msg = $"игроков: {_u.Count}, уровней: {_l.Count}" + (um.FromCache ? " (из кэша)" : "");
+        _msg = msg ?? $"игроков: {_u.Count}, уровней: {_l.Count}" + (um.FromCache ? " (из кэша)" : "");
         Content.Invalidate();
     }
 
@@ -139,7 +139,7 @@ public class AdminForm : GdForm
         if (!GdDialog.Confirm(this, "Админка", (make ? "Сделать админом: " : "Снять админку: ") + u.Name + "?")) return;
         var r = await ApiClient.AdminGrantAsync(u.Name, make);
         _msg = r.Ok ? (make ? u.Name + " теперь админ" : "Админка снята с " + u.Name) : r.Error;
-        await Reload();
+        await Reload(_msg);
     }
 
     private async Task Give()
@@ -158,7 +158,7 @@ public class AdminForm : GdForm
         var r = await ApiClient.AdminGiveAsync(u.Name, s, c, d);
         // The message always prints "+", so a negative amount shows as "+-5★".
         _msg = r.Ok ? $"{u.Name}: +{s}★ +{c} монет +{d} демонов" : r.Error;
-        await Reload();
+        await Reload(_msg);
     }
 
     private async Task ResetPassword()
@@ -213,7 +213,7 @@ public class AdminForm : GdForm
         var r = await ApiClient.AdminBanAsync(u.Name, !u.Banned);
         // u holds the pre-request state, so Banned true means this call was an unban.
         _msg = r.Ok ? (u.Banned ? "Разбанен " : "Забанен ") + u.Name : r.Error;
-        await Reload();
+        await Reload(_msg);
     }
 
     private async Task DeleteUser()
@@ -222,7 +222,7 @@ public class AdminForm : GdForm
         if (!GdDialog.Confirm(this, "Админка", "Удалить игрока " + u.Name + " со всеми уровнями?")) return;
         var r = await ApiClient.AdminDeleteUserAsync(u.Name);
         _msg = r.Ok ? "Удалён " + u.Name : r.Error;
-        await Reload();
+        await Reload(_msg);
     }
 
     private async Task Rate(bool featured, bool epic)
@@ -233,7 +233,7 @@ public class AdminForm : GdForm
         var r = await ApiClient.AdminRateAsync(l.Id, _diff.SelectedIndex, featured, epic);
         _msg = r.Ok ? $"Уровень #{l.Id}: {Difficulties.Label((Difficulty)_diff.SelectedIndex)}" +
                       (featured ? ", featured" : "") + (epic ? ", epic" : "") : r.Error;
-        await Reload();
+        await Reload(_msg);
     }
 
     private async Task SetDaily()
@@ -241,7 +241,7 @@ public class AdminForm : GdForm
         LevelDto? l = SelLevel; if (l is null) return;
         var r = await ApiClient.AdminSetDailyAsync(l.Id);
         _msg = r.Ok ? $"#{l.Id} — уровень дня" : r.Error;
-        await Reload();
+        await Reload(_msg);
     }
 
     private async Task SetWeekly()
@@ -249,7 +249,7 @@ public class AdminForm : GdForm
         LevelDto? l = SelLevel; if (l is null) return;
         var r = await ApiClient.AdminSetWeeklyAsync(l.Id);
         _msg = r.Ok ? $"#{l.Id} — уровень недели" : r.Error;
-        await Reload();
+        await Reload(_msg);
     }
 
     private async Task PromoteDaily()
@@ -257,7 +257,7 @@ public class AdminForm : GdForm
         // Acts on the server's current daily, not the selected level.
         var r = await ApiClient.AdminPromoteDailyToWeeklyAsync();
         _msg = r.Ok ? "Текущий daily переведён в weekly" : r.Error;
-        await Reload();
+        await Reload(_msg);
     }
 
     private async Task ToggleOffline()
@@ -270,7 +270,7 @@ public class AdminForm : GdForm
                         ? $"#{l.Id} убран из офлайн-паков"
                         : $"#{l.Id} будет автоматически качаться всем в SAVED")
                     : r.Error;
-        await Reload();
+        await Reload(_msg);
     }
 
     private async Task DeleteLevel()
@@ -279,7 +279,7 @@ public class AdminForm : GdForm
         if (!GdDialog.Confirm(this, "Админка", $"Удалить уровень #{l.Id} «{l.Name}»?")) return;
         var r = await ApiClient.DeleteLevelAsync(l.Id);
         _msg = r.Ok ? "Удалён" : r.Error;
-        await Reload();
+        await Reload(_msg);
     }
 
     private async Task Broadcast()

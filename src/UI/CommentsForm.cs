@@ -55,7 +55,7 @@ public sealed class CommentsForm : GdForm
         Load += async (_, _) => await Reload();
     }
 
-    private async Task Reload()
+    private async Task Reload(string? msg = null)
     {
         _msg = "Загружаю…"; Content.Invalidate();
         var r = await ApiClient.CommentsAsync(_levelId);
@@ -78,8 +78,8 @@ public sealed class CommentsForm : GdForm
             _list.Items.Add(it);
         }
         _list.EndUpdate();
-        // This overwrites any earlier message, including the result Delete set before its reload.
-        _msg = r.Ok ? (_data.Count == 0 ? "Комментариев пока нет — будь первым" : "") : "Не загрузилось: " + r.Error;
+        // An action's own result, such as Delete's, stays in place of the load's message.
+        _msg = msg ?? (r.Ok ? (_data.Count == 0 ? "Комментариев пока нет — будь первым" : "") : "Не загрузилось: " + r.Error);
         Content.Invalidate();
     }
 
@@ -105,7 +105,7 @@ public sealed class CommentsForm : GdForm
         if (!GdDialog.Confirm(this, "Комментарии", "Удалить комментарий от " + c.Author + "?")) return;
         var r = await ApiClient.DeleteCommentAsync(_levelId, c.Id);
         _msg = r.Ok ? "Удалено" : r.Error;
-        await Reload();
+        await Reload(_msg);
     }
 
     protected override void OnRender(Graphics g)

@@ -26,7 +26,7 @@ public class EditorForm : Form
     List<LevelObject> _clipboard = new();
     PointF _dragStart; PointF _lastMouse; bool _panning;
     bool _movingSel, _boxSelect, _dragSnapshot; RectangleF _selBox;
-    bool _swiping;
+    bool _swiping, _said;
     BuildPiece? _piece;
     readonly List<string> _undo = new(), _redo = new();
     LevelObject _brush = new() { TypeId = 1 };
@@ -300,7 +300,7 @@ public class EditorForm : Form
         {
             var b = new GdButton { Text = text, Icon = ic, Left = x, Top = y, Width = w, Height = h,
                 Color1 = c1, Color2 = c2, FontSize = 9 };
-            b.Click += (_, _) => { act(); _canvas.Invalidate(); UpdateStatus(); };
+            b.Click += (_, _) => { _said = false; act(); _canvas.Invalidate(); if (!_said) UpdateStatus(); };
             p.Controls.Add(b);
         }
         var a1 = Color.FromArgb(150, 158, 200); var b2 = Color.FromArgb(60, 66, 110);
@@ -372,7 +372,7 @@ public class EditorForm : Form
         {
             var b = new GdButton { Text = text, Icon = ic, Left = x, Top = y, Width = w, Height = 54,
                 Color1 = Color.FromArgb(240, 130, 130), Color2 = Color.FromArgb(150, 45, 55), FontSize = 9.5f };
-            b.Click += (_, _) => { act(); _canvas.Invalidate(); UpdateStatus(); };
+            b.Click += (_, _) => { _said = false; act(); _canvas.Invalidate(); if (!_said) UpdateStatus(); };
             p.Controls.Add(b);
         }
         Big("УДАЛИТЬ ВЫДЕЛЕННОЕ", GdIcon.Trash, 40, 20, 250, DeleteSel);
@@ -577,7 +577,7 @@ public class EditorForm : Form
 
     void CanvasDown(object? s, MouseEventArgs e)
     {
-        _canvas.Focus();
+        _canvas.Focus(); _said = false;
         _lastMouse = e.Location;
         var wp = _v.S2W(e.X, e.Y);
         // A middle click or Alt+left click pans the view in every mode, and this is checked before
@@ -634,7 +634,7 @@ public class EditorForm : Form
                 break;
             }
         }
-        UpdateStatus();
+        if (!_said) UpdateStatus();
         _canvas.Invalidate();
     }
 
@@ -828,12 +828,13 @@ public class EditorForm : Form
     // ---- истории ----
     void RebuildPreview() { _preview.Init(_lv, false); _canvas.Invalidate(); UpdateStatus(); }
 
-    void PushUndo()
+    void PushUndo(string? before = null)
     {
         // Every edit pushes the state it is about to change, so the top of _undo is always the
         // state before the latest edit. The constructor pushes the starting state, which gives
-        // Undo a baseline to go back to.
-        _undo.Add(_lv.ToJson(false));
+        // Undo a baseline to go back to. A dialog that changes the level as it closes hands in
+        // the state taken before it opened.
+        _undo.Add(before ?? _lv.ToJson(false));
         // The history keeps at most 80 snapshots. Once it is full, the oldest one is dropped, so
         // edits further back than that can no longer be undone.
         if (_undo.Count > 80) _undo.RemoveAt(0);
@@ -854,7 +855,7 @@ public class EditorForm : Form
         // cleared.
         _lv = LevelData.FromJson(_undo[^1]);
         _undo.RemoveAt(_undo.Count - 1);
-        _sel.Clear(); RebuildPreview();
+        _sel.Clear(); RebuildPreview(); Text = "GEO DASH — Редактор — " + _lv.Settings.Name;
     }
     void Redo()
     {
@@ -864,7 +865,7 @@ public class EditorForm : Form
         _undo.Add(_lv.ToJson(false));
         _lv = LevelData.FromJson(_redo[^1]);
         _redo.RemoveAt(_redo.Count - 1);
-        _sel.Clear(); RebuildPreview();
+        _sel.Clear(); RebuildPreview(); Text = "GEO DASH — Редактор — " + _lv.Settings.Name;
     }
 
     void Save() => LocalStore.SaveMyLevel(_lv);
@@ -881,11 +882,13 @@ public class EditorForm : Form
 
     void OpenSettings()
     {
+        string before = _lv.ToJson(false);
         using var form = new LevelSettingsForm(_lv.Settings);
-        // The settings dialog is given the live Settings object. Only the preview and the window
-        // title are refreshed here when it closes with OK.
+        // The settings dialog is given the live Settings object and changes it only on OK, which
+        // is then one undo step; the preview and the window title are refreshed.
         if (form.ShowDialog(this) == DialogResult.OK)
         {
+            PushUndo(before);
             RebuildPreview();
             Text = "GEO DASH — Редактор — " + _lv.Settings.Name;
         }
@@ -896,6 +899,7 @@ public class EditorForm : Form
         using var form = new MusicForm(_lv.Settings.SongId);
         if (form.ShowDialog(this) == DialogResult.OK)
         {
+            PushUndo();
             _lv.Settings.SongId = form.SongId;
             _lv.Settings.SongName = form.SongName;
             _lv.Settings.SongArtist = form.SongArtist;
@@ -925,7 +929,8 @@ public class EditorForm : Form
         UpdateStatus();
     }
 
-    void Status(string s) => _status.Text = s;
+    // A message said during a button's or a click's action stays instead of the counts.
+    void Status(string s) { _status.Text = s; _said = true; }
 
     void UpdateStatus()
     {

@@ -70,7 +70,7 @@ public class FriendsForm : GdForm
         return lv;
     }
 
-    private async Task Reload()
+    private async Task Reload(string? msg = null)
     {
         if (!AppConfig.LoggedIn)
         {
@@ -104,10 +104,11 @@ public class FriendsForm : GdForm
             it.ForeColor = toMe ? Gd.Lime : Gd.Gold;
             _requests.Items.Add(it);
         }
-        // The offline note replaces the counts when either list came from cache.
-        _msg = fr.FromCache || rq.FromCache
+        // An action's own result stays; otherwise the offline note replaces the counts when
+        // either list came from cache.
+        _msg = msg ?? (fr.FromCache || rq.FromCache
             ? "Офлайн: показаны последние данные"
-            : $"друзей: {_f.Count}, запросов: {_r.Count}";
+            : $"друзей: {_f.Count}, запросов: {_r.Count}");
         Content.Invalidate();
     }
 
@@ -120,9 +121,7 @@ public class FriendsForm : GdForm
         // The input is cleared and the lists reloaded even when sending failed.
         _msg = rep.Ok ? "Запрос отправлен игроку " + n : rep.Error;
         _add.Clear();
-        // Reload overwrites _msg, so the result message set just above is replaced by the counts
-        // or the offline note.
-        await Reload();
+        await Reload(_msg);
     }
 
     private async Task Answer(bool accept)
@@ -135,7 +134,7 @@ public class FriendsForm : GdForm
         var rep = accept ? await ApiClient.FriendAcceptAsync(r.From)
                          : await ApiClient.FriendDeclineAsync(r.From);
         _msg = rep.Ok ? (accept ? "Теперь вы друзья" : "Запрос отклонён") : rep.Error;
-        await Reload();
+        await Reload(_msg);
     }
 
     private async Task Remove()
@@ -147,7 +146,7 @@ public class FriendsForm : GdForm
         if (!GdDialog.Confirm(this, "Друзья", "Удалить " + n + " из друзей?")) return;
         var rep = await ApiClient.FriendRemoveAsync(n);
         _msg = rep.Ok ? "Удалён" : rep.Error;
-        await Reload();
+        await Reload(_msg);
     }
 
     protected override void OnRender(Graphics g)

@@ -29,6 +29,9 @@ public class GameForm : Form
     private string? _room;
     private bool _mpBusy;
     private double _mpClock;
+    /// <summary>The player's music volume, which a fade-in rises to and the window leaves as it found it.</summary>
+    private readonly float _musicVolume = MusicPlayer.Volume;
+    private double _fade = 1;
     private List<MpPlayerDto> _others = new();
 
     public GameForm(LevelData lv, bool practice = false, bool editorTest = false)
@@ -58,7 +61,7 @@ public class GameForm : Form
         _timer.Interval = Math.Max(1, 1000 / Math.Max(1, s.Fps));
         _timer.Tick += (_, _) => Tick();
         Shown += async (_, _) => { StartMusic(); _clock.Start(); _timer.Start(); await JoinRoomAsync(); };
-        FormClosed += (_, _) => { _timer.Stop(); MusicPlayer.Stop(); RecordSession(); if (_room != null) _ = ApiClient.MpLeaveAsync(_room); };
+        FormClosed += (_, _) => { _timer.Stop(); MusicPlayer.Stop(); MusicPlayer.SetVolume(_musicVolume); RecordSession(); if (_room != null) _ = ApiClient.MpLeaveAsync(_room); };
     }
 
     private GdButton Button(string text, GdIcon ic, Color c1, Color c2, Action click)
@@ -86,20 +89,22 @@ public class GameForm : Form
         // never put off by the next tick.
         _timer.Stop();
         // The measured frame time is capped at 1/30 s, so a stall slows the game down instead of
-        // letting the player pass through blocks.
-        double dt = Math.Min(_clock.Elapsed.TotalSeconds, 1 / 30.0);
+        // letting the player pass through blocks. The FPS counter and the state sends count real
+        // time.
+        double real = _clock.Elapsed.TotalSeconds, dt = Math.Min(real, 1 / 30.0);
         _clock.Restart();
-        _fpsFrames++; _fpsTime += dt;
+        _fpsFrames++; _fpsTime += real;
         if (_fpsTime >= 0.5) { _fps = _fpsFrames / _fpsTime; _fpsFrames = 0; _fpsTime = 0; }
         if (!_paused) Step(dt);
         // The state goes out while paused too, so the room keeps this player.
-        _mpClock += dt;
+        _mpClock += real;
         if (_room != null && !_mpBusy && _mpClock >= 0.2) { _mpClock = 0; _ = SendStateAsync(); }
         Invalidate();
     }
 
     internal void Step(double dt)
     {
+        if (_fade < 1) { _fade = Math.Min(1, _fade + dt / 2); MusicPlayer.SetVolume(_musicVolume * _fade); }
         _i1.MoveX = (_keyRight || _mouseRight ? 1 : 0) - (_keyLeft || _mouseLeft ? 1 : 0);
         World.Update(dt, _i1, _i2);
         _i1.Pressed = _i2.Pressed = false;
@@ -119,6 +124,10 @@ public class GameForm : Form
     {
         var s = _lv.Settings;
         double at = _practice && World.Checkpoints.Count > 0 ? World.Checkpoints[^1].Time : 0;
+        // With the level's fade-in the music starts silent and rises to the player's volume over
+        // two seconds of play.
+        _fade = s.SongFadeIn ? 0 : 1;
+        MusicPlayer.SetVolume(_musicVolume * _fade);
         _ = MusicPlayer.PlayAsync(s.SongId, s.SongOffsetSec + at, 1, true);
     }
 
@@ -152,8 +161,11 @@ public class GameForm : Form
         _mpBusy = true;
         var p = World.P1;
         var r = await ApiClient.MpStateAsync(_room!, p.X, p.Y, (int)p.Mode, p.GravityDir, p.Mini, World.Dead, World.Progress * 100, World.Colors.Eff(1005).ToArgb());
-        _mpBusy = false;
         if (r.Ok && r.Data != null) _others = r.Data.Players;
+        // A server that answers with an error has dropped this player from the room: the players
+        // drawn are cleared and the window joins again.
+        else if (ApiClient.Online && !IsDisposed) { _others = new(); await JoinRoomAsync(); }
+        _mpBusy = false;
     }
 
     // ---------------- pause / finish ----------------

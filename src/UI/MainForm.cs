@@ -19,6 +19,7 @@ public class MainForm : GdForm
     /// is only written on the UI thread.
     /// </summary>
     private string _status = "Запуск…";
+    private string? _news;
     /// <summary>
     /// Refreshes the account stats every 15 seconds while the form exists.
     /// </summary>
@@ -37,7 +38,7 @@ public class MainForm : GdForm
         // Layout2 runs again once the window is shown: before that every button reports Visible as
         // false, so the bottom row would be stacked in one slot.
         Shown += async (_, _) => { Layout2(); await StartupAsync(); };
-        _poll.Tick += async (_, _) => await RefreshAccountAsync();
+        _poll.Tick += async (_, _) => { await RefreshAccountAsync(); await ShowNewsAsync(); };
         _poll.Start();
         // Sound resources are released only when the main window closes, because the main window
         // is the last one open.
@@ -197,9 +198,14 @@ public class MainForm : GdForm
     private async Task SyncAsync()
     {
         Status("Синхронизация…");
-        await LocalStore.SyncAsync(new Progress<string>(Status));
+        // Progress reports are posted, so one can arrive after the sync has returned; those are
+        // dropped instead of covering the final status and the news.
+        bool done = false;
+        await LocalStore.SyncAsync(new Progress<string>(s => { if (!done) Status(s); }));
+        done = true;
         await RefreshAccountAsync(force: true);
         Status(ApiClient.Online ? "Готово" : "Офлайн-режим: доступны локальные и сохранённые уровни");
+        await ShowNewsAsync();
         Content.Invalidate();
     }
 
@@ -212,6 +218,13 @@ public class MainForm : GdForm
         // known stats.
         if (r.Ok) _me = r.Data; else _me = LocalStore.CachedMe();
         Content.Invalidate();
+    }
+
+    /// <summary>Shows the newest announcement from the server in the status line once it is new.</summary>
+    private async Task ShowNewsAsync()
+    {
+        var n = await ApiClient.NewsAsync();
+        if (n.Ok && !n.FromCache && n.Data is { Count: > 0 } news && news[^1] != _news) Status(_news = news[^1]);
     }
 
     private async Task CheckUpdateAsync()

@@ -138,6 +138,7 @@ public sealed class GameServer(int port, string? imagesDir = null) : IDisposable
             case "images" when get: return Images(s);
             case "admin": return Admin(method, s, b, Admin(me));
             case "mp" when post && s.Length == 3: return Multiplayer(s[2], b, Auth(me));
+            case "news" when get: return Ok(_broadcasts.ToList());    // oldest first
         }
         throw NotFound();
     }

@@ -66,4 +66,33 @@ public class EditorTests
         var c = bmp.GetPixel((int)inside.X, (int)inside.Y);
         Assert.True(c.R + c.G + c.B < 60, c.ToString());
     }
+
+    [Fact]
+    public void SettingsChangeIsItsOwnUndoStep()
+    {
+        using var f = new EditorForm(TestEnv.Level());
+        Call(f, "PlaceObject", new PointF(60, 0));
+        // The settings dialog is answered as its СОХРАНИТЬ button does.
+        using var answer = new System.Windows.Forms.Timer { Interval = 50 };
+        answer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<LevelSettingsForm>().FirstOrDefault() is not { } d) return;
+            answer.Stop();
+            TestEnv.Field<TextBox>(d, "_name").Text = "Ship Test";
+            TestEnv.Field<ComboBox>(d, "_mode").SelectedIndex = (int)GameMode.Ship;
+            typeof(LevelSettingsForm).GetMethod("Apply", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(d, null);
+            d.DialogResult = DialogResult.OK;
+        };
+        answer.Start();
+        Call(f, "OpenSettings");
+        Assert.Equal((GameMode.Ship, "GEO DASH — Редактор — Ship Test"), (Level(f).Settings.StartMode, f.Text));
+
+        Key(f, Keys.Control | Keys.Z);
+        Assert.NotEqual("Ship Test", Level(f).Settings.Name);
+        Assert.Equal(GameMode.Cube, Level(f).Settings.StartMode);
+        Assert.Single(Level(f).Objects);
+        Assert.Equal("GEO DASH — Редактор — " + Level(f).Settings.Name, f.Text);
+        Key(f, Keys.Control | Keys.Z);
+        Assert.Empty(Level(f).Objects);
+    }
 }

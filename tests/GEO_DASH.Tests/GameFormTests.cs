@@ -1,3 +1,4 @@
+using GEO_DASH.Audio;
 using GEO_DASH.Core;
 using GEO_DASH.Net;
 using GEO_DASH.UI;
@@ -58,5 +59,33 @@ public class GameFormTests
         Play(f, () => f.World.Finished);
         f.Close();
         Assert.False(LocalStore.Progress.ContainsKey("local:" + lv.Settings.LocalId));
+    }
+
+    [Fact]
+    public void LevelMusicFadesInOnlyWhenTheLevelAsksAndThePlayersVolumeIsKept()
+    {
+        MusicPlayer.SetVolume(0.5);
+        var lv = TestEnv.Level((8, 0), (8, 1));
+        using (var f = new GameForm(lv))
+        {
+            f.Show();
+            Play(f, () => f.World.Dead);
+            f.Step(1.0);
+            Assert.True(MusicPlayer.Volume < 0.01);
+            f.Step(0.5);
+            Assert.InRange(MusicPlayer.Volume, 0.05f, 0.3f);
+            f.Close();
+        }
+        Assert.Equal(0.5f, MusicPlayer.Volume);
+
+        lv.Settings.SongFadeIn = false;
+        using (var f = new GameForm(lv))
+        {
+            f.Show();
+            Play(f, () => f.World.Dead);
+            f.Step(1.0);
+            Assert.Equal(0.5f, MusicPlayer.Volume);
+            f.Close();
+        }
     }
 }

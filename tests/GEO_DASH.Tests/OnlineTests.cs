@@ -1,9 +1,11 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Windows.Forms;
 using GameServerStub;
 using GEO_DASH.Audio;
 using GEO_DASH.Core;
 using GEO_DASH.Net;
+using GEO_DASH.UI;
 using Xunit;
 
 namespace GEO_DASH.Tests;
@@ -217,5 +219,70 @@ public class OnlineTests : IClassFixture<OnlineServer>
         var next = await ApiClient.MpJoinAsync(41, 2);
         Assert.True(next.Data!.Ok);
         Assert.NotEqual(room, next.Data.Room);
+    }
+
+    [Fact]
+    public void AnActionsErrorStaysAfterTheListsReload()
+    {
+        using var loop = TestEnv.OwnLoop();
+        Task.Run(() => OnlineServer.SignIn("walt")).Wait();
+        using (var f = new FriendsForm())
+        {
+            TestEnv.Field<TextBox>(f, "_add").Text = "Nobody42";
+            TestEnv.Run(f, "Send");
+            Assert.Equal("Игрок не найден", TestEnv.Field<string>(f, "_msg"));
+        }
+        Task.Run(() => OnlineServer.SignIn(AppConfig.AdminUser)).Wait();
+        using var a = new AdminForm();
+        TestEnv.Run(a, "PromoteDaily");
+        TestEnv.Run(a, "PromoteDaily");
+        Assert.Equal("Уровня дня нет", TestEnv.Field<string>(a, "_msg"));
+        Assert.NotEmpty(TestEnv.Field<ListView>(a, "_users").Items);
+    }
+
+    [Fact]
+    public void MainMenuShowsTheAnnouncementAnAdminSent()
+    {
+        using var loop = TestEnv.OwnLoop();
+        Task.Run(async () =>
+        {
+            await OnlineServer.SignIn(AppConfig.AdminUser);
+            Assert.True((await ApiClient.AdminBroadcastAsync("Турнир в субботу")).Ok);
+            await OnlineServer.SignIn("xena");
+        }).Wait();
+        using var m = new MainForm();
+        TestEnv.Field<System.Windows.Forms.Timer>(m, "_poll").Stop();
+        TestEnv.Run(m, "SyncAsync");
+        Application.DoEvents();
+        Assert.Equal("Турнир в субботу", TestEnv.Field<string>(m, "_status"));
+    }
+
+    [Fact]
+    public void GameWindowWhoseRoomIsGoneJoinsAgainAndSeesTheOtherPlayer()
+    {
+        using var loop = TestEnv.OwnLoop();
+        Task.Run(() => OnlineServer.SignIn("yara")).Wait();
+        var yara = AppConfig.Settings.Token;
+        Task.Run(() => OnlineServer.SignIn("zeke")).Wait();
+        var zeke = AppConfig.Settings.Token;
+        var lv = OnlineServer.Level("Together");
+        lv.Settings.Multiplayer = true; lv.Settings.ServerId = 50; lv.Settings.MaxPlayers = 4;
+        using var f = new GameForm(lv);
+        f.Show();
+        TestEnv.Pump(() => TestEnv.Field<string?>(f, "_room") != null);
+        // The room drops the window's player; then another player opens a new room of the level.
+        Task.Run(() => ApiClient.MpLeaveAsync(TestEnv.Field<string>(f, "_room"))).Wait();
+        AppConfig.Settings.Token = yara;
+        Task.Run(async () =>
+        {
+            var room = (await ApiClient.MpJoinAsync(50, 4)).Data!.Room;
+            await ApiClient.MpStateAsync(room, 321, 0, 0, 1, false, false, 10, -1);
+        }).Wait();
+        AppConfig.Settings.Token = zeke;
+
+        TestEnv.Pump(() => TestEnv.Field<List<MpPlayerDto>>(f, "_others").Count > 0);
+        var seen = Assert.Single(TestEnv.Field<List<MpPlayerDto>>(f, "_others"));
+        Assert.Equal(("yara", 321.0), (seen.Name, seen.X));
+        f.Close();
     }
 }
