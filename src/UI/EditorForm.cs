@@ -716,7 +716,7 @@ public class EditorForm : Form
             }
         }
         _panning = false; _movingSel = false; _dragSnapshot = false;
-        UpdateStatus();
+        if (!_said) UpdateStatus();
         _canvas.Invalidate();
     }
 
