@@ -260,7 +260,6 @@ public class OnlineTests : IClassFixture<OnlineServer>
     [Fact]
     public void GameWindowWhoseRoomIsGoneJoinsAgainAndSeesTheOtherPlayer()
     {
-        using var loop = TestEnv.OwnLoop();
         Task.Run(() => OnlineServer.SignIn("yara")).Wait();
         var yara = AppConfig.Settings.Token;
         Task.Run(() => OnlineServer.SignIn("zeke")).Wait();
@@ -268,6 +267,8 @@ public class OnlineTests : IClassFixture<OnlineServer>
         var lv = OnlineServer.Level("Together");
         lv.Settings.Multiplayer = true; lv.Settings.ServerId = 50; lv.Settings.MaxPlayers = 4;
         using var f = new GameForm(lv);
+        // After the window exists, so the loop is current when Show queues the Shown event.
+        using var loop = TestEnv.OwnLoop();
         f.Show();
         TestEnv.Pump(() => TestEnv.Field<string?>(f, "_room") != null);
         // The room drops the window's player; then another player opens a new room of the level.
