@@ -15,8 +15,7 @@ public class EditorTests
     static object? Call(EditorForm f, string method, params object[] args) =>
         typeof(EditorForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(f, args);
 
-    static LevelData Level(EditorForm f) =>
-        (LevelData)typeof(EditorForm).GetField("_lv", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f)!;
+    static LevelData Level(EditorForm f) => TestEnv.Field<LevelData>(f, "_lv");
 
     static void Key(EditorForm f, Keys k) => Call(f, "Keys_", f, new KeyEventArgs(k));
 
