@@ -78,11 +78,12 @@ public static class MusicPlayer
             if (startSec > 0 && startSec < _reader.TotalTime.TotalSeconds) _reader.CurrentTime = TimeSpan.FromSeconds(startSec);
             _out = new WaveOutEvent { DesiredLatency = 150 };
             _out.Init(_reader);
-            _out.PlaybackStopped += (_, _) =>
+            _out.PlaybackStopped += (s, _) =>
             {
                 // Looping restarts from this handler; after Stop the reader is null, so a
-                // deliberate stop does not restart the track.
-                if (loop && _reader != null) { try { _reader.Position = 0; _out?.Play(); } catch { } }
+                // deliberate stop does not restart the track, and an output that was replaced by a
+                // newer track (its event can arrive late) leaves that track alone.
+                if (loop && _reader != null && s == _out) { try { _reader.Position = 0; _out?.Play(); } catch { } }
             };
             _out.Play(); _currentId = id;
             return true;

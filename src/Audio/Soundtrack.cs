@@ -214,7 +214,7 @@ public static class Soundtrack
                     // sections the fourth step is a seventh, and steps 4 and up are raised an
                     // octave.
                     int idx = padScale[v % padScale.Length];
-                    int midi = rootM + d.Scale[(deg + idx) % d.Scale.Length] + (idx >= 4 ? 12 : 0);
+                    int midi = d.Root + d.Scale[(deg + idx) % d.Scale.Length] + (idx >= 4 ? 12 : 0);
                     Voice(aud, t, padLen, Freq(midi), padAmp, fullBoom ? 3 : 0, fullBoom ? 0.01 : 0.12,
                         .55, 2400 * d.Bright, 900 * d.Bright, 0);
                 }
@@ -239,8 +239,8 @@ public static class Soundtrack
                 int degLead = d.Motif[gi] + deg;
                 // The octave is lifted by 12 for each full wrap of degLead past Scale.Length, plus
                 // a base octave. Example: with 7 notes, degLead 9 takes Scale[2] and is 24 above
-                // the root.
-                int midi = rootM + d.Scale[degLead % d.Scale.Length] + 12 * (1 + degLead / d.Scale.Length)
+                // the key's root.
+                int midi = d.Root + d.Scale[degLead % d.Scale.Length] + 12 * (1 + degLead / d.Scale.Length)
                     + (fullBoom ? 12 : 0);
                 double amp = fullBoom ? .21 : verseish ? .12 : .16;
                 Voice(lead, t, sx * (d.DoubleTime ? 1.1 : 1.8), Freq(midi), amp, kind: fullBoom ? 3 : 2,

@@ -21,6 +21,8 @@ public static class BuildLibrary
 {
     static readonly JsonSerializerOptions Opt = new() { WriteIndented = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
     static List<BuildPiece>? _cache;
+    /// <summary>Set when builds.json exists but could not be read; it is then never written over.</summary>
+    static bool _unreadable;
 
     static string FilePath => Path.Combine(AppConfig.DataDir, "builds.json");
 
@@ -32,13 +34,14 @@ public static class BuildLibrary
             if (File.Exists(FilePath))
                 _cache = JsonSerializer.Deserialize<List<BuildPiece>>(File.ReadAllText(FilePath));
         }
-        catch { }
+        catch { _unreadable = true; }
         return _cache ??= new List<BuildPiece>();
     }
 
-    static void Flush()
+    static bool Flush()
     {
-        try { File.WriteAllText(FilePath, JsonSerializer.Serialize(All(), Opt)); } catch { }
+        if (_unreadable) return false;
+        try { File.WriteAllText(FilePath, JsonSerializer.Serialize(All(), Opt)); return true; } catch { return false; }
     }
 
     public static BuildPiece? Save(string name, IEnumerable<LevelObject>? objects)
@@ -62,8 +65,8 @@ public static class BuildLibrary
         all.RemoveAll(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
         var piece = new BuildPiece { Name = name, Objects = list };
         all.Add(piece);
-        Flush();
-        return piece;
+        // Null tells the caller that the piece was not stored.
+        return Flush() ? piece : null;
     }
 
     public static void Delete(string name)

@@ -67,6 +67,8 @@ public class GameWorld
     /// iterating take a copy first.
     /// </summary>
     private readonly List<int> _scratch = new();
+    /// <summary>The ids already in _scratch, so an object spanning several cells is listed once.</summary>
+    private readonly HashSet<int> _seen = new();
     private SpiderRequest _spider1, _spider2;
 
     public void Init(LevelData lv, bool practice = false)
@@ -124,7 +126,7 @@ public class GameWorld
             var b = ObjectCatalog.Bounds(o);
             // Example: bounds from X=230 to X=370 give cells 1 to 3. Floor keeps negative X in the
             // right cell, so -10 goes to cell -1.
-            int c0 = (int)Math.Floor(b.Left / (float)Cell), c1 = (int)Math.Floor(b.Right / (float)Cell);
+            int c0 = (int)Math.Floor(Math.Min(b.Left, b.Right) / (float)Cell), c1 = (int)Math.Floor(Math.Max(b.Left, b.Right) / (float)Cell);
             for (int c = c0; c <= c1; c++)
             {
                 if (!_grid.TryGetValue(c, out var l)) _grid[c] = l = new();
@@ -254,6 +256,7 @@ public class GameWorld
         // Collisions are resolved after both axes have moved, using the previous Y to tell which
         // side was hit.
         ResolveSolids(p, prevX, prevY);
+        if (Dead) return;
         ResolveBounds(p);
         TouchObjects(p, inp);
         // лава: смерть после 5 с пребывания, вне лавы время постепенно спадает
@@ -284,7 +287,8 @@ public class GameWorld
         var o = Level.Objects[i]; var s = St[i];
         var d = ObjectCatalog.Get(o.TypeId);
         double sx = o.ScaleX * s.SX, sy = o.ScaleY * s.SY;
-        double x = o.X + s.Dx + d.Hx * sx, y = o.Y + s.Dy + d.Hy * sy;
+        // A negative scale mirrors the box inside the drawn bounds, as ObjectCatalog.Hitbox does.
+        double x = o.X + s.Dx + d.Hx * sx + Math.Min(0, d.Hw * sx), y = o.Y + s.Dy + d.Hy * sy + Math.Min(0, d.Hh * sy);
         return new RectangleF((float)x, (float)y, (float)(d.Hw * Math.Abs(sx)), (float)(d.Hh * Math.Abs(sy)));
     }
 
@@ -301,13 +305,13 @@ public class GameWorld
 
     public List<int> Candidates(RectangleF r)
     {
-        _scratch.Clear();
+        _scratch.Clear(); _seen.Clear();
         // Scans one extra cell on each side, because the grid holds catalog bounds while hitboxes
         // can come from runtime scale.
         int c0 = (int)Math.Floor(r.Left / (float)Cell) - 1, c1 = (int)Math.Floor(r.Right / (float)Cell) + 1;
         for (int c = c0; c <= c1; c++)
             if (_grid.TryGetValue(c, out var l))
-                foreach (int id in l) if (St[id].Enabled) _scratch.Add(id);
+                foreach (int id in l) if (St[id].Enabled && _seen.Add(id)) _scratch.Add(id);
         foreach (int id in _dynamic) if (St[id].Enabled) _scratch.Add(id);
         return _scratch;
     }
@@ -520,7 +524,7 @@ public class GameWorld
             case PortalKind.ModeWorm: p.Mode = GameMode.Worm; p.WormBurrow = 0; break;
             case PortalKind.GravityDown: if (p.GravityDir != 1) p.FlipGravity(); break;
             case PortalKind.GravityUp: if (p.GravityDir != -1) p.FlipGravity(); break;
-            case PortalKind.GravityToggle: p.FlipGravity(); break;
+            case PortalKind.GravityToggle: if (!St[idx].Fired) p.FlipGravity(); break;
             case PortalKind.Mini: p.Mini = true; break;
             case PortalKind.Big: p.Mini = false; break;
             case PortalKind.Mirror: p.Mirror = true; break;
@@ -542,8 +546,8 @@ public class GameWorld
             case PortalKind.Teleport: p.Y = o.TeleportTargetY != 0 ? o.TeleportTargetY : p.Y; p.VY = 0; break;
             default: return;
         }
-        // Any mode or state portal still applies on every overlapping frame. The sound plays only
-        // on the first contact.
+        // Any mode or state portal still applies on every overlapping frame, apart from the gravity
+        // toggle, which flips once. The sound plays only on the first contact.
         if (!St[idx].Fired) { St[idx].Fired = true; Sfx?.Invoke("portal"); }
     }
 

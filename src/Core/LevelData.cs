@@ -121,21 +121,21 @@ public class LevelData
 
     public string ToJson(bool pretty = false) => JsonSerializer.Serialize(this, pretty ? OptPretty : Opt);
 
+    /// <summary>
+    /// Malformed JSON throws, so a caller never takes an unreadable level for an empty one and
+    /// saves it over the file.
+    /// </summary>
     public static LevelData FromJson(string json)
     {
-        try
-        {
-            // Reading uses the compact options; indentation does not affect parsing. A "null"
-            // document yields an empty level.
-            var d = JsonSerializer.Deserialize<LevelData>(json, Opt) ?? new LevelData();
-            // Explicit nulls in JSON can overwrite the initializers, so the collections are
-            // restored here to keep callers free of null checks.
-            d.Settings ??= new LevelSettings();
-            d.Objects ??= new List<LevelObject>();
-            d.Colors ??= new List<ColorChannelDef>();
-            return d;
-        }
-        catch { return new LevelData(); }
+        // Reading uses the compact options; indentation does not affect parsing. A "null"
+        // document yields an empty level.
+        var d = JsonSerializer.Deserialize<LevelData>(json, Opt) ?? new LevelData();
+        // Explicit nulls in JSON can overwrite the initializers, so the collections are
+        // restored here to keep callers free of null checks.
+        d.Settings ??= new LevelSettings();
+        d.Objects ??= new List<LevelObject>();
+        d.Colors ??= new List<ColorChannelDef>();
+        return d;
     }
 
     public void Save(string path)

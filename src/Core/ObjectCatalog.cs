@@ -107,10 +107,10 @@ public static class ObjectCatalog
         // height.
         float w = (float)(d.Hw * Math.Abs(o.ScaleX));
         float h = (float)(d.Hh * Math.Abs(o.ScaleY));
-        // The offset keeps the sign of the scale, so with ScaleX = -1 a spike's box moves to X -
-        // 11 .. X - 3, while Bounds keeps X as its left edge.
-        float x = (float)(o.X + d.Hx * o.ScaleX);
-        float y = (float)(o.Y + d.Hy * o.ScaleY);
+        // A negative scale mirrors the box inside the drawn bounds, which then end at X: with
+        // ScaleX = -1 a spike's box is X - 19 .. X - 11 inside X - 30 .. X.
+        float x = (float)(o.X + d.Hx * o.ScaleX - (o.ScaleX < 0 ? w : 0));
+        float y = (float)(o.Y + d.Hy * o.ScaleY - (o.ScaleY < 0 ? h : 0));
         return new RectangleF(x, y, w, h);
     }
 

@@ -388,7 +388,7 @@ public class TriggerEngine
     /// <summary>
     /// Advances all running actions by dt seconds. Every list is walked backwards so RemoveAt(k)
     /// never skips an entry. Entries added during the loop land above k and wait for the next
-    /// frame.
+    /// frame, unless a Stop in the same pass shortened the list under them.
     /// </summary>
     public void Update(double dt)
     {
@@ -445,7 +445,8 @@ public class TriggerEngine
                 if(a.AroundCenter)
                 {
                     var b=ObjectCatalog.Bounds(W.Level.Objects[oi]);
-                    double ox=b.Left+b.Width/2,oy=b.Top+b.Height/2;
+                    // The centre includes the offset the object had at fire time (Cx, Cy).
+                    double ox=b.Left+b.Width/2+a.Cx[i],oy=b.Top+b.Height/2+a.Cy[i];
                     // This turns each object's centre around the pivot by the angle eased so far.
                     // The change in position is added to the stored offset. At 90°, a point 10 to
                     // the right of the pivot ends up 10 below it: the offset moves by (-10, +10).
@@ -492,7 +493,9 @@ public class TriggerEngine
             if(a.T>=a.Dur)_follows.RemoveAt(k);
         }
         // отложенные спавны
-        for(int k=_spawns.Count-1;k>=0;k--)
+        // A fired group can stop other spawns and shorten the list, so the next index is held
+        // inside it.
+        for(int k=_spawns.Count-1;k>=0;k=Math.Min(k,_spawns.Count)-1)
         {
             var a=_spawns[k]; a.Delay-=dt;
             if(a.Delay<=0)
@@ -509,7 +512,7 @@ public class TriggerEngine
                 else FireGroup(a.Group);
             }
         }
-        for(int k=_timers.Count-1;k>=0;k--)
+        for(int k=_timers.Count-1;k>=0;k=Math.Min(k,_timers.Count)-1)
         {
             var a=_timers[k]; a.T-=dt;
             // Group 0 lets the timer run out without firing anything.

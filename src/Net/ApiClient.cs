@@ -102,7 +102,10 @@ public static class ApiClient
             var text = await resp.Content.ReadAsStringAsync();
             SetOnline(true);
             if (!resp.IsSuccessStatusCode) return ApiReply<T>.Fail(ErrorOf(text, (int)resp.StatusCode));
-            return ApiReply<T>.Good(JsonSerializer.Deserialize<T>(text, J));
+            // The server has taken the request, so a body that can't be read gives no data; the
+            // request is not marked offline or queued again.
+            try { return ApiReply<T>.Good(JsonSerializer.Deserialize<T>(text, J)); }
+            catch (JsonException) { return ApiReply<T>.Good(default!); }
         }
         catch (Exception ex)
         {
@@ -147,10 +150,10 @@ public static class ApiClient
     /// </summary>
     public static Task<ApiReply<AccountDto>> UserAsync(string name) => GetAsync<AccountDto>("/api/users/" + Uri.EscapeDataString(name), "user_" + name);
     /// <summary>
-    /// Every search shares the single "usersearch" cache key. Offline, any query returns the
-    /// results of the last successful search.
+    /// Each query has its own cache key, so offline a search returns the last results of that
+    /// same query.
     /// </summary>
-    public static Task<ApiReply<List<AccountDto>>> SearchUsersAsync(string q) => GetAsync<List<AccountDto>>("/api/users?q=" + Uri.EscapeDataString(q ?? ""), "usersearch");
+    public static Task<ApiReply<List<AccountDto>>> SearchUsersAsync(string q) => GetAsync<List<AccountDto>>("/api/users?q=" + Uri.EscapeDataString(q ?? ""), "usersearch_" + q);
     public static Task<ApiReply<List<AccountDto>>> TopAsync() => GetAsync<List<AccountDto>>("/api/top", "top");
     #endregion
 
@@ -207,9 +210,7 @@ public static class ApiClient
     public static Task<ApiReply<List<ImageInfo>>> ImagesAsync() => GetAsync<List<ImageInfo>>("/api/images", "images");
     public static async Task<byte[]?> DownloadImageAsync(int id)
     {
-        // This path and the upload methods set Online directly instead of calling SetOnline. In
-        // that case OnlineChanged is not raised and LastCheck is not updated.
-        try { using var r = await Http.GetAsync($"{AppConfig.ApiBase}/api/images/{id}/file"); if (r.IsSuccessStatusCode) { Online = true; return await r.Content.ReadAsByteArrayAsync(); } } catch { Online = false; }
+        try { using var r = await Http.GetAsync($"{AppConfig.ApiBase}/api/images/{id}/file"); if (r.IsSuccessStatusCode) { SetOnline(true); return await r.Content.ReadAsByteArrayAsync(); } } catch { SetOnline(false); }
         // Second attempt against the site URL. It sends no token and does not touch Online.
         try { using var r = await Http.GetAsync($"{AppConfig.Settings.SiteUrl.TrimEnd('/')}/api/images/{id}/file"); if (r.IsSuccessStatusCode) return await r.Content.ReadAsByteArrayAsync(); } catch { }
         return null;
@@ -229,12 +230,12 @@ public static class ApiClient
             // Here an error status returns before Online is set. Unlike AdminUploadSongAsync, the
             // response body is left out of the message.
             if (!resp.IsSuccessStatusCode) return new ApiReply<JsonElement> { Ok = false, Error = "Сервер: " + (int)resp.StatusCode };
-            Online = true;
+            SetOnline(true);
             // The JsonDocument is not disposed, so the returned RootElement stays valid for the
             // caller.
             return new ApiReply<JsonElement> { Ok = true, Data = JsonDocument.Parse(text).RootElement };
         }
-        catch (Exception ex) { Online = false; return new ApiReply<JsonElement> { Ok = false, Error = ex.Message }; }
+        catch (Exception ex) { SetOnline(false); return new ApiReply<JsonElement> { Ok = false, Error = ex.Message }; }
     }
     public static Task<ApiReply<MpJoinDto>> MpJoinAsync(int levelId, int maxPlayers) => PostAsync<MpJoinDto>("/api/mp/join", new { levelId, maxPlayers });
     /// <summary>
@@ -286,10 +287,10 @@ public static class ApiClient
             using var resp = await Http.SendAsync(req);
             var text = await resp.Content.ReadAsStringAsync();
             if (!resp.IsSuccessStatusCode) return new ApiReply<JsonElement> { Ok = false, Error = "Сервер: " + (int)resp.StatusCode + " " + text };
-            Online = true;
+            SetOnline(true);
             return new ApiReply<JsonElement> { Ok = true, Data = JsonDocument.Parse(text).RootElement };
         }
-        catch (Exception ex) { Online = false; return new ApiReply<JsonElement> { Ok = false, Error = ex.Message }; }
+        catch (Exception ex) { SetOnline(false); return new ApiReply<JsonElement> { Ok = false, Error = ex.Message }; }
     }
     public static Task<ApiReply<JsonElement>> AdminStatsAsync() => GetAsync<JsonElement>("/api/admin/stats", "adminstats");
     #endregion

@@ -100,8 +100,9 @@ public static class ImageLibrary
         {
             try
             {
-                using var fs = File.OpenRead(PathOf(id));
-                var loaded = Image.FromStream(fs);
+                // The image keeps reading its stream while it is drawn, so the stream is a
+                // memory copy that lives as long as the image, not the file.
+                var loaded = Image.FromStream(new MemoryStream(File.ReadAllBytes(PathOf(id))));
                 _cache[id] = loaded;
                 return loaded;
             }
@@ -275,9 +276,9 @@ public static class LocalStore
         prog?.Report($"Скачиваю уровень #{serverId}…");
         var r = await ApiClient.LevelAsync(serverId);
         // When the server cannot be reached, a previously saved copy is returned instead, which
-        // may be out of date.
+        // may be out of date; an unreadable copy gives null.
         if (!r.Ok || r.Data == null)
-            return IsSaved(serverId) ? LevelData.Load(SavedPath(serverId)) : null;
+            try { return IsSaved(serverId) ? LevelData.Load(SavedPath(serverId)) : null; } catch { return null; }
         var lv = SaveDownloaded(r.Data);
         if (lv != null && withMusic && lv.Settings.SongId > 0)
             await MusicPlayer.EnsureAsync(lv.Settings.SongId, prog);

@@ -124,8 +124,9 @@ public class AdminForm : GdForm
             _levels.Items.Add(new ListViewItem(["#" + l.Id, l.Name, l.Author,
                 Difficulties.Label((Difficulty)l.Difficulty), mark]));
         }
-        // The "from cache" note reflects only the user fetch, not the level fetch.
-        _msg = msg ?? $"игроков: {_u.Count}, уровней: {_l.Count}" + (um.FromCache ? " (из кэша)" : "");
+        // The "from cache" note reflects only the user fetch, not the level fetch. A failed fetch
+        // shows its error instead of the counts.
+        _msg = msg ?? (!um.Ok ? um.Error : !lm.Ok ? lm.Error : $"игроков: {_u.Count}, уровней: {_l.Count}" + (um.FromCache ? " (из кэша)" : ""));
         Content.Invalidate();
     }
 

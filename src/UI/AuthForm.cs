@@ -47,7 +47,7 @@ public class AuthForm : GdForm
             Color.FromArgb(220, 120, 120), Color.FromArgb(140, 40, 50),
             (_, _) => { Allowed = false; Close(); });
 
-        _pass.KeyDown += async (_, e) => { if (e.KeyCode == Keys.Enter) await Go(false); };
+        _pass.KeyDown += async (_, e) => { if (e.KeyCode == Keys.Enter && !_busy) await Go(false); };
         // Auto-login starts on Shown, so the window is already visible while the check runs.
         Shown += async (_, _) => await AutoAsync();
     }

@@ -268,7 +268,7 @@ public class EditorForm : Form
     /// matches a Move trigger button.
     /// </summary>
     bool SameBrush(LevelObject m) => m.TypeId == _brush.TypeId && m.Portal == _brush.Portal &&
-        m.Orb == _brush.Orb && m.Pad == _brush.Pad && (m.Trigger?.Type ?? TriggerType.Move) == (_brush.Trigger?.Type ?? TriggerType.Move);
+        m.Orb == _brush.Orb && m.Pad == _brush.Pad && m.ImageId == _brush.ImageId && (m.Trigger?.Type ?? TriggerType.Move) == (_brush.Trigger?.Type ?? TriggerType.Move);
 
     static string PortalName(PortalKind k) => k switch
     {

@@ -135,7 +135,8 @@ public static class Gd
             Color.FromArgb(205, 36, 26, 74), Color.FromArgb(215, 18, 13, 44), LinearGradientMode.Vertical))
             g.FillPath(br, p);
         using (var pen = new Pen(Color.FromArgb(70, 255, 255, 255), 2f))
-            g.DrawPath(pen, Round(new RectangleF(r.X + 3, r.Y + 3, r.Width - 6, r.Height - 6), Math.Max(2, rad - 3)));
+        using (var inner = Round(new RectangleF(r.X + 3, r.Y + 3, r.Width - 6, r.Height - 6), Math.Max(2, rad - 3)))
+            g.DrawPath(pen, inner);
         using (var pen = new Pen(Ink, 3.2f) { LineJoin = LineJoin.Round })
             g.DrawPath(pen, p);
     }

@@ -99,7 +99,7 @@ public class GdDialog : Form
         // Only OK (index 0) or Enter returns text; the cancel button, Escape, or closing the
         // window returns null.
         string? r = d._result == 0 ? d.Input.Text : null;
-        d.Dispose(); return r;
+        d.Dispose(); d.Input.Font.Dispose(); return r;
     }
 
     /// <summary>Выбор из списка кнопок. Возвращает индекс или -1.</summary>

@@ -77,6 +77,7 @@ public class LevelListForm : GdForm
     private void Reload()
     {
         _data = _mode == LevelListMode.My ? LocalStore.MyLevels() : LocalStore.SavedLevels();
+        if (_index >= _data.Count) _index = Math.Max(0, _data.Count - 1);
         _list.Controls.Clear();
         _cards.Clear();
         int w = _list.ClientSize.Width - 28;
@@ -96,7 +97,6 @@ public class LevelListForm : GdForm
             _cards.Add(card);
             _list.Controls.Add(card);
         }
-        if (_index >= _data.Count) _index = Math.Max(0, _data.Count - 1);
         Content.Invalidate();
     }
 

@@ -34,6 +34,9 @@ public class MusicForm : GdForm
         // being assigned.
         _id = new NumericUpDown { Left = 40, Top = 150, Width = 220, Minimum = -99, Maximum = 99999999, Value = current, Font = Gd.Bold(14), BackColor = Color.FromArgb(22, 20, 52), ForeColor = Gd.Paper };
         _id.BorderStyle = BorderStyle.FixedSingle;
+        // A new ID drops the name and artist of the track picked before; a pick from a list or an
+        // upload sets them again after the ID.
+        _id.ValueChanged += (_, _) => { SongName = ""; SongArtist = ""; };
         Host(_id);
 
         _site = new ListBox { Left = 400, Top = 340, Width = 320, Height = 86, Font = Gd.Bold(10), BackColor = Color.FromArgb(20, 18, 48), ForeColor = Gd.Paper, BorderStyle = BorderStyle.FixedSingle };
@@ -106,7 +109,7 @@ public class MusicForm : GdForm
         if (id > 0)
         {
             _id.Value = Math.Clamp(id, (int)_id.Minimum, (int)_id.Maximum);
-            SongName = name; SongLibrary.Remember(id, name, AppConfig.Settings.UserName);
+            SongName = name; SongArtist = AppConfig.Settings.UserName; SongLibrary.Remember(id, name, AppConfig.Settings.UserName);
             _msg = $"Готово! Твой трек #{id} — уже выбран для уровня";
         }
         // The site list is reloaded so the uploaded track appears in it.
@@ -131,8 +134,8 @@ public class MusicForm : GdForm
         if (path != null)
         {
             var info = await ApiClient.SongInfoAsync(id);
-            // If the info lookup fails, the name and artist already selected are kept and stored
-            // with the ID.
+            // If the info lookup fails, the name and artist picked for this ID, if any, are kept and
+            // stored with it.
             if (info.Ok && info.Data != null) { SongName = info.Data.Name; SongArtist = info.Data.Artist; }
             SongLibrary.Remember(id, SongName, SongArtist);
             _msg = "Готово: " + path;

@@ -45,7 +45,9 @@ public class ObjectEditForm : Form
             var n = new NumericUpDown { Left = left, Top = y, Width = w, DecimalPlaces = dec, Increment = dec > 0 ? 0.1M : 1M, Minimum = (decimal)min, Maximum = (decimal)max, BackColor = Color.FromArgb(22, 20, 52), ForeColor = Gd.Paper, BorderStyle = BorderStyle.FixedSingle };
             n.Value = (decimal)Math.Clamp(val, min, max);
             _p.Controls.Add(n);
-            if (left == 16) y += 36;
+            // A full-width field or the right one of a pair ends the row; the left one of a pair
+            // leaves it to its partner.
+            if (left != 16 || w == 470) y += 36;
             return n;
         }
         ComboBox Cb(string[] items, int sel)

@@ -16,6 +16,9 @@ public class SearchForm : GdForm
     private readonly ListView _list;
     private List<LevelDto> _levels = new();
     private List<AccountDto> _users = new();
+    /// <summary>The player whose levels the list shows, and the player columns to put back.</summary>
+    private AccountDto? _levelsOf;
+    private ColumnHeader[]? _userCols;
     private string _msg = "";
 
     public SearchForm(SearchMode mode)
@@ -189,15 +192,17 @@ public class SearchForm : GdForm
         ? _levels[_list.SelectedIndices[0]]
         : null;
 
-    private AccountDto? SelUser => _list.SelectedIndices.Count > 0 && _list.SelectedIndices[0] < _users.Count
+    // While a player's levels are listed, every row belongs to that player.
+    private AccountDto? SelUser => _levelsOf ?? (_list.SelectedIndices.Count > 0 && _list.SelectedIndices[0] < _users.Count
         ? _users[_list.SelectedIndices[0]]
-        : null;
+        : null);
 
     private async Task Run()
     {
         _msg = "Ищу…";
         Content.Invalidate();
         _list.Items.Clear();
+        if (_levelsOf != null) { _levelsOf = null; _list.Columns.Clear(); _list.Columns.AddRange(_userCols!); }
 
         if (_mode == SearchMode.Users)
         {
@@ -453,6 +458,8 @@ public class SearchForm : GdForm
         Content.Invalidate();
         var reply = await ApiClient.LevelsAsync("", "recent", -1, u.Name);
         _levels = reply.Data ?? new List<LevelDto>();
+        _userCols ??= _list.Columns.Cast<ColumnHeader>().ToArray();
+        _levelsOf = u;
         _list.Columns.Clear();
         _list.Columns.Add("ID", 70);
         _list.Columns.Add("Название", 250);

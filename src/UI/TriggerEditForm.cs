@@ -403,9 +403,10 @@ public class TriggerEditForm : Form
         _y += 8; Label("— как срабатывает —"); _y += 26;
         Chk("по касанию игрока (touch)", () => d.TouchTriggered, v => d.TouchTriggered = v);
         Chk("только по Spawn (не по X)", () => d.SpawnTriggered, v => d.SpawnTriggered = v);
-        Chk("мульти-триггер", () => d.MultiTrigger, v => d.MultiTrigger = v);
-        // Spawn already shows SpawnDelay in its own section. Hiding it here avoids two controls
-        // writing the same property, where the later one would overwrite the first during Collect.
+        // Spawn already shows MultiTrigger and SpawnDelay in its own section. Hiding them here
+        // avoids two controls writing the same property, where the later one would overwrite the
+        // first during Collect.
+        if (d.Type != TriggerType.Spawn) Chk("мульти-триггер", () => d.MultiTrigger, v => d.MultiTrigger = v);
         if (d.Type != TriggerType.Spawn) NumF("Задержка перед запуском, сек", () => d.SpawnDelay, v => d.SpawnDelay = v, 0, 120);
     }
 }

@@ -143,6 +143,13 @@ public class GdPlayButton : Control
         MouseUp += (_, _) => _down = false;
     }
 
+    /// <summary>The running clock is released with the button.</summary>
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) _timer.Dispose();
+        base.Dispose(disposing);
+    }
+
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
@@ -273,7 +280,7 @@ public static class LevelThumb
         var ground = Color.FromArgb(s.GroundColor);
         // The caller's clip is saved and restored at line 246 so the rounded clip doesn't leak
         // into the rest of the card painting.
-        var prev = g.Clip;
+        using var prev = g.Clip;
         using var clip = Gd.Round(r, 10);
         g.SetClip(clip, CombineMode.Intersect);
         float k = r.Height / 330f;                               // масштаб: половинный скрин = 330 px

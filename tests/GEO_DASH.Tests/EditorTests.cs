@@ -67,6 +67,22 @@ public class EditorTests
     }
 
     [Fact]
+    public void ObjectAndTriggerDialogsKeepWhatIsEntered()
+    {
+        // The object dialog puts each pair of fields on one row.
+        using (var o = new ObjectEditForm(new LevelObject { TypeId = 1 }))
+        {
+            Assert.Equal(TestEnv.Field<NumericUpDown>(o, "_sx").Top, TestEnv.Field<NumericUpDown>(o, "_sy").Top);
+            Assert.Equal(TestEnv.Field<NumericUpDown>(o, "_c1").Top, TestEnv.Field<NumericUpDown>(o, "_c2").Top);
+        }
+        // The Spawn section's multi-trigger box is the one that is saved.
+        using var t = new TriggerEditForm(new TriggerData { Type = TriggerType.Spawn });
+        TestEnv.Field<Panel>(t, "_p").Controls.OfType<CheckBox>().First(c => c.Text.StartsWith("мульти")).Checked = true;
+        typeof(TriggerEditForm).GetMethod("Collect", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(t, null);
+        Assert.True(t.Data.MultiTrigger);
+    }
+
+    [Fact]
     public void SettingsChangeIsItsOwnUndoStep()
     {
         using var f = new EditorForm(TestEnv.Level());

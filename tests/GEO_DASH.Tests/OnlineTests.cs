@@ -241,6 +241,33 @@ public class OnlineTests : IClassFixture<OnlineServer>
     }
 
     [Fact]
+    public void PlayerSearchShowsAPlayersLevelsThenPlayersAgain()
+    {
+        using var loop = TestEnv.OwnLoop();
+        Task.Run(async () =>
+        {
+            await OnlineServer.SignIn("vovan");
+            await ApiClient.UploadLevelAsync(OnlineServer.Level("Vovan's Road"), 0, "");
+            await OnlineServer.SignIn("vova");
+        }).Wait();
+        using var f = new SearchForm(SearchMode.Users);
+        TestEnv.Field<TextBox>(f, "_query").Text = "vov";
+        TestEnv.Run(f, "Run");
+        var list = TestEnv.Field<ListView>(f, "_list");
+        _ = list.Handle;
+        list.Items[0].Selected = false;
+        list.Items[1].Selected = true;
+
+        TestEnv.Run(f, "LevelsOfUser");
+        Assert.Equal("Vovan's Road", Assert.Single(list.Items.Cast<ListViewItem>()).SubItems[1].Text);
+        // Every row of his levels stands for him; a refresh lists the players again.
+        var sel = typeof(SearchForm).GetProperty("SelUser", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        Assert.Equal("vovan", ((AccountDto)sel.GetValue(f)!).Name);
+        TestEnv.Run(f, "Run");
+        Assert.Equal(("Игрок", 2), (list.Columns[0].Text, list.Items.Count));
+    }
+
+    [Fact]
     public void MainMenuShowsTheAnnouncementAnAdminSent()
     {
         using var loop = TestEnv.OwnLoop();
