@@ -109,8 +109,8 @@ public static class ObjectCatalog
         float h = (float)(d.Hh * Math.Abs(o.ScaleY));
         // A negative scale mirrors the box inside the drawn bounds, which then end at X: with
         // ScaleX = -1 a spike's box is X - 19 .. X - 11 inside X - 30 .. X.
-        float x = (float)(o.X + d.Hx * o.ScaleX - (o.ScaleX < 0 ? w : 0));
-        float y = (float)(o.Y + d.Hy * o.ScaleY - (o.ScaleY < 0 ? h : 0));
+        float x = (float)(o.X + d.Hx * o.ScaleX + Math.Min(0, d.Hw * o.ScaleX));
+        float y = (float)(o.Y + d.Hy * o.ScaleY + Math.Min(0, d.Hh * o.ScaleY));
         return new RectangleF(x, y, w, h);
     }
 

@@ -406,7 +406,10 @@ public class TriggerEditForm : Form
         // Spawn already shows MultiTrigger and SpawnDelay in its own section. Hiding them here
         // avoids two controls writing the same property, where the later one would overwrite the
         // first during Collect.
-        if (d.Type != TriggerType.Spawn) Chk("мульти-триггер", () => d.MultiTrigger, v => d.MultiTrigger = v);
-        if (d.Type != TriggerType.Spawn) NumF("Задержка перед запуском, сек", () => d.SpawnDelay, v => d.SpawnDelay = v, 0, 120);
+        if (d.Type != TriggerType.Spawn)
+        {
+            Chk("мульти-триггер", () => d.MultiTrigger, v => d.MultiTrigger = v);
+            NumF("Задержка перед запуском, сек", () => d.SpawnDelay, v => d.SpawnDelay = v, 0, 120);
+        }
     }
 }
