@@ -6,7 +6,7 @@ using NAudio.Wave;
 
 namespace GEO_DASH.Audio;
 
-/// <summary>Фоновый плеер музыки (mp3) на NAudio. Кэширует файлы локально: .../music/{id}.mp3</summary>
+/// <summary>Фоновый плеер музыки (mp3) на NAudio. Кэширует файлы локально: .../songs/{id}.mp3</summary>
 public static class MusicPlayer
 {
     static IWavePlayer? _out;

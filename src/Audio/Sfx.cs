@@ -8,7 +8,7 @@ namespace GEO_DASH.Audio;
 /// <summary>Короткие звуковые эффекты: синтезируются из синуса/квадратуры прямо в память.</summary>
 public static class Sfx
 {
-    static readonly WaveFormat Fmt = WaveFormat.CreateIeeeFloatWaveFormat(44100, 1);
+    static readonly WaveFormat Fmt = WaveFormat.CreateIeeeFloatWaveFormat(Soundtrack.SampleRate, 1);
     static readonly Dictionary<string, Cached> _bank = new();
     static MixingSampleProvider? _mixer;
     static IWavePlayer? _out;
@@ -49,15 +49,15 @@ public static class Sfx
 
     class CachedProvider : ISampleProvider
     {
-        readonly Cached _s; int _pos; readonly float _vol;
-        public CachedProvider(Cached s, float vol) { _s = s; _vol = vol; }
-        public WaveFormat WaveFormat => _s.Format;
+        readonly Cached _sound; int _pos; readonly float _vol;
+        public CachedProvider(Cached sound, float vol) { _sound = sound; _vol = vol; }
+        public WaveFormat WaveFormat => _sound.Format;
         public int Read(float[] buffer, int offset, int count)
         {
             // Returning fewer samples than asked, and finally zero, signals the end, and the mixer
             // then drops this input.
-            var n = Math.Min(_s.Data.Length - _pos, count);
-            for (int i = 0; i < n; i++) buffer[offset + i] = _s.Data[_pos + i] * _vol;
+            var n = Math.Min(_sound.Data.Length - _pos, count);
+            for (int i = 0; i < n; i++) buffer[offset + i] = _sound.Data[_pos + i] * _vol;
             _pos += n;
             return n;
         }
@@ -79,15 +79,15 @@ public static class Sfx
     static Cached Tone((double f, double d)[] parts, double amp, Wave w = Wave.Sine)
     {
         // Each part lasts (int)(d × 44100) samples; jump is 2 × 2205 = 4410 samples, about 0.1 s.
-        int total = 0; foreach (var (_, d) in parts) total += (int)(d * 44100);
+        int total = 0; foreach (var (_, d) in parts) total += (int)(d * Soundtrack.SampleRate);
         var data = new float[total];
         int p = 0;
         foreach (var (f, d) in parts)
         {
-            int n = (int)(d * 44100);
+            int n = (int)(d * Soundtrack.SampleRate);
             for (int i = 0; i < n; i++)
             {
-                double t = i / 44100.0;
+                double t = i / (double)Soundtrack.SampleRate;
                 // The saw rises from -1 to 1 once per period, from the fractional part of f × t.
                 double s = w switch { Wave.Sine => Math.Sin(2 * Math.PI * f * t), Wave.Square => Math.Sign(Math.Sin(2 * Math.PI * f * t)), _ => 2 * ((f * t) % 1) - 1 };
                 // A 120-sample attack ramp and a linear fade to zero within each part avoid clicks
@@ -102,7 +102,7 @@ public static class Sfx
 
     static Cached Noise(double dur, double amp)
     {
-        int n = (int)(dur * 44100);
+        int n = (int)(dur * Soundtrack.SampleRate);
         var data = new float[n];
         // The fixed seed makes the death noise the same on every run.
         var rnd = new Random(1234);

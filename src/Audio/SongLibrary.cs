@@ -6,7 +6,7 @@ using GEO_DASH.Net;
 
 namespace GEO_DASH.Audio;
 
-/// <summary>Локальная библиотека музыки в {Data}/music: id.mp3 — кэш треков, songs.json — названия.</summary>
+/// <summary>Локальная библиотека музыки в {Data}/songs: id.mp3 — кэш треков, songs.json — названия.</summary>
 public static class SongLibrary
 {
     static Dictionary<string, Meta>? _meta;
@@ -68,11 +68,11 @@ public static class SongLibrary
             var e = new Entry { Path = f }; try { e.Size = new FileInfo(f).Length; } catch { }
             // Files named "builtin" plus a number map to negative ids, the form Soundtrack.Tracks
             // uses for built-in tracks.
-            if (stem.StartsWith("builtin", StringComparison.OrdinalIgnoreCase) && int.TryParse(stem.Substring(7), out var bi))
+            if (stem.StartsWith("builtin", StringComparison.OrdinalIgnoreCase) && int.TryParse(stem.Substring("builtin".Length), out var number))
             {
-                e.BuiltIn = true; e.Id = -bi;
-                var t = System.Linq.Enumerable.FirstOrDefault(Soundtrack.Tracks, x => x.Id == e.Id);
-                e.Name = t?.Name ?? ("Встроенный трек " + bi);
+                e.BuiltIn = true; e.Id = -number;
+                var t = Soundtrack.Tracks.FirstOrDefault(x => x.Id == e.Id);
+                e.Name = t?.Name ?? ("Встроенный трек " + number);
                 e.Artist = t?.Artist ?? "Sample Artist";
             }
             else
@@ -80,14 +80,13 @@ public static class SongLibrary
                 // Files whose name is not a plain integer are skipped.
                 if (!int.TryParse(stem, out var id)) continue;
                 e.Id = id;
-                var k = Known(id);
-                e.Name = string.IsNullOrEmpty(k.Name) ? ("Трек #" + id) : k.Name;
-                e.Artist = k.Artist;
+                var known = Known(id);
+                e.Name = string.IsNullOrEmpty(known.Name) ? ("Трек #" + id) : known.Name;
+                e.Artist = known.Artist;
             }
             list.Add(e);
         }
         // Built-in tracks come first, each group ordered by the absolute id.
-        return System.Linq.Enumerable.ToList(
-            System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(list, x => x.BuiltIn ? 0 : 1), x => Math.Abs(x.Id)));
+        return list.OrderBy(x => x.BuiltIn ? 0 : 1).ThenBy(x => Math.Abs(x.Id)).ToList();
     }
 }

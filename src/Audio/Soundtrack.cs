@@ -118,14 +118,14 @@ public static class Soundtrack
     public static float[] Render(TrackDef d)
     {
         double beat = 60.0 / d.Bpm;
-        double sx = beat / 4;                       // 1/16
+        double sixteenth = beat / 4;                // 1/16
         int steps = d.Bars * 16;
-        // Length example: 128 BPM gives sx = 0.1171875 s, and 64 bars is 1024 steps, about 120 s
-        // or 5,292,000 samples; the extra 88,200 samples (2 s) leave room for release tails and
+        // Length example: 128 BPM gives sixteenth = 0.1171875 s, and 64 bars is 1024 steps, about
+        // 120 s or 5,292,000 samples; the extra 88,200 samples (2 s) leave room for release tails and
         // echo after the last step.
-        int totalSamples = (int)(steps * sx * SampleRate) + 88200; // + 2 с хвоста
+        int totalSamples = (int)(steps * sixteenth * SampleRate) + 2 * SampleRate; // + 2 с хвоста
         var mix = new float[totalSamples];
-        var aud = new float[totalSamples];
+        var ducked = new float[totalSamples];
         var lead = new float[totalSamples];
         var duck = new float[totalSamples];
         // Duck starts at 1 (no reduction), and Duck only ever lowers a value, so overlapping kicks
@@ -140,9 +140,9 @@ public static class Soundtrack
             int s16 = st % 16;
             int section = SectionOf(bar, d.Bars);
             bool fullBoom = section == 2 || section == 4;          // V1, V2
-            bool verseish = section == 0 || section == 3 || section == 5; // лёгкие разделы
+            bool light = section == 0 || section == 3 || section == 5; // лёгкие разделы
             bool filled = section == 1;                             // BUILD
-            double t = st * sx;
+            double t = st * sixteenth;
 
             // Прогрессия: аккорд меняется каждый такт
             int deg = d.Progression[bar % d.Progression.Length];
@@ -154,7 +154,7 @@ public static class Soundtrack
             // In light sections other than BREAK the kick lands on 16ths 0 and 8; everywhere else
             // it lands on every quarter (0, 4, 8, 12). The BREAK and fill lines below override
             // this result, so their order matters.
-            bool kick = verseish && section != 3 ? s16 % 8 == 0 : s16 % 4 == 0;
+            bool kick = light && section != 3 ? s16 % 8 == 0 : s16 % 4 == 0;
             if (section == 3) kick = (s16 == 0); // BREAK — изредка, для контраста
             // In the fourth bar of each BUILD group of four, the second half of the bar switches
             // to eighth-note kicks.
@@ -165,9 +165,9 @@ public static class Soundtrack
                 Duck(duck, t, fullBoom ? .72 : .50, beat * 0.55);
             }
             // Клэп на 2 и 4 вне лёгких разделов
-            if (!verseish && s16 % 8 == 4) AddClap(mix, t, fullBoom ? .55 : .4);
+            if (!light && s16 % 8 == 4) AddClap(mix, t, fullBoom ? .55 : .4);
             // Хэты: закрытые на слабые 16-е, в V1/V2 ещё и открытые
-            if (!verseish || section == 5)
+            if (!light || section == 5)
             {
                 // Closed hats play on odd 16ths; in full sections open hats add on 16ths 2, 6, 10
                 // and 14.
@@ -180,18 +180,17 @@ public static class Soundtrack
 
             // ---- БАС: восьмыми (без DoubleTime — с пропуском на 6-й 16-й доле);
             //   в лёгких разделах — один длинный корень на такт
-            if (!verseish || section == 5)
+            if (!light || section == 5)
             {
                 bool hit;
                 if (d.DoubleTime) hit = s16 % 2 == 0;
                 else hit = s16 % 2 == 0 && s16 % 8 != 6;
                 if (hit)
                 {
-                    // which is 0 on 16ths 4 and 12, raising the bass one octave from root−24 to
-                    // root−12; -12 is only a marker and is not added to the pitch.
-                    int which = (s16 % 8) == 4 ? 0 : -12; // на 2 и 4 — октавой выше
-                    double len = sx * (d.DoubleTime ? 1.05 : 1.5);
-                    Voice(aud, t, len, Freq(rootM - 24 + (which == 0 ? 12 : 0)),
+                    // On 16ths 4 and 12 the bass is raised one octave, from root−24 to root−12.
+                    bool octaveUp = s16 % 8 == 4; // на 2 и 4 — октавой выше
+                    double len = sixteenth * (d.DoubleTime ? 1.05 : 1.5);
+                    Voice(ducked, t, len, Freq(rootM - 24 + (octaveUp ? 12 : 0)),
                         .40 * kickAmp, kind: 1, .003, .07,
                         420 * d.Bright, 160 * d.Bright, d.Drive);
                 }
@@ -199,13 +198,13 @@ public static class Soundtrack
             else if (s16 == 0)
             {
                 // В «лёгких» разделах корень — только на первую долю, длинный, приглушённый
-                Voice(aud, t, beat * 2, Freq(rootM - 24), .22, 0, .02, .5, 300, 160, 0);
+                Voice(ducked, t, beat * 2, Freq(rootM - 24), .22, 0, .02, .5, 300, 160, 0);
             }
 
             // ---- ПЭД: аккорд на 1 и 3
             if (s16 % 8 == 0)
             {
-                double padAmp = fullBoom ? .115 : verseish ? .085 : .10;
+                double padAmp = fullBoom ? .115 : light ? .085 : .10;
                 double padLen = beat * (fullBoom ? 1.9 : 3.6);
                 int voicings = fullBoom ? 4 : 3;
                 for (int v = 0; v < voicings; v++)
@@ -215,7 +214,7 @@ public static class Soundtrack
                     // octave.
                     int idx = padScale[v % padScale.Length];
                     int midi = d.Root + d.Scale[(deg + idx) % d.Scale.Length] + (idx >= 4 ? 12 : 0);
-                    Voice(aud, t, padLen, Freq(midi), padAmp, fullBoom ? 3 : 0, fullBoom ? 0.01 : 0.12,
+                    Voice(ducked, t, padLen, Freq(midi), padAmp, fullBoom ? 3 : 0, fullBoom ? 0.01 : 0.12,
                         .55, 2400 * d.Bright, 900 * d.Bright, 0);
                 }
             }
@@ -235,15 +234,15 @@ public static class Soundtrack
                 int pace = d.DoubleTime ? 1 : 2;
                 // Without DoubleTime the motif moves on every second step, so one motif note lasts
                 // two 16ths; the motif index follows the global step, not the bar.
-                int gi = (st / pace) % d.Motif.Length;
-                int degLead = d.Motif[gi] + deg;
+                int motifPos = (st / pace) % d.Motif.Length;
+                int degLead = d.Motif[motifPos] + deg;
                 // The octave is lifted by 12 for each full wrap of degLead past Scale.Length, plus
                 // a base octave. Example: with 7 notes, degLead 9 takes Scale[2] and is 24 above
                 // the key's root.
                 int midi = d.Root + d.Scale[degLead % d.Scale.Length] + 12 * (1 + degLead / d.Scale.Length)
                     + (fullBoom ? 12 : 0);
-                double amp = fullBoom ? .21 : verseish ? .12 : .16;
-                Voice(lead, t, sx * (d.DoubleTime ? 1.1 : 1.8), Freq(midi), amp, kind: fullBoom ? 3 : 2,
+                double amp = fullBoom ? .21 : light ? .12 : .16;
+                Voice(lead, t, sixteenth * (d.DoubleTime ? 1.1 : 1.8), Freq(midi), amp, kind: fullBoom ? 3 : 2,
                     atk: .004, rel: .09, cutStart: 3200 * d.Bright, cutEnd: 1400 * d.Bright,
                     drive: d.Drive * .7);
             }
@@ -254,36 +253,36 @@ public static class Soundtrack
                 // u climbs 0 → 15/16 across the bar, so the fill noise grows both louder and
                 // brighter toward the next bar.
                 double u = s16 / 16.0;
-                AddNoise(mix, t, sx * 1.2, .05 + .18 * u, .5 + .45 * u);
+                AddNoise(mix, t, sixteenth * 1.2, .05 + .18 * u, .5 + .45 * u);
             }
         }
 
         // Эхо лида: задержка 3/16
-        var rev = new float[totalSamples];
+        var master = new float[totalSamples];
         // Echo lag is 3/16 of a note; at 128 BPM that is 0.3516 s, or 15,503 samples.
-        int reverbLag = (int)(sx * 3 * SampleRate);
-        var rb = new float[totalSamples];
+        int echoLag = (int)(sixteenth * 3 * SampleRate);
+        var echo = new float[totalSamples];
         for (int i = 0; i < totalSamples; i++)
         {
             float v = lead[i];
             // Feedback echo: each pass feeds back the delayed echo at 0.42, so repeats fade by
             // that factor.
-            if (i >= reverbLag) v += rb[i - reverbLag] * 0.42f;
-            rb[i] = v;
+            if (i >= echoLag) v += echo[i - echoLag] * 0.42f;
+            echo[i] = v;
         }
         for (int i = 0; i < totalSamples; i++)
-            rev[i] = mix[i] + aud[i] * duck[i] + lead[i] + rb[i] * 0.30f * duck[i];
+            master[i] = mix[i] + ducked[i] * duck[i] + lead[i] + echo[i] * 0.30f * duck[i];
 
         // ---- ДИНАМИКА: быстрый аттак / плавный релиз ---------------------------
         float peak = 1e-4f;
-        for (int i = 0; i < totalSamples; i++) peak = Math.Max(peak, Math.Abs(rev[i]));
+        for (int i = 0; i < totalSamples; i++) peak = Math.Max(peak, Math.Abs(master[i]));
         // Normalises the loudest sample to 0.82 before compression; the 1e-4 floor on peak avoids
         // dividing by zero on silent input.
-        float postSil = 0.82f / peak;
+        float gain = 0.82f / peak;
         float env = 0;
         for (int i = 0; i < totalSamples; i++)
         {
-            float v = rev[i] * postSil;
+            float v = master[i] * gain;
             float a = Math.Abs(v);
             // Envelope follower: it rises fast (2% per sample) and falls slowly (0.12%), so
             // compression lets go gently.
@@ -292,16 +291,16 @@ public static class Soundtrack
             // Above 0.55 the gain blends toward 0.55/env at only 40% weight, for gentle
             // compression; tanh then soft-limits.
             v *= 0.6f + 0.4f * comp;
-            rev[i] = (float)Math.Tanh(v * 1.35) * 0.95f;
+            master[i] = (float)Math.Tanh(v * 1.35) * 0.95f;
         }
         // ---- fade ин/аут, чтобы без щелчков ------------------------------------
         {
-            int fi = 22050; // 0.5 с
-            for (int i = 0; i < fi && i < totalSamples; i++) rev[i] *= (float)i / fi;
-            for (int i = 0; i < fi && i < totalSamples; i++)
-                rev[totalSamples - 1 - i] *= (float)i / fi;
+            int fade = SampleRate / 2; // 0.5 с
+            for (int i = 0; i < fade && i < totalSamples; i++) master[i] *= (float)i / fade;
+            for (int i = 0; i < fade && i < totalSamples; i++)
+                master[totalSamples - 1 - i] *= (float)i / fade;
         }
-        return rev;
+        return master;
     }
 
     static void Duck(float[] duck, double start, double depth, double len)
