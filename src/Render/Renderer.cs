@@ -21,11 +21,11 @@ public static class Renderer
         g.SmoothingMode = Drd.SmoothingMode.AntiAlias;
         g.InterpolationMode = Drd.InterpolationMode.NearestNeighbor;
         g.CompositingQuality = Drd.CompositingQuality.HighSpeed;
-        var bg = w.Colors.Eff(1000);
+        var bg = w.Colors.Eff(ColorSystem.ChBg);
         DrawBackground(g, v, bg, w.Cam.CamX, w.Cam.CamY, w.Level.Settings);
         if (w.Fx.GradientOn)
         {
-            var rect = new Dr.Rectangle(0, 0, System.Math.Max(1, v.Client.Width), System.Math.Max(1, v.Client.Height));
+            var rect = new Dr.Rectangle(0, 0, Math.Max(1, v.Client.Width), Math.Max(1, v.Client.Height));
             // The brush rectangle extends one pixel above and below the fill. This keeps the
             // gradient's wrap-around from leaving a band of the wrong colour at the edges.
             using var lb = new Drd.LinearGradientBrush(new Dr.Rectangle(rect.X, rect.Y - 1, rect.Width, rect.Height + 2), w.Fx.GradTop, w.Fx.GradBottom, Drd.LinearGradientMode.Vertical);
@@ -63,8 +63,8 @@ public static class Renderer
             var col = ObjColor(w, o, st);
             DrawObject(g, v, o, def, r, st, col, a, editor);
         }
-        if (!w.P1.Hidden) DrawPlayer(g, v, w.P1, w.Colors.Eff(1005), w);
-        if (w.DualMode && !w.P2.Hidden) DrawPlayer(g, v, w.P2, w.Colors.Eff(1006), w);
+        if (!w.P1.Hidden) DrawPlayer(g, v, w.P1, w.Colors.Eff(ColorSystem.ChP1), w);
+        if (w.DualMode && !w.P2.Hidden) DrawPlayer(g, v, w.P2, w.Colors.Eff(ColorSystem.ChP2), w);
         DrawFx(g, w, v);
     }
 
@@ -72,23 +72,17 @@ public static class Renderer
     {
         // A pulse colour from a trigger overrides the object's own colour channel while it is set.
         if (st is { PulseColor: not null }) return st.PulseColor.Value;
-        var def = ObjectCatalog.Get(o.TypeId);
-        return def.Kind switch
-        {
-            ObjKind.Block => w.Colors.Eff(o.BaseColorChannel),
-            ObjKind.Hazard => w.Colors.Eff(o.BaseColorChannel),
-            _ => w.Colors.Eff(o.BaseColorChannel)
-        };
+        return w.Colors.Eff(o.BaseColorChannel);
     }
 
     // ---------------- Fondo (parallax delegado a GdBackdrop) ----------------
 
     private static void DrawBackground(Dr.Graphics g, ViewTransform v, Dr.Color bg, double camX, double camY, LevelSettings st)
     {
-        var rect = new Dr.Rectangle(0, 0, System.Math.Max(1, v.Client.Width), System.Math.Max(1, v.Client.Height));
+        var rect = new Dr.Rectangle(0, 0, Math.Max(1, v.Client.Width), Math.Max(1, v.Client.Height));
         // Background zoom follows the view scale but is clamped to 0.35..3. For example, Scale 4
         // draws as 3. The same clamp is used for the ground so the two stay consistent.
-        float zoom = System.Math.Clamp(v.Scale * 0.95f, 0.35f, 3f);
+        float zoom = Math.Clamp(v.Scale * 0.95f, 0.35f, 3f);
         // The parallax factors make the background scroll at 26% of the camera horizontally and
         // 16% vertically. This is slower than the ground, which scrolls at the full camera speed.
         GdBackdrop.DrawBackground(g, rect, st?.BgId ?? 1, bg, camX * v.Scale * 0.26, camY * v.Scale * 0.16, zoom);
@@ -96,22 +90,22 @@ public static class Renderer
 
     private static void DrawGroundAndRoof(Dr.Graphics g, GameWorld w, ViewTransform v)
     {
-        var ground = w.Colors.Eff(1001);
-        var grid = w.Colors.Eff(1002);
+        var ground = w.Colors.Eff(ColorSystem.ChGround);
+        var grid = w.Colors.Eff(ColorSystem.ChLine);
         int groundId = w.Level.Settings?.GroundId ?? 1;
-        float sH = System.Math.Clamp(v.Scale * 0.95f, 0.35f, 3f);
+        float zoom = Math.Clamp(v.Scale * 0.95f, 0.35f, 3f);
         // Ground scroll is the camera position in screen pixels, with no parallax factor.
         double scroll = w.Cam.CamX * v.Scale;
         // The ground is filled from its screen top down, 2 px past the client bottom so no seam
         // shows. It is skipped when it lies below the view.
         var groundTop = v.W2S(0, w.GroundY).Y;
         if (groundTop < v.Client.Height)
-            GdBackdrop.DrawGround(g, new Dr.RectangleF(0, groundTop, v.Client.Width, v.Client.Height - groundTop + 2), groundId, ground, grid, scroll, sH, false);
+            GdBackdrop.DrawGround(g, new Dr.RectangleF(0, groundTop, v.Client.Width, v.Client.Height - groundTop + 2), groundId, ground, grid, scroll, zoom, false);
 
         var roofTop = v.W2S(0, w.RoofY).Y;
         // The roof is filled from 2 px above the client top down to its screen position. It is
         // skipped when it is above the view.
-        if (roofTop > 0) GdBackdrop.DrawGround(g, new Dr.RectangleF(0, -2, v.Client.Width, roofTop + 2), groundId, ground, grid, scroll, sH, true);
+        if (roofTop > 0) GdBackdrop.DrawGround(g, new Dr.RectangleF(0, -2, v.Client.Width, roofTop + 2), groundId, ground, grid, scroll, zoom, true);
     }
 
     // ---------------- Objetos (estilos vectoriales) ----------------
@@ -121,15 +115,15 @@ public static class Renderer
         var r = v.WorldRect(wr.X, wr.Y, wr.Width, wr.Height);
         // The object alpha in 0..1 is mapped to 0..255. Styles that divide it, such as a/3 or a/4,
         // draw fainter layers.
-        int a = (int)System.Math.Clamp(alpha * 255, 0, 255);
+        int a = (int)Math.Clamp(alpha * 255, 0, 255);
         var c = Dr.Color.FromArgb(a, col);
         var light = Blend(col, Dr.Color.White, 0.75);
-        var lup = Dr.Color.FromArgb(a, light);
+        var outline = Dr.Color.FromArgb(a, light);
         var state = g.Save();
         // The object and trigger rotations are summed, and tiny totals are skipped so unrotated
         // objects keep an identity transform. The angle is negated because RotateTransform turns
         // clockwise on screen.
-        if (System.Math.Abs(o.Rotation + (st?.Rot ?? 0)) > 0.01)
+        if (Math.Abs(o.Rotation + (st?.Rot ?? 0)) > 0.01)
         {
             // Translating to the centre, rotating, then translating back makes the shape spin
             // about its own middle rather than the client origin. g.Restore further down undoes
@@ -153,7 +147,7 @@ public static class Renderer
             case DrawStyle.Slab:
                 using (var br = new Dr.SolidBrush(c)) g.FillRectangle(br, r);
                 // The outline width is 9% of the height, at least 1.5 px.
-                using (var pen = new Dr.Pen(lup, System.Math.Max(1.5f, r.Height * 0.09f))) g.DrawRectangle(pen, r.X, r.Y, r.Width, r.Height);
+                using (var pen = new Dr.Pen(outline, Math.Max(1.5f, r.Height * 0.09f))) g.DrawRectangle(pen, r.X, r.Y, r.Width, r.Height);
                 break;
             case DrawStyle.Brick:
                 using (var br = new Dr.SolidBrush(c)) g.FillRectangle(br, r);
@@ -167,7 +161,7 @@ public static class Renderer
                 break;
             case DrawStyle.Platform:
                 using (var br = new Dr.SolidBrush(c)) g.FillRectangle(br, r);
-                using (var pen = new Dr.Pen(lup, 2)) g.DrawLine(pen, r.X, r.Y, r.Right, r.Y);
+                using (var pen = new Dr.Pen(outline, 2)) g.DrawLine(pen, r.X, r.Y, r.Right, r.Y);
                 break;
             case DrawStyle.SlopeUp:
             case DrawStyle.SlopeDown:
@@ -176,7 +170,7 @@ public static class Renderer
                     ? new[] { new Dr.PointF(r.X, r.Bottom), new Dr.PointF(r.Right, r.Bottom), new Dr.PointF(r.Right, r.Y) }
                     : new[] { new Dr.PointF(r.X, r.Bottom), new Dr.PointF(r.Right, r.Bottom), new Dr.PointF(r.X, r.Y) };
                 using (var br = new Dr.SolidBrush(c)) g.FillPolygon(br, pts);
-                using (var pen = new Dr.Pen(lup, 2)) g.DrawPolygon(pen, pts);
+                using (var pen = new Dr.Pen(outline, 2)) g.DrawPolygon(pen, pts);
                 break;
             }
             case DrawStyle.Spike:
@@ -189,7 +183,7 @@ public static class Renderer
                     ? new[] { new Dr.PointF(r.X, r.Y), new Dr.PointF(r.Right, r.Y), new Dr.PointF(r.X + r.Width / 2, r.Bottom) }
                     : new[] { new Dr.PointF(r.X, r.Bottom), new Dr.PointF(r.Right, r.Bottom), new Dr.PointF(r.X + r.Width / 2, r.Y) };
                 using (var br = new Dr.SolidBrush(c)) g.FillPolygon(br, pts);
-                using (var pen = new Dr.Pen(lup, 1.8f)) g.DrawPolygon(pen, pts);
+                using (var pen = new Dr.Pen(outline, 1.8f)) g.DrawPolygon(pen, pts);
                 break;
             }
             case DrawStyle.SpikeRow:
@@ -199,7 +193,7 @@ public static class Renderer
                 {
                     var pts = new[] { new Dr.PointF(r.X + k * w3, r.Bottom), new Dr.PointF(r.X + (k + 1) * w3, r.Bottom), new Dr.PointF(r.X + (k + 0.5f) * w3, r.Y) };
                     using var br = new Dr.SolidBrush(c); g.FillPolygon(br, pts);
-                    using var pen = new Dr.Pen(lup, 1.4f); g.DrawPolygon(pen, pts);
+                    using var pen = new Dr.Pen(outline, 1.4f); g.DrawPolygon(pen, pts);
                 }
                 break;
             }
@@ -207,23 +201,23 @@ public static class Renderer
             case DrawStyle.SawBig:
             {
                 float cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2;
-                float rad = System.Math.Min(r.Width, r.Height) / 2;
+                float rad = Math.Min(r.Width, r.Height) / 2;
                 int spikes = def.Style == DrawStyle.SawBig ? 12 : 8;
                 var pts = new Dr.PointF[spikes * 2];
                 // The angle comes from the system tick count, so saws spin at 6 rad/s no matter
                 // the frame rate or pause state. TickCount wraps after about 24.9 days.
-                double t = System.Environment.TickCount / 1000.0 * 6;
+                double t = Environment.TickCount / 1000.0 * 6;
                 for (int k = 0; k < spikes * 2; k++)
                 {
                     // The points alternate between the outer radius and 62% of it. This makes
                     // spikes tooth tips joined by inner notches, each PI/spikes radians apart.
-                    double ang = t + k * System.Math.PI / spikes;
+                    double ang = t + k * Math.PI / spikes;
                     double rr = k % 2 == 0 ? rad : rad * 0.62;
-                    pts[k] = new Dr.PointF((float)(cx + System.Math.Cos(ang) * rr), (float)(cy + System.Math.Sin(ang) * rr));
+                    pts[k] = new Dr.PointF((float)(cx + Math.Cos(ang) * rr), (float)(cy + Math.Sin(ang) * rr));
                 }
                 using (var br = new Dr.SolidBrush(Dr.Color.FromArgb(a, Blend(col, Dr.Color.FromArgb(180, 180, 200), 0.5))))
                     g.FillPolygon(br, pts);
-                using (var pen = new Dr.Pen(lup, 1.6f)) g.DrawPolygon(pen, pts);
+                using (var pen = new Dr.Pen(outline, 1.6f)) g.DrawPolygon(pen, pts);
                 using (var br = new Dr.SolidBrush(Dr.Color.FromArgb(a, 40, 40, 50)))
                     g.FillEllipse(br, cx - rad * 0.25f, cy - rad * 0.25f, rad * 0.5f, rad * 0.5f);
                 break;
@@ -242,14 +236,14 @@ public static class Renderer
                 // Order matters: the faint outer halo is drawn first, then the ring, then the
                 // bright core, which is shrunk by 30% of the width on each side.
                 using (var br = new Dr.SolidBrush(Dr.Color.FromArgb(a / 4, oc))) g.FillEllipse(br, Inflate(big, r.Width * 0.3f));
-                using (var pen = new Dr.Pen(Dr.Color.FromArgb(a, oc), System.Math.Max(2, r.Width * 0.14f))) g.DrawEllipse(pen, big);
+                using (var pen = new Dr.Pen(Dr.Color.FromArgb(a, oc), Math.Max(2, r.Width * 0.14f))) g.DrawEllipse(pen, big);
                 using (var br2 = new Dr.SolidBrush(Dr.Color.FromArgb((int)(a * 0.85), Blend(oc, Dr.Color.White, 0.5)))) g.FillEllipse(br2, Inflate(big, -r.Width * 0.3f));
                 break;
             }
             case DrawStyle.Pad:
             {
                 var pc = PadColor(o.Pad);
-                using (var br = new Dr.SolidBrush(Dr.Color.FromArgb(a, pc))) g.FillRectangle(br, r.X, r.Y, r.Width, System.Math.Max(2, r.Height));
+                using (var br = new Dr.SolidBrush(Dr.Color.FromArgb(a, pc))) g.FillRectangle(br, r.X, r.Y, r.Width, Math.Max(2, r.Height));
                 // The faint strip is drawn in the space directly above the pad, one pad-height
                 // tall, as a glow.
                 using (var br2 = new Dr.SolidBrush(Dr.Color.FromArgb(a / 3, pc))) g.FillRectangle(br2, r.X, r.Y - r.Height, r.Width, r.Height);
@@ -273,7 +267,7 @@ public static class Renderer
                 break;
             case DrawStyle.Glow:
                 // Glow fill never exceeds alpha 90 so it stays translucent.
-                using (var br = new Dr.SolidBrush(Dr.Color.FromArgb(System.Math.Min(90, a), col)))
+                using (var br = new Dr.SolidBrush(Dr.Color.FromArgb(Math.Min(90, a), col)))
                     g.FillEllipse(br, r);
                 break;
             case DrawStyle.Image:
@@ -283,7 +277,7 @@ public static class Renderer
                 {
                     // Matrix33 is the alpha row of the colour matrix. Setting it multiplies the
                     // image's own alpha by the object opacity.
-                    var matrix = new Dr.Imaging.ColorMatrix { Matrix33 = (float)System.Math.Clamp(a / 255.0, 0, 1) };
+                    var matrix = new Dr.Imaging.ColorMatrix { Matrix33 = (float)Math.Clamp(a / 255.0, 0, 1) };
                     using var ia = new Dr.Imaging.ImageAttributes();
                     ia.SetColorMatrix(matrix);
                     // The three points are top-left, top-right and bottom-left, which stretches
@@ -295,11 +289,11 @@ public static class Renderer
                 {
                     // Placeholder for a missing image, labelled with its id so it can be found in
                     // the editor.
-                    using var br = new Dr.SolidBrush(Dr.Color.FromArgb(System.Math.Min(120, a), 120, 140, 220));
+                    using var br = new Dr.SolidBrush(Dr.Color.FromArgb(Math.Min(120, a), 120, 140, 220));
                     g.FillRectangle(br, r);
                     using var pen = new Dr.Pen(Dr.Color.FromArgb(a, 200, 215, 255), 2) { DashStyle = Drd.DashStyle.Dash };
                     g.DrawRectangle(pen, r.X, r.Y, r.Width, r.Height);
-                    using var f = Gd_Font(); using var fb = new Dr.SolidBrush(Dr.Color.FromArgb(a, 230, 240, 255));
+                    using var f = LabelFont(); using var fb = new Dr.SolidBrush(Dr.Color.FromArgb(a, 230, 240, 255));
                     g.DrawString("IMG #" + o.ImageId, f, fb, r.X + 4, r.Y + 4);
                 }
                 break;
@@ -310,17 +304,17 @@ public static class Renderer
                 break;
             case DrawStyle.Text:
                 using (var br = new Dr.SolidBrush(Dr.Color.FromArgb(a, col)))
-                using (var f = new Dr.Font("Segoe UI", System.Math.Max(6, r.Height * 0.6f), Dr.FontStyle.Bold))
+                using (var f = new Dr.Font("Segoe UI", Math.Max(6, r.Height * 0.6f), Dr.FontStyle.Bold))
                     g.DrawString(o.Text ?? "", f, br, r.X, r.Y);
                 break;
             case DrawStyle.Coin:
             {
-                bool col2 = st?.Collected ?? false;
+                bool collected = st?.Collected ?? false;
                 // A collected coin stays as a dim outline with alpha 60 and no fill, independent
                 // of the object alpha.
-                using (var pen = new Dr.Pen(col2 ? Dr.Color.FromArgb(60, 255, 215, 90) : Dr.Color.FromArgb(a, 255, 215, 90), System.Math.Max(2, r.Width * 0.12f)))
+                using (var pen = new Dr.Pen(collected ? Dr.Color.FromArgb(60, 255, 215, 90) : Dr.Color.FromArgb(a, 255, 215, 90), Math.Max(2, r.Width * 0.12f)))
                     g.DrawEllipse(pen, r);
-                if (!col2)
+                if (!collected)
                     using (var br = new Dr.SolidBrush(Dr.Color.FromArgb(a / 2, 255, 230, 140))) g.FillEllipse(br, Inflate(r, -r.Width * 0.25f));
                 break;
             }
@@ -351,7 +345,7 @@ public static class Renderer
                         // object has trigger data.
                         if (r.Width > 18 && o.Trigger != null)
                         {
-                            using var f = new Dr.Font("Segoe UI", System.Math.Max(5, r.Height * 0.3f), Dr.FontStyle.Bold)!;
+                            using var f = new Dr.Font("Segoe UI", Math.Max(5, r.Height * 0.3f), Dr.FontStyle.Bold);
                             using var fb = new Dr.SolidBrush(Dr.Color.White);
                             g.DrawString(ShortTrig(o.Trigger.Type), f, fb, r.X + 1, r.Y + 1);
                         }
@@ -419,15 +413,15 @@ public static class Renderer
         var (col, txt) = PortalLook(o.Portal);
         // The gradient rectangle is kept at least 2 px in each direction, because
         // LinearGradientBrush rejects a zero-sized rectangle.
-        using (var lb = new Drd.LinearGradientBrush(new Dr.RectangleF(r.X, r.Y, System.Math.Max(2, r.Width), System.Math.Max(2, r.Height)), Dr.Color.FromArgb(a, col), Dr.Color.FromArgb(a / 2, Blend(col, Dr.Color.White, 0.6)), Drd.LinearGradientMode.Vertical))
+        using (var lb = new Drd.LinearGradientBrush(new Dr.RectangleF(r.X, r.Y, Math.Max(2, r.Width), Math.Max(2, r.Height)), Dr.Color.FromArgb(a, col), Dr.Color.FromArgb(a / 2, Blend(col, Dr.Color.White, 0.6)), Drd.LinearGradientMode.Vertical))
             g.FillEllipse(lb, r);
-        using (var pen = new Dr.Pen(Dr.Color.FromArgb(a, Blend(col, Dr.Color.White, 0.5)), System.Math.Max(2, r.Width * 0.12f)))
+        using (var pen = new Dr.Pen(Dr.Color.FromArgb(a, Blend(col, Dr.Color.White, 0.5)), Math.Max(2, r.Width * 0.12f)))
             g.DrawEllipse(pen, r);
         // Portal text is drawn only when the portal is tall enough. Text size follows the portal
         // width.
         if (r.Height > 26)
         {
-            using var f = new Dr.Font("Segoe UI", System.Math.Max(6, r.Width * 0.3f), Dr.FontStyle.Bold);
+            using var f = new Dr.Font("Segoe UI", Math.Max(6, r.Width * 0.3f), Dr.FontStyle.Bold);
             using var fb = new Dr.SolidBrush(Dr.Color.FromArgb(a, Dr.Color.White));
             var m = g.MeasureString(txt, f);
             g.DrawString(txt, f, fb, r.X + r.Width / 2 - m.Width / 2, r.Y + r.Height / 2 - m.Height / 2);
@@ -496,11 +490,11 @@ public static class Renderer
         // Estela Wave
         if (p.Mode == GameMode.Wave && p.TrailOn && p.WaveTrail.Count > 1)
         {
-            using var pen = new Dr.Pen(Dr.Color.FromArgb(150, col), System.Math.Max(2, (float)(p.Size * 0.35 * v.Scale)));
+            using var pen = new Dr.Pen(Dr.Color.FromArgb(150, col), Math.Max(2, (float)(p.Size * 0.35 * v.Scale)));
             pen.StartCap = Drd.LineCap.Round; pen.EndCap = Drd.LineCap.Round;
             // Only the last 600 trail points are drawn, which bounds the cost of long wave runs.
             // from is the index of the oldest point kept.
-            var pts = new Dr.PointF[System.Math.Min(p.WaveTrail.Count, 600)];
+            var pts = new Dr.PointF[Math.Min(p.WaveTrail.Count, 600)];
             int from = p.WaveTrail.Count - pts.Length;
             for (int i = 0; i < pts.Length; i++) pts[i] = v.W2S(p.WaveTrail[from + i].X, p.WaveTrail[from + i].Y);
             // DrawLines needs at least two points. The outer check on Count > 1 already guarantees
@@ -524,7 +518,7 @@ public static class Renderer
         {
             case GameMode.Cube:
                 using (var br = new Dr.SolidBrush(col)) g.FillRectangle(br, d);
-                using (var pen = new Dr.Pen(dark, System.Math.Max(2, d.Width * 0.11f))) g.DrawRectangle(pen, d.X, d.Y, d.Width, d.Height);
+                using (var pen = new Dr.Pen(dark, Math.Max(2, d.Width * 0.11f))) g.DrawRectangle(pen, d.X, d.Y, d.Width, d.Height);
                 using (var br2 = new Dr.SolidBrush(light)) g.FillRectangle(br2, Inflate(d, -d.Width * 0.3f));
                 break;
             case GameMode.Ship:
@@ -533,7 +527,7 @@ public static class Renderer
                 break;
             case GameMode.Ball:
                 using (var br = new Dr.SolidBrush(col)) g.FillEllipse(br, d);
-                using (var pen = new Dr.Pen(dark, System.Math.Max(2, d.Width * 0.12f))) g.DrawEllipse(pen, d);
+                using (var pen = new Dr.Pen(dark, Math.Max(2, d.Width * 0.12f))) g.DrawEllipse(pen, d);
                 using (var br2 = new Dr.SolidBrush(light)) g.FillRectangle(br2, d.X, d.Y + d.Height * 0.4f, d.Width, d.Height * 0.2f);
                 break;
             case GameMode.Ufo:
@@ -553,7 +547,7 @@ public static class Renderer
                 break;
             case GameMode.Spider:
                 using (var br = new Dr.SolidBrush(col)) g.FillRectangle(br, Inflate(d, -d.Width * 0.1f));
-                using (var pen = new Dr.Pen(dark, System.Math.Max(1.6f, d.Width * 0.09f)))
+                using (var pen = new Dr.Pen(dark, Math.Max(1.6f, d.Width * 0.09f)))
                     for (int s = -1; s <= 1; s += 2)
                         for (int k = 0; k < 3; k++)
                         {
@@ -575,7 +569,7 @@ public static class Renderer
                         float segX = d.X + d.Width / 2 - i * spacing * 0.62f;
                         // The wobble comes from the tick count. The +i offset shifts each
                         // segment's phase so the body undulates.
-                        float segY = d.Y + d.Height / 2 + (float)System.Math.Sin(System.Environment.TickCount / 90.0 + i) * d.Height * 0.08f;
+                        float segY = d.Y + d.Height / 2 + (float)Math.Sin(Environment.TickCount / 90.0 + i) * d.Height * 0.08f;
                         g.FillEllipse(br, segX - spacing * s / 2, segY - spacing * s / 2, spacing * s, spacing * s);
                     }
                     using (var br = new Dr.SolidBrush(Dr.Color.White))
@@ -609,9 +603,9 @@ public static class Renderer
     public static Dr.RectangleF Inflate(Dr.RectangleF r, float d) { var rr = r; rr.Inflate(d, d); return rr; }
 
     /// <summary>The same rectangle with its sides put in order, so a negative width or height becomes positive.</summary>
-    public static Dr.RectangleF Ordered(Dr.RectangleF b) => Dr.RectangleF.FromLTRB(System.Math.Min(b.Left, b.Right), System.Math.Min(b.Top, b.Bottom), System.Math.Max(b.Left, b.Right), System.Math.Max(b.Top, b.Bottom));
+    public static Dr.RectangleF Ordered(Dr.RectangleF b) => Dr.RectangleF.FromLTRB(Math.Min(b.Left, b.Right), Math.Min(b.Top, b.Bottom), Math.Max(b.Left, b.Right), Math.Max(b.Top, b.Bottom));
 
-    private static Dr.Font Gd_Font() => new Dr.Font("Segoe UI", 8, Dr.FontStyle.Bold);
+    private static Dr.Font LabelFont() => new Dr.Font("Segoe UI", 8, Dr.FontStyle.Bold);
 
     // ---------------- Efectos de pantalla ----------------
 
@@ -623,11 +617,11 @@ public static class Renderer
             var s = v.W2S(pt.X, pt.Y);
             // Particles never shrink below 40% of their size, so they stay visible when zoomed far
             // out.
-            float size = (float)(pt.Size * System.Math.Max(0.4, (double)v.Scale));
+            float size = (float)(pt.Size * Math.Max(0.4, v.Scale));
             // Particle alpha is the remaining life fraction. Example: Life 0.3 of MaxLife 1.2
             // gives 63. The 0.1 floor on MaxLife guards against zero, and the clamp covers Life
             // above MaxLife or below zero.
-            using var br = new Dr.SolidBrush(Dr.Color.FromArgb((int)System.Math.Clamp(255d * (pt.Life / System.Math.Max(0.1, pt.MaxLife)), 0d, 255d), pt.Color));
+            using var br = new Dr.SolidBrush(Dr.Color.FromArgb((int)Math.Clamp(255d * (pt.Life / Math.Max(0.1, pt.MaxLife)), 0d, 255d), pt.Color));
             g.FillEllipse(br, s.X - size / 2, s.Y - size / 2, size, size);
         }
         if (fx.Shock.On)
@@ -635,19 +629,19 @@ public static class Renderer
             // k goes from 0 when the shock starts (K equals Str) to 1 as K decays to zero. The
             // ring grows as k rises and its pen thins and fades. The 0.001 floor keeps a zero
             // strength from dividing by zero.
-            double k = 1d - fx.Shock.K / System.Math.Max(0.001, fx.Shock.Str);
+            double k = 1d - fx.Shock.K / Math.Max(0.001, fx.Shock.Str);
             var c = v.W2S(fx.ShockX, fx.ShockY);
             // The radius starts at 40 px and grows by up to 900 world units scaled to the screen.
             // Example: k = 0.5 at Scale 1 gives 490 px.
             float rad = (float)(40d + k * 900d * v.Scale);
             // The pen alpha is at most 200 and fades linearly with K/Str. The width starts near
             // 14*Str+2 and thins to 2.
-            using var pen = new Dr.Pen(Dr.Color.FromArgb((int)System.Math.Clamp(200d * fx.Shock.K / System.Math.Max(0.001, fx.Shock.Str), 0d, 200d), 255, 255, 255), (float)(14d * fx.Shock.Str * (1d - k) + 2d));
+            using var pen = new Dr.Pen(Dr.Color.FromArgb((int)Math.Clamp(200d * fx.Shock.K / Math.Max(0.001, fx.Shock.Str), 0d, 200d), 255, 255, 255), (float)(14d * fx.Shock.Str * (1d - k) + 2d));
             g.DrawEllipse(pen, c.X - rad, c.Y - rad, rad * 2, rad * 2);
         }
         if (fx.Vignette.On)
         {
-            var rect = new Dr.Rectangle(0, 0, System.Math.Max(1, v.Client.Width), System.Math.Max(1, v.Client.Height));
+            var rect = new Dr.Rectangle(0, 0, Math.Max(1, v.Client.Width), Math.Max(1, v.Client.Height));
             using var path = new Drd.GraphicsPath();
             // The ellipse overshoots the client by a quarter on each side, so the darkest surround
             // falls outside the corners and the edges are only partly darkened.
@@ -661,8 +655,8 @@ public static class Renderer
         }
         if (fx.Flash.On)
         {
-            var rect = new Dr.Rectangle(0, 0, System.Math.Max(1, v.Client.Width), System.Math.Max(1, v.Client.Height));
-            using var br = new Dr.SolidBrush(Dr.Color.FromArgb((int)System.Math.Clamp(255d * fx.Flash.K, 0d, 255d), fx.FlashColor));
+            var rect = new Dr.Rectangle(0, 0, Math.Max(1, v.Client.Width), Math.Max(1, v.Client.Height));
+            using var br = new Dr.SolidBrush(Dr.Color.FromArgb((int)Math.Clamp(255d * fx.Flash.K, 0d, 255d), fx.FlashColor));
             g.FillRectangle(br, rect);
         }
     }
@@ -672,32 +666,32 @@ public static class Renderer
         // Degenerate rectangles are skipped so the gradient brush is never built from a zero-sized
         // area.
         if (r.Width < 1 || r.Height < 1) return;
-        double t = System.Environment.TickCount / 1000.0;
+        double t = Environment.TickCount / 1000.0;
         var deep = lava ? Dr.Color.FromArgb(255, 150, 40) : Dr.Color.FromArgb(90, 190, 255);
         var bottom = lava ? Dr.Color.FromArgb(170, 30, 10) : Dr.Color.FromArgb(20, 70, 180);
-        int al = System.Math.Clamp(alpha, 0, 255);
+        int al = Math.Clamp(alpha, 0, 255);
         // The brush is one pixel taller than the fill for the same edge reason as the background
         // gradient. Water is more translucent than lava: 170/205 against 230/245 out of 255,
         // scaled by the object alpha.
         using (var lb = new Drd.LinearGradientBrush(new Dr.RectangleF(r.X, r.Y - 1, r.Width, r.Height + 2), Dr.Color.FromArgb(al * (lava ? 230 : 170) / 255, deep), Dr.Color.FromArgb(al * (lava ? 245 : 205) / 255, bottom), Drd.LinearGradientMode.Vertical))
             g.FillRectangle(lb, r);
         // Wave amplitude is 12% of the height, capped at 6 px. Example: 30 px deep gives 3.6 px.
-        float amp = System.Math.Min(6, r.Height * 0.12f);
-        var pts = new System.Collections.Generic.List<Dr.PointF>();
+        float amp = Math.Min(6, r.Height * 0.12f);
+        var pts = new List<Dr.PointF>();
         // About one wave point every 12 px, kept between 4 and 64. Example: 300 px wide gives 25
         // steps, so 26 points.
-        int steps = System.Math.Clamp((int)(r.Width / 12), 4, 64);
+        int steps = Math.Clamp((int)(r.Width / 12), 4, 64);
         for (int i = 0; i <= steps; i++)
         {
             float x = r.X + r.Width * i / steps;
-            float y = r.Y + (float)(System.Math.Sin(t * (lava ? 1.6 : 2.4) + i * 0.6) * amp);
+            float y = r.Y + (float)(Math.Sin(t * (lava ? 1.6 : 2.4) + i * 0.6) * amp);
             pts.Add(new Dr.PointF(x, y));
         }
-        using (var pen = new Dr.Pen(Dr.Color.FromArgb(System.Math.Min(255, al), lava ? Dr.Color.FromArgb(255, 220, 120) : Dr.Color.FromArgb(200, 240, 255)), System.Math.Max(2, r.Height * 0.06f)))
+        using (var pen = new Dr.Pen(Dr.Color.FromArgb(Math.Min(255, al), lava ? Dr.Color.FromArgb(255, 220, 120) : Dr.Color.FromArgb(200, 240, 255)), Math.Max(2, r.Height * 0.06f)))
             if (pts.Count > 1) g.DrawLines(pen, pts.ToArray());
         // One bubble per 40 px of width, at least 1 and at most 10.
-        int bub = System.Math.Clamp((int)(r.Width / 40), 1, 10);
-        for (int i = 0; i < bub; i++)
+        int bubbles = Math.Clamp((int)(r.Width / 40), 1, 10);
+        for (int i = 0; i < bubbles; i++)
         {
             // Each bubble's phase cycles from 0 to 1 in time, rising from the bottom and fading
             // out. The 0.27 offset staggers the bubbles.
@@ -708,7 +702,7 @@ public static class Renderer
             float y = r.Bottom - (float)(r.Height * ph);
             // Bubbles are at least 2 px. Lava bubbles are relatively larger, at 9% against 6% of
             // the height.
-            float s = System.Math.Max(2, r.Height * (lava ? 0.09f : 0.06f));
+            float s = Math.Max(2, r.Height * (lava ? 0.09f : 0.06f));
             using var br = new Dr.SolidBrush(Dr.Color.FromArgb((int)(al * 0.5 * (1 - ph)), lava ? Dr.Color.FromArgb(255, 230, 150) : Dr.Color.White));
             g.FillEllipse(br, x, y, s, s);
         }
@@ -716,7 +710,7 @@ public static class Renderer
 
     public static Dr.Color Blend(Dr.Color a, Dr.Color b, double k)
     {
-        k = System.Math.Clamp(k, 0d, 1d);
+        k = Math.Clamp(k, 0d, 1d);
         return Dr.Color.FromArgb(
             (int)(a.R + (b.R - a.R) * k), (int)(a.G + (b.G - a.G) * k),
             (int)(a.B + (b.B - a.B) * k));
