@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using GEO_DASH.Core;
 
 namespace GEO_DASH.Net;
@@ -13,7 +14,7 @@ public static class ApiClient
     /// music uploads and downloads.
     /// </summary>
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
-    static readonly JsonSerializerOptions J = new() { PropertyNameCaseInsensitive = true, DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
+    static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
 
     public static bool Online { get; private set; }
     public static DateTime LastCheck { get; private set; }
@@ -76,7 +77,7 @@ public static class ApiClient
             if (cacheKey != null) WriteCache(cacheKey, text);
             // If the body deserializes to null (for example the literal "null"), Good receives
             // null.
-            return ApiReply<T>.Good(JsonSerializer.Deserialize<T>(text, J));
+            return ApiReply<T>.Good(JsonSerializer.Deserialize<T>(text, JsonOptions));
         }
         catch (Exception ex)
         {
@@ -88,7 +89,7 @@ public static class ApiClient
                 // This is the offline fallback: the cached JSON is returned as a success, with the
                 // second argument set to true. If the cached text no longer deserializes into T,
                 // it is ignored and the call fails.
-                if (cached != null) { try { return ApiReply<T>.Good(JsonSerializer.Deserialize<T>(cached, J), true); } catch { } }
+                if (cached != null) { try { return ApiReply<T>.Good(JsonSerializer.Deserialize<T>(cached, JsonOptions), true); } catch { } }
             }
             return ApiReply<T>.Fail("Нет связи с сервером");
         }
@@ -104,7 +105,7 @@ public static class ApiClient
             if (!resp.IsSuccessStatusCode) return ApiReply<T>.Fail(ErrorOf(text, (int)resp.StatusCode));
             // The server has taken the request, so a body that can't be read gives no data; the
             // request is not marked offline or queued again.
-            try { return ApiReply<T>.Good(JsonSerializer.Deserialize<T>(text, J)); }
+            try { return ApiReply<T>.Good(JsonSerializer.Deserialize<T>(text, JsonOptions)); }
             catch (JsonException) { return ApiReply<T>.Good(default!); }
         }
         catch (Exception ex)
@@ -301,11 +302,11 @@ public static class ApiClient
     #endregion
 }
 
-public class LevelFullDto : LevelDto { [System.Text.Json.Serialization.JsonPropertyName("data")] public string Data { get; set; } = ""; }
+public class LevelFullDto : LevelDto { [JsonPropertyName("data")] public string Data { get; set; } = ""; }
 
 public class FriendRequestDto
 {
-    [System.Text.Json.Serialization.JsonPropertyName("from")] public string From { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("to")] public string To { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("created")] public string Created { get; set; } = "";
+    [JsonPropertyName("from")] public string From { get; set; } = "";
+    [JsonPropertyName("to")] public string To { get; set; } = "";
+    [JsonPropertyName("created")] public string Created { get; set; } = "";
 }

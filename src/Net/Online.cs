@@ -124,7 +124,7 @@ public static class ImageLibrary
             // The extension is picked from the leading bytes: FF D8 marks JPEG, "GI" marks GIF,
             // anything else is stored as .png.
             string ext = bytes[0] == 0xFF && bytes[1] == 0xD8 ? ".jpg"
-                       : bytes[0] == (byte)'G' && bytes[1] == (byte)'I' ? ".gif"
+                       : bytes[0] == 'G' && bytes[1] == 'I' ? ".gif"
                        : ".png";
             await File.WriteAllBytesAsync(Path.Combine(Dir, id + ext), bytes);
             // Drops any in-memory copy so the next Get reloads the newly written file.
@@ -171,8 +171,8 @@ public class LevelProgress
 
 public static class LocalStore
 {
-    static readonly JsonSerializerOptions J = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
-    static Dictionary<string, LevelProgress>? _prog;
+    static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
+    static Dictionary<string, LevelProgress>? _progress;
     static List<QueueItem>? _queue;
 
     public static DateTime LastSync { get; private set; } = DateTime.MinValue;
@@ -296,23 +296,23 @@ public static class LocalStore
     {
         get
         {
-            if (_prog == null)
+            if (_progress == null)
             {
                 try
                 {
-                    _prog = File.Exists(ProgressPath)
-                        ? JsonSerializer.Deserialize<Dictionary<string, LevelProgress>>(File.ReadAllText(ProgressPath), J) ?? new()
+                    _progress = File.Exists(ProgressPath)
+                        ? JsonSerializer.Deserialize<Dictionary<string, LevelProgress>>(File.ReadAllText(ProgressPath), JsonOptions) ?? new()
                         : new();
                 }
-                catch { _prog = new(); }
+                catch { _progress = new(); }
             }
-            return _prog;
+            return _progress;
         }
     }
 
     public static void SaveProgress()
     {
-        try { File.WriteAllText(ProgressPath, JsonSerializer.Serialize(Progress, J)); } catch { }
+        try { File.WriteAllText(ProgressPath, JsonSerializer.Serialize(Progress, JsonOptions)); } catch { }
     }
 
     public static LevelProgress GetProgress(LevelData lv)
@@ -356,7 +356,7 @@ public static class LocalStore
                 try
                 {
                     _queue = File.Exists(QueuePath)
-                        ? JsonSerializer.Deserialize<List<QueueItem>>(File.ReadAllText(QueuePath), J) ?? new()
+                        ? JsonSerializer.Deserialize<List<QueueItem>>(File.ReadAllText(QueuePath), JsonOptions) ?? new()
                         : new();
                 }
                 catch { _queue = new(); }
@@ -367,7 +367,7 @@ public static class LocalStore
 
     public static void SaveQueue()
     {
-        try { File.WriteAllText(QueuePath, JsonSerializer.Serialize(Queue, J)); } catch { }
+        try { File.WriteAllText(QueuePath, JsonSerializer.Serialize(Queue, JsonOptions)); } catch { }
     }
 
     /// <summary>
@@ -397,7 +397,6 @@ public static class LocalStore
             prog?.Report("Синхронизация: " + q.Tag);
             try
             {
-                using var doc = JsonDocument.Parse(string.IsNullOrEmpty(q.BodyJson) ? "{}" : q.BodyJson);
                 var r = await ApiClient.PostAsync<JsonElement>(q.Path, JsonSerializer.Deserialize<object>(q.BodyJson), false, null);
                 if (r.Ok)
                 {
@@ -502,7 +501,7 @@ public static class LocalStore
     {
         var json = ApiClient.ReadCache(key);
         if (json == null) return new();
-        try { return JsonSerializer.Deserialize<List<LevelDto>>(json, J) ?? new(); }
+        try { return JsonSerializer.Deserialize<List<LevelDto>>(json, JsonOptions) ?? new(); }
         catch { return new(); }
     }
 
@@ -510,7 +509,7 @@ public static class LocalStore
     {
         var json = ApiClient.ReadCache("me");
         if (json == null) return null;
-        try { return JsonSerializer.Deserialize<AccountDto>(json, J); }
+        try { return JsonSerializer.Deserialize<AccountDto>(json, JsonOptions); }
         catch { return null; }
     }
 }
