@@ -16,7 +16,7 @@ public static class Updater
     {
         try
         {
-            var url = $"{GEO_DASH.AppConfig.RawBase}/update.json";
+            var url = $"{AppConfig.RawBase}/update.json";
             var json = await Http.GetStringAsync(url);
             return JsonSerializer.Deserialize<Info>(json);
         }
@@ -46,7 +46,7 @@ public static class Updater
     {
         try
         {
-            var url = string.IsNullOrEmpty(info.exe) ? $"{GEO_DASH.AppConfig.RawBase}/download/GEO_DASH.exe" : info.exe;
+            var url = string.IsNullOrEmpty(info.exe) ? $"{AppConfig.RawBase}/download/GEO_DASH.exe" : info.exe;
             prog?.Report("Скачиваю обновление…");
             var exePath = Environment.ProcessPath ?? Application.ExecutablePath;
             var dir = Path.GetDirectoryName(exePath)!;
@@ -75,8 +75,8 @@ public static class Updater
                 }
                 percent?.Report(1.0);
             }
-            var info2 = new FileInfo(newPath);
-            if (!info2.Exists || info2.Length < 1_000_000) { prog?.Report("Файл обновления повреждён"); try { File.Delete(newPath); } catch { } return false; }
+            var downloaded = new FileInfo(newPath);
+            if (!downloaded.Exists || downloaded.Length < 1_000_000) { prog?.Report("Файл обновления повреждён"); try { File.Delete(newPath); } catch { } return false; }
             // проверяем, что это настоящий EXE, а не страничка-ошибка
             { using var sig = File.OpenRead(newPath); if (sig.ReadByte() != 'M' || sig.ReadByte() != 'Z') { prog?.Report("Скачался не тот файл — обновление отменено"); sig.Close(); try { File.Delete(newPath); } catch { } return false; } }
             prog?.Report("Готовлю замену файла…");
@@ -94,7 +94,7 @@ public static class Updater
     }
 
     public static string CurlInstallCommand =>
-        $"curl -fsSL \"https://raw.githubusercontent.com/{GEO_DASH.AppConfig.GitHubOwner}/{GEO_DASH.AppConfig.GitHubRepo}/main/{Uri.EscapeDataString(GEO_DASH.AppConfig.GitHubDir)}/install.sh\" | sudo bash";
+        $"curl -fsSL \"https://raw.githubusercontent.com/{AppConfig.GitHubOwner}/{AppConfig.GitHubRepo}/main/{Uri.EscapeDataString(AppConfig.GitHubDir)}/install.sh\" | sudo bash";
 
     public class Info
     {
