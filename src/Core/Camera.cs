@@ -34,7 +34,7 @@ public class Camera
         // Half the visible height in world units, from a 480-unit view: at zoom 2 it is 120, and
         // the player may move 54 units (0.45 of that) from the centre before the camera moves
         // vertically.
-        double half = 240d / Zoom;
+        double half = ViewH / 2 / Zoom;
         double targetY = Y;
         if (p.Y > Y + half * 0.45) targetY = p.Y - half * 0.45;
         else if (p.Y < Y - half * 0.45) targetY = p.Y + half * 0.45;

@@ -126,7 +126,7 @@ public class GameWorld
             var b = ObjectCatalog.Bounds(o);
             // Example: bounds from X=230 to X=370 give cells 1 to 3. Floor keeps negative X in the
             // right cell, so -10 goes to cell -1.
-            int c0 = (int)Math.Floor(Math.Min(b.Left, b.Right) / (float)Cell), c1 = (int)Math.Floor(Math.Max(b.Left, b.Right) / (float)Cell);
+            int c0 = (int)Math.Floor(Math.Min(b.Left, b.Right) / Cell), c1 = (int)Math.Floor(Math.Max(b.Left, b.Right) / Cell);
             for (int c = c0; c <= c1; c++)
             {
                 if (!_grid.TryGetValue(c, out var l)) _grid[c] = l = new();
@@ -267,7 +267,7 @@ public class GameWorld
             if (first) Sfx?.Invoke("orb");
             // Lava kills after 5 s in total. Outside lava the count drains at 0.8 per second, so
             // short exits only partly reset it.
-            if (p.LavaTime >= 5.0) { Die(p); return; }
+            if (p.LavaTime >= Phys.LavaSeconds) { Die(p); return; }
         }
         else if (p.LavaTime > 0) p.LavaTime = Math.Max(0, p.LavaTime - dt * 0.8);
         p.UpdateRotation(dt);
@@ -308,7 +308,7 @@ public class GameWorld
         _scratch.Clear(); _seen.Clear();
         // Scans one extra cell on each side, because the grid holds catalog bounds while hitboxes
         // can come from runtime scale.
-        int c0 = (int)Math.Floor(r.Left / (float)Cell) - 1, c1 = (int)Math.Floor(r.Right / (float)Cell) + 1;
+        int c0 = (int)Math.Floor(r.Left / Cell) - 1, c1 = (int)Math.Floor(r.Right / Cell) + 1;
         for (int c = c0; c <= c1; c++)
             if (_grid.TryGetValue(c, out var l))
                 foreach (int id in l) if (St[id].Enabled && _seen.Add(id)) _scratch.Add(id);
@@ -334,7 +334,7 @@ public class GameWorld
 
     private void ResolveSolids(Player p, double prevX, double prevY)
     {
-        bool bounceSpider = p.Mode == GameMode.Worm;
+        bool worm = p.Mode == GameMode.Worm;
         p.OnGround = false; p.OnCeiling = false;
         var pr = p.Box;
         // Copies the list, because Die can start triggers that query Candidates again and would
@@ -348,15 +348,15 @@ public class GameWorld
             // p.Y.
             pr = p.Box;
             if (!hr.IntersectsWith(pr)) continue;
-            if (bounceSpider && d.WormPhase) { p.NoClipWorm = true; continue; }
+            if (worm && d.WormPhase) { p.NoClipWorm = true; continue; }
             // разрешение: по наименьшему перекрытию
             double ox1 = pr.Right - hr.Left, ox2 = hr.Right - pr.Left;
             double penX = Math.Min(ox1, ox2);
-            double ppY = prevY - p.Size / 2, ppY2 = prevY + p.Size / 2;
+            double prevBottom = prevY - p.Size / 2, prevTop = prevY + p.Size / 2;
             // A 0.6 tolerance lets a player resting exactly on a face still count as arriving from
             // that side.
             // The world is Y-up, so a block's upper face is hr.Bottom and its lower face hr.Top.
-            bool fromAbove = ppY >= hr.Bottom - 0.6, fromBelow = ppY2 <= hr.Top + 0.6;
+            bool fromAbove = prevBottom >= hr.Bottom - 0.6, fromBelow = prevTop <= hr.Top + 0.6;
             bool speedPen = p.Mode is GameMode.Cube or GameMode.Ball or GameMode.Robot or GameMode.Spider;
             if (fromAbove && p.VY <= 0.0001)
             {
@@ -397,8 +397,7 @@ public class GameWorld
             if (p.GravityDir > 0) { p.OnGround = true; p.RobotJumping = false; }
             else p.OnCeiling = true;
             // Only wave dies from touching the ground bound. Ship and UFO just rest on it.
-            if (p.Mode is GameMode.Wave or GameMode.Ship or GameMode.Ufo)
-                if (p.Mode == GameMode.Wave) Die(p);
+            if (p.Mode == GameMode.Wave) Die(p);
         }
         if (p.Y + hs > RoofY)
         {
@@ -555,15 +554,15 @@ public class GameWorld
     {
         switch (o.Orb)
         {
-            case OrbKind.Yellow: p.Jump(661); break;
-            case OrbKind.Pink: p.Jump(460); break;
-            case OrbKind.Red: p.Jump(900); break;
+            case OrbKind.Yellow: p.Jump(Phys.OrbYellow); break;
+            case OrbKind.Pink: p.Jump(Phys.OrbPink); break;
+            case OrbKind.Red: p.Jump(Phys.OrbRed); break;
             case OrbKind.Blue: p.FlipGravity(); p.VY = 0; p.Jump(240); break;
             case OrbKind.Green: p.FlipGravity(); p.Jump(661); break;
             case OrbKind.Black: p.VY = -900 * p.GravityDir; break;
             case OrbKind.Dash: p.VY = 0; p.Jump(0); break;
             case OrbKind.GravityDash: p.FlipGravity(); p.VY = 0; break;
-            case OrbKind.Spider: { var s = new SpiderRequest(); s.Requested = true; SpiderTeleport(p); } break;
+            case OrbKind.Spider: SpiderTeleport(p); break;
             case OrbKind.Toggle: p.FlipGravity(); break;
         }
         Sfx?.Invoke("orb");
@@ -577,9 +576,9 @@ public class GameWorld
         if (St[idx].PulseT > 0.1) return;
         switch (o.Pad)
         {
-            case PadKind.Yellow: p.Jump(700); break;
-            case PadKind.Pink: p.Jump(500); break;
-            case PadKind.Red: p.Jump(1000); break;
+            case PadKind.Yellow: p.Jump(Phys.PadYellow); break;
+            case PadKind.Pink: p.Jump(Phys.PadPink); break;
+            case PadKind.Red: p.Jump(Phys.PadRed); break;
             case PadKind.Blue: p.FlipGravity(); p.Jump(200); break;
             case PadKind.Spider: SpiderTeleport(p); break;
         }

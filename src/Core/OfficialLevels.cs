@@ -13,9 +13,9 @@ public static class OfficialLevels
     public static LevelData Easy()
     {
         var b = new Builder("Neon Start", Difficulty.Easy, songId: -1, songName: "Neon Start");
-        b.L.Settings.BgColor = unchecked((int)0xFF2A2060);
-        b.L.Settings.GroundColor = unchecked((int)0xFF151038);
-        b.L.Settings.StartSpeed = SpeedTier.Normal;
+        b.Level.Settings.BgColor = unchecked((int)0xFF2A2060);
+        b.Level.Settings.GroundColor = unchecked((int)0xFF151038);
+        b.Level.Settings.StartSpeed = SpeedTier.Normal;
 
         b.Text(6, 4, "GEO DASH");
         // Karşılama: 5 zemin dikeni
@@ -70,9 +70,9 @@ public static class OfficialLevels
     public static LevelData Hard()
     {
         var b = new Builder("Static Rush", Difficulty.Hard, songId: -2, songName: "Static Rush");
-        b.L.Settings.BgColor = unchecked((int)0xFF35105A);
-        b.L.Settings.GroundColor = unchecked((int)0xFF1B0836);
-        b.L.Settings.StartSpeed = SpeedTier.Fast;
+        b.Level.Settings.BgColor = unchecked((int)0xFF35105A);
+        b.Level.Settings.GroundColor = unchecked((int)0xFF1B0836);
+        b.Level.Settings.StartSpeed = SpeedTier.Fast;
 
         // Karşılama: çift dikenler
         for (int i = 0; i < 6; i++) { b.Spike(14 + i * 10); b.Spike(15 + i * 10); }
@@ -126,9 +126,9 @@ public static class OfficialLevels
     public static LevelData Insane()
     {
         var b = new Builder("Hyperdrive", Difficulty.Insane, songId: -3, songName: "Hyperdrive");
-        b.L.Settings.BgColor = unchecked((int)0xFF4A0A2E);
-        b.L.Settings.GroundColor = unchecked((int)0xFF220518);
-        b.L.Settings.StartSpeed = SpeedTier.Faster;
+        b.Level.Settings.BgColor = unchecked((int)0xFF4A0A2E);
+        b.Level.Settings.GroundColor = unchecked((int)0xFF220518);
+        b.Level.Settings.StartSpeed = SpeedTier.Faster;
 
         // Karşılama tekrarı: iki dikenli örüntü + mini dikenler
         for (int i = 0; i < 8; i++) { b.Spike(12 + i * 8); b.Spike(13 + i * 8); b.SmallSpike(16 + i * 8); }
@@ -219,19 +219,19 @@ public static class OfficialLevels
     public class Builder
     {
         public double X;
-        public LevelData L = new LevelData();
+        public LevelData Level = new LevelData();
         public Builder(string name, Difficulty d, int songId, string songName)
         {
-            L.Settings.Name = name;
-            L.Settings.Author = "NeonCrafter";
-            L.Settings.Difficulty = d;
-            L.Settings.SongId = songId;
-            L.Settings.SongName = songName;
-            L.Settings.SongArtist = "NeonCrafter";
+            Level.Settings.Name = name;
+            Level.Settings.Author = "NeonCrafter";
+            Level.Settings.Difficulty = d;
+            Level.Settings.SongId = songId;
+            Level.Settings.SongName = songName;
+            Level.Settings.SongArtist = "NeonCrafter";
             // The song id is negative for official levels, so Math.Abs turns -1 into "official_1",
             // which also names the file.
-            L.Settings.LocalId = "official_" + Math.Abs(songId);
-            L.Settings.Password = "";
+            Level.Settings.LocalId = "official_" + Math.Abs(songId);
+            Level.Settings.Password = "";
         }
         public void Obj(int type, double gx, double gy, Action<LevelObject>? cfg = null)
         {
@@ -241,7 +241,7 @@ public static class OfficialLevels
             // The configure callback runs before Add, so orb, pad, portal and coin fields are
             // already set when the object enters the level.
             cfg?.Invoke(o);
-            L.Add(o);
+            Level.Add(o);
         }
         public void Block(double gx, double gy, int n = 1, int type = 1) { for (int i = 0; i < n; i++) Obj(type, gx + i, gy); }
         public void Column(double gx, double gy, int n, int type = 1) { for (int i = 0; i < n; i++) Obj(type, gx, gy + i); }
@@ -269,8 +269,8 @@ public static class OfficialLevels
         {
             // Length comes from the rightmost object, so Build must be called last; anything added
             // after it is not counted.
-            L.Settings.LengthUnits = L.RightEdge();
-            return L;
+            Level.Settings.LengthUnits = Level.RightEdge();
+            return Level;
         }
     }
 }

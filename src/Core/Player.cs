@@ -85,9 +85,10 @@ public class Player
     /// </summary>
     public double Gravity => (Mode switch
     {
-        GameMode.Cube => 2800.0, GameMode.Ball => 2500.0, GameMode.Ship => 1500.0,
-        GameMode.Ufo => 2300.0, GameMode.Robot => 2800.0, GameMode.Spider => 2800.0,
-        GameMode.Worm => 2600.0, _ => 2800.0,
+        GameMode.Cube => Phys.CubeGravity, GameMode.Ball => Phys.BallGravity,
+        GameMode.Ship => Phys.ShipGravity, GameMode.Ufo => Phys.UfoGravity,
+        GameMode.Robot => Phys.RobotGravity, GameMode.Spider => Phys.CubeGravity,
+        GameMode.Worm => Phys.WormGravity, _ => Phys.CubeGravity,
     }) * GravityMul * (Mini ? 1.15 : 1);
 
     /// <summary>Tek fiziksel adım.</summary>
@@ -100,7 +101,7 @@ public class Player
         if (InLiquid)
         {
             // Sıvıda yerçekimi yaklaşık üçte bir.
-            VY += g * 0.34 * dt;
+            VY += g * Phys.SwimGravityScale * dt;
             if (Mode == GameMode.Worm && inp.Pressed)
             {
                 GravityDir = -GravityDir; VY = 0;
@@ -109,9 +110,9 @@ public class Player
             {
                 GravityDir = -GravityDir; VY = 0; OnGround = OnCeiling = false;
             }
-            else if (inp.Hold) VY += 1750.0 * GravityDir * dt;
+            else if (inp.Hold) VY += Phys.SwimPush * GravityDir * dt;
             // The liquid speed cap is ±340, and wave is held tighter at 80% of it, ±272.
-            VY = Clamp(VY, -340, 340);
+            VY = Clamp(VY, -Phys.SwimMaxV, Phys.SwimMaxV);
             if (Mode == GameMode.Wave) VY = Clamp(VY, -272, 272);
             return;
         }
@@ -121,17 +122,17 @@ public class Player
                 VY += g * dt;
                 // Cube jumps whenever hold is down while grounded, so holding the key repeats the
                 // jump on each landing.
-                if (inp.Hold && OnGround) Jump(661);
+                if (inp.Hold && OnGround) Jump(Phys.CubeJump);
                 break;
 
             case GameMode.Ship:
-                VY += (inp.Hold ? 3000.0 * GravityDir : g) * dt;
-                VY = Clamp(VY, -520, 520);
+                VY += (inp.Hold ? Phys.ShipThrust * GravityDir : g) * dt;
+                VY = Clamp(VY, -Phys.ShipMaxV, Phys.ShipMaxV);
                 break;
 
             case GameMode.Ball:
                 VY += g * dt;
-                VY = Clamp(VY, -1100, 1100); // terminal hız
+                VY = Clamp(VY, -Phys.BallMaxFall, Phys.BallMaxFall); // terminal hız
                 if (inp.Pressed && (OnGround || OnCeiling))
                 {
                     GravityDir = -GravityDir; VY = 0; OnGround = OnCeiling = false;
@@ -140,11 +141,11 @@ public class Player
 
             case GameMode.Ufo:
                 VY += g * dt;
-                if (inp.Pressed) Jump(520);
+                if (inp.Pressed) Jump(Phys.UfoJump);
                 break;
 
             case GameMode.Wave:
-                double m = Mini ? 2.0 : 1.0; // mini dalga iki kat dik
+                double m = Mini ? Phys.WaveSlopeMini : Phys.WaveSlope; // mini dalga iki kat dik
                 // Wave ignores gravity and sets VY directly from horizontal speed, so at a given
                 // speed the slope is fixed at 45°, or twice as steep when mini.
                 VY = (inp.Hold ? 1 : -1) * GravityDir * SpeedUnits * m;
@@ -152,12 +153,12 @@ public class Player
 
             case GameMode.Robot:
                 VY += g * dt;
-                if (inp.Pressed && OnGround) { RobotJumping = true; RobotHold = 0; VY = 430.0 * GravityDir; OnGround = false; }
+                if (inp.Pressed && OnGround) { RobotJumping = true; RobotHold = 0; VY = Phys.RobotJumpInit * GravityDir; OnGround = false; }
                 if (RobotJumping)
                 {
                     // Holding extends the robot's lift for at most 0.28 s; releasing early ends
                     // the boost for the rest of that jump.
-                    if (inp.Hold && RobotHold < 0.28) { RobotHold += dt; VY += 3400.0 * GravityDir * dt; }
+                    if (inp.Hold && RobotHold < Phys.RobotMaxHold) { RobotHold += dt; VY += Phys.RobotThrust * GravityDir * dt; }
                     else RobotJumping = false;
                 }
                 break;
@@ -183,7 +184,7 @@ public class Player
                 else
                 {
                     VY += g * dt;
-                    VY = Clamp(VY, -1200, 1200);
+                    VY = Clamp(VY, -Phys.WormMaxFall, Phys.WormMaxFall);
                     WormBurrow = Math.Max(0, WormBurrow - dt * 6);
                 }
                 break;

@@ -161,9 +161,9 @@ public class TriggerEngine
             case TriggerType.Color:
                 W.Colors.FadeTo(t.ColorChannel,Color.FromArgb(t.Color),t.FadeTime,t.Blending,1);break;
             case TriggerType.BgColor:
-                W.Colors.FadeTo(1000,Color.FromArgb(t.Color),t.FadeTime,false,1);break;
+                W.Colors.FadeTo(ColorSystem.ChBg,Color.FromArgb(t.Color),t.FadeTime,false,1);break;
             case TriggerType.GroundColor:
-                W.Colors.FadeTo(1001,Color.FromArgb(t.Color),t.FadeTime,false,1);break;
+                W.Colors.FadeTo(ColorSystem.ChGround,Color.FromArgb(t.Color),t.FadeTime,false,1);break;
             case TriggerType.Shake:
                 // The 0.05 s floor keeps a zero-duration shake from being lost.
                 W.Cam.Shake(t.ShakeStrength,t.ShakeInterval,Math.Max(0.05,t.Duration));break;
@@ -329,8 +329,8 @@ public class TriggerEngine
                 // Compare codes are 1 >, 2 <, 3 >=, 4 <=, 5 !=; anything else means ==.
                 switch(t.Compare){case 1:res=v>t.TargetCount;break;case 2:res=v<t.TargetCount;break;
                     case 3:res=v>=t.TargetCount;break;case 4:res=v<=t.TargetCount;break;case 5:res=v!=t.TargetCount;break;default:res=v==t.TargetCount;break;}
-                int gg = res ? t.TrueGroup : t.FalseGroup;
-                if(gg!=0)FireGroup(gg);break;
+                int group = res ? t.TrueGroup : t.FalseGroup;
+                if(group!=0)FireGroup(group);break;
             }
             case TriggerType.ToggleBlock:
                 foreach(var i in W.GroupIndices(t.TargetGroup)??new List<int>()) W.St[i].Enabled=!W.St[i].Enabled;
@@ -362,17 +362,17 @@ public class TriggerEngine
         // The radius is never below 30.
         double cx=src.X+15,cy=src.Y+15,r=Math.Max(30,t.AreaRadius);
         double dur=Math.Max(0.05,t.Duration);
-        var targets=new List<int>(); var ff=new List<double>();var ff2=new List<double>();var pw=new List<double>();
+        var targets=new List<int>(); var fromX=new List<double>();var fromY=new List<double>();var power=new List<double>();
         for(int i=0;i<W.Level.Objects.Count;i++)
         {
             var o=W.Level.Objects[i]; if(o.Trigger!=null)continue;
             double dx=o.X+15-cx,dy=o.Y+15-cy; double dist=Math.Sqrt(dx*dx+dy*dy);
             if(dist>r)continue;
-            targets.Add(i); ff.Add(W.St[i].Dx); ff2.Add(W.St[i].Dy); pw.Add(1-dist/r);
+            targets.Add(i); fromX.Add(W.St[i].Dx); fromY.Add(W.St[i].Dy); power.Add(1-dist/r);
         }
         // When nothing is in range, no action is added at all.
         if(targets.Count==0)return;
-        _areas.Add(new ActArea{Type=t.Type,Targets=targets,FromX=ff.ToArray(),FromY=ff2.ToArray(),Power=pw.ToArray(),
+        _areas.Add(new ActArea{Type=t.Type,Targets=targets,FromX=fromX.ToArray(),FromY=fromY.ToArray(),Power=power.ToArray(),
             Dx=t.MoveX,Dy=t.MoveY,Deg=t.Degrees,ScaleX=t.ScaleX,ScaleY=t.ScaleY,Alpha=t.Opacity,
             Tint=Color.FromArgb(t.Color),Dur=dur,Ease=t.Easing,Rate=t.EaseRate});
     }
