@@ -1,3 +1,5 @@
+using GEO_DASH.Core;
+
 namespace GEO_DASH.Render;
 
 /// <summary>
@@ -14,7 +16,7 @@ public class ViewTransform
     /// Pixels per world unit; 480 units fill the client height at zoom 1. With a height of 960 and
     /// zoom 2, the scale is 960 / 240 = 4. Zoom is clamped to at least 0.05.
     /// </summary>
-    public float Scale => (float)(Client.Height / (480.0 / Math.Max(0.05, Zoom)));
+    public float Scale => (float)(Client.Height / (Camera.ViewH / Math.Max(0.05, Zoom)));
 
     public PointF W2S(double x, double y)
     {
