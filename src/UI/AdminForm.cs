@@ -9,8 +9,8 @@ public class AdminForm : GdForm
 {
     private readonly ListView _users, _levels;
     private readonly ComboBox _diff;
-    private List<AccountDto> _u = new();
-    private List<LevelDto> _l = new();
+    private List<AccountDto> _userList = new();
+    private List<LevelDto> _levelList = new();
     private string _msg = "";
 
     public AdminForm()
@@ -98,13 +98,13 @@ public class AdminForm : GdForm
         if (!AppConfig.IsAdminUser) { _msg = "Доступно только для Syvifen"; Content.Invalidate(); return; }
         _msg = "Загружаю…"; Content.Invalidate();
         var um = await ApiClient.AdminUsersAsync();
-        // A failed or empty fetch yields an empty list, so both lists stay aligned with _u and _l
-        // by row index.
-        _u = um.Data ?? new();
-        // Rows are rebuilt in the same order as _u; SelUser maps the selected row index straight
-        // into _u, so the two must never be sorted or filtered separately.
+        // A failed or empty fetch yields an empty list, so both lists stay aligned with _userList and
+        // _levelList by row index.
+        _userList = um.Data ?? new();
+        // Rows are rebuilt in the same order as _userList; SelUser maps the selected row index
+        // straight into _userList, so the two must never be sorted or filtered separately.
         _users.Items.Clear();
-        foreach (AccountDto a in _u)
+        foreach (AccountDto a in _userList)
         {
             var it = new ListViewItem([a.Name, a.Stars.ToString(), a.Levels.ToString(),
                 a.Banned ? "ЗАБАНЕН" : (a.Admin ? "админ" : "ок")]);
@@ -114,9 +114,9 @@ public class AdminForm : GdForm
         // Fetches the "recent" listing with no text, author or difficulty filter; the list shows
         // only what this call returns.
         var lm = await ApiClient.LevelsAsync("", "recent", -1, "", 0);
-        _l = lm.Data ?? new();
+        _levelList = lm.Data ?? new();
         _levels.Items.Clear();
-        foreach (LevelDto l in _l)
+        foreach (LevelDto l in _levelList)
         {
             // Flags are packed into one column, e.g. a featured daily level shows "F D ".
             string mark = (l.Featured ? "F " : "") + (l.Epic ? "E " : "") + (l.Daily ? "D " : "") +
@@ -126,7 +126,7 @@ public class AdminForm : GdForm
         }
         // The "from cache" note reflects only the user fetch, not the level fetch. A failed fetch
         // shows its error instead of the counts.
-        _msg = msg ?? (!um.Ok ? um.Error : !lm.Ok ? lm.Error : $"игроков: {_u.Count}, уровней: {_l.Count}" + (um.FromCache ? " (из кэша)" : ""));
+        _msg = msg ?? (!um.Ok ? um.Error : !lm.Ok ? lm.Error : $"игроков: {_userList.Count}, уровней: {_levelList.Count}" + (um.FromCache ? " (из кэша)" : ""));
         Content.Invalidate();
     }
 
@@ -198,14 +198,14 @@ public class AdminForm : GdForm
     }
 
     /// <summary>
-    /// Relies on _users rows matching _u one-to-one; a desync between them would select the wrong
-    /// player or throw.
+    /// Relies on _users rows matching _userList one-to-one; a desync between them would select the
+    /// wrong player or throw.
     /// </summary>
     private AccountDto? SelUser =>
-        _users.SelectedIndices.Count > 0 ? _u[_users.SelectedIndices[0]] : null;
+        _users.SelectedIndices.Count > 0 ? _userList[_users.SelectedIndices[0]] : null;
 
     private LevelDto? SelLevel =>
-        _levels.SelectedIndices.Count > 0 ? _l[_levels.SelectedIndices[0]] : null;
+        _levels.SelectedIndices.Count > 0 ? _levelList[_levels.SelectedIndices[0]] : null;
 
     private async Task BanToggle()
     {

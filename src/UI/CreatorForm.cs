@@ -26,7 +26,7 @@ public sealed class CreatorForm : GdForm
 
         // Places a tile by column and row on the grid above, with larger text than the default
         // button.
-        GdButton nx(int col, int row, string text, GdIcon ic, Color c1, Color c2, EventHandler h, string sub = "")
+        GdButton Tile(int col, int row, string text, GdIcon ic, Color c1, Color c2, EventHandler h, string sub = "")
         {
             var b = Add(text, ic, x0 + col * (bw + gapX), y0 + row * (bh + gapY), bw, bh, c1, c2, h, sub);
             b.FontSize = 13f;
@@ -34,22 +34,22 @@ public sealed class CreatorForm : GdForm
         }
 
         // скачанные офлайн (остаётся локальным)
-        nx(0, 0, "SAVED", GdIcon.Download, Color.FromArgb(120, 230, 160), Color.FromArgb(30, 130, 80), (_, _) => Open(new LevelListForm(LevelListMode.Saved)), "скачанные уровни");
+        Tile(0, 0, "SAVED", GdIcon.Download, Color.FromArgb(120, 230, 160), Color.FromArgb(30, 130, 80), (_, _) => Open(new LevelListForm(LevelListMode.Saved)), "скачанные уровни");
 
         // всё на сервере
-        nx(1, 0, "SEARCH", GdIcon.Search, Color.FromArgb(90, 180, 255), Color.FromArgb(20, 80, 180), (_, _) => Open(new SearchForm(SearchMode.Levels)), "по имени и по ID");
+        Tile(1, 0, "SEARCH", GdIcon.Search, Color.FromArgb(90, 180, 255), Color.FromArgb(20, 80, 180), (_, _) => Open(new SearchForm(SearchMode.Levels)), "по имени и по ID");
         // DAILY and WEEKLY open the same screen; both start with the daily level selected, and the
         // user switches with that screen's own buttons.
-        nx(2, 0, "DAILY", GdIcon.Daily, Color.FromArgb(150, 200, 255), Color.FromArgb(40, 90, 190), (_, _) => Open(new DailyForm()), "уровень дня");
-        nx(3, 0, "WEEKLY", GdIcon.Weekly, Color.FromArgb(210, 140, 255), Color.FromArgb(110, 40, 180), (_, _) => Open(new DailyForm()), "уровень недели");
-        nx(0, 1, "FEATURED", GdIcon.Star, Color.FromArgb(255, 210, 90), Color.FromArgb(170, 110, 10), (_, _) => Open(new SearchForm(SearchMode.Featured)), "отобранные уровни");
-        nx(1, 1, "EPIC", GdIcon.Admin, Color.FromArgb(255, 130, 230), Color.FromArgb(160, 40, 140), (_, _) => Open(new SearchForm(SearchMode.Epic)), "лучшее из лучшего");
-        nx(2, 1, "USERS", GdIcon.Friends, Color.FromArgb(255, 150, 200), Color.FromArgb(160, 50, 110), (_, _) => Open(new SearchForm(SearchMode.Users)), "поиск игроков");
-        nx(3, 1, "TOP", GdIcon.Profile, Color.FromArgb(160, 180, 230), Color.FromArgb(60, 80, 150), (_, _) => Open(new SearchForm(SearchMode.Top)), "таблица лидеров");
-        nx(0, 2, "MY LEVELS", GdIcon.Edit, Color.FromArgb(255, 170, 60), Color.FromArgb(180, 90, 10), (_, _) => Open(new EditorMenuForm()), "редактор уровней");
-        nx(1, 2, "ONLINE", GdIcon.Online, Color.FromArgb(120, 220, 255), Color.FromArgb(20, 110, 180), (_, _) => Open(new OnlineForm()), "все уровни игроков");
-        nx(2, 2, "FRIENDS", GdIcon.Friends, Color.FromArgb(255, 170, 210), Color.FromArgb(150, 50, 110), (_, _) => Open(new FriendsForm()), "друзья и запросы");
-        nx(3, 2, "ACCOUNT", GdIcon.Profile, Color.FromArgb(120, 190, 255), Color.FromArgb(30, 90, 190), (_, _) => Open(new ProfileForm(AppConfig.Settings.UserName)), "профиль и статистика");
+        Tile(2, 0, "DAILY", GdIcon.Daily, Color.FromArgb(150, 200, 255), Color.FromArgb(40, 90, 190), (_, _) => Open(new DailyForm()), "уровень дня");
+        Tile(3, 0, "WEEKLY", GdIcon.Weekly, Color.FromArgb(210, 140, 255), Color.FromArgb(110, 40, 180), (_, _) => Open(new DailyForm()), "уровень недели");
+        Tile(0, 1, "FEATURED", GdIcon.Star, Color.FromArgb(255, 210, 90), Color.FromArgb(170, 110, 10), (_, _) => Open(new SearchForm(SearchMode.Featured)), "отобранные уровни");
+        Tile(1, 1, "EPIC", GdIcon.Admin, Color.FromArgb(255, 130, 230), Color.FromArgb(160, 40, 140), (_, _) => Open(new SearchForm(SearchMode.Epic)), "лучшее из лучшего");
+        Tile(2, 1, "USERS", GdIcon.Friends, Color.FromArgb(255, 150, 200), Color.FromArgb(160, 50, 110), (_, _) => Open(new SearchForm(SearchMode.Users)), "поиск игроков");
+        Tile(3, 1, "TOP", GdIcon.Profile, Color.FromArgb(160, 180, 230), Color.FromArgb(60, 80, 150), (_, _) => Open(new SearchForm(SearchMode.Top)), "таблица лидеров");
+        Tile(0, 2, "MY LEVELS", GdIcon.Edit, Color.FromArgb(255, 170, 60), Color.FromArgb(180, 90, 10), (_, _) => Open(new EditorMenuForm()), "редактор уровней");
+        Tile(1, 2, "ONLINE", GdIcon.Online, Color.FromArgb(120, 220, 255), Color.FromArgb(20, 110, 180), (_, _) => Open(new OnlineForm()), "все уровни игроков");
+        Tile(2, 2, "FRIENDS", GdIcon.Friends, Color.FromArgb(255, 170, 210), Color.FromArgb(150, 50, 110), (_, _) => Open(new FriendsForm()), "друзья и запросы");
+        Tile(3, 2, "ACCOUNT", GdIcon.Profile, Color.FromArgb(120, 190, 255), Color.FromArgb(30, 90, 190), (_, _) => Open(new ProfileForm(AppConfig.Settings.UserName)), "профиль и статистика");
 
         Add("НАЗАД", GdIcon.Back, 24, ClientSize.Height - 78, 180, 54, Color.FromArgb(160, 160, 190), Color.FromArgb(70, 70, 110), (_, _) => Close());
     }

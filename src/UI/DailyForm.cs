@@ -53,10 +53,10 @@ public sealed class DailyForm : GdForm
 
     private async Task Play()
     {
-        var L = Cur;
-        if (L == null) return;
+        var level = Cur;
+        if (level == null) return;
         // Progress text is written into _msg so the download state appears below the card.
-        var data = await LocalStore.DownloadAsync(L.Id, true, new Progress<string>(s => { _msg = s; Content.Invalidate(); }));
+        var data = await LocalStore.DownloadAsync(level.Id, true, new Progress<string>(s => { _msg = s; Content.Invalidate(); }));
         // A null result means no network and no saved copy.
         if (data == null) { _msg = "Нет сети и уровень не сохранён офлайн"; Content.Invalidate(); return; }
         // The menu music is stopped before the level starts.
@@ -70,10 +70,10 @@ public sealed class DailyForm : GdForm
 
     private async Task Save()
     {
-        var L = Cur;
-        if (L == null) return;
+        var level = Cur;
+        if (level == null) return;
         // Uses the same download as Play; success means the level is now in SAVED.
-        var data = await LocalStore.DownloadAsync(L.Id, true, new Progress<string>(s => { _msg = s; Content.Invalidate(); }));
+        var data = await LocalStore.DownloadAsync(level.Id, true, new Progress<string>(s => { _msg = s; Content.Invalidate(); }));
         _msg = data != null ? "Сохранено в SAVED" : "Нет сети и уровень не сохранён офлайн"; Content.Invalidate();
     }
 
@@ -90,21 +90,21 @@ public sealed class DailyForm : GdForm
             Gd.Outlined(g, "Уровень не назначен (или нет связи с сервером)", f, box, Gd.Gold, StringAlignment.Center, StringAlignment.Center, 2.6f);
             return;
         }
-        var L = d.Level;
+        var level = d.Level;
         var face = new RectangleF(box.X + 30, box.Y + 60, 110, 110);
-        Gd.DrawFace(g, face, (Difficulty)L.Difficulty);
+        Gd.DrawFace(g, face, (Difficulty)level.Difficulty);
         using (var f = Gd.Title(24f))
-            Gd.Outlined(g, L.Name, f, new RectangleF(box.X + 170, box.Y + 26, box.Width - 200, 40), Gd.Paper, StringAlignment.Near, StringAlignment.Center, 3.6f);
+            Gd.Outlined(g, level.Name, f, new RectangleF(box.X + 170, box.Y + 26, box.Width - 200, 40), Gd.Paper, StringAlignment.Near, StringAlignment.Center, 3.6f);
         using (var f = Gd.Bold(11f))
         {
-            Gd.Outlined(g, "автор: " + L.Author, f, new RectangleF(box.X + 172, box.Y + 72, 400, 22), Gd.Neon, StringAlignment.Near, StringAlignment.Center, 2.2f);
-            Gd.Outlined(g, $"сложность: {Difficulties.Label((Difficulty)L.Difficulty)}   ★ {L.Stars}   ♥ {L.Likes}   ↓ {L.Downloads}", f, new RectangleF(box.X + 172, box.Y + 98, 600, 22), Color.FromArgb(220, 210, 225, 255), StringAlignment.Near, StringAlignment.Center, 2.2f);
-            Gd.Outlined(g, "музыка: " + (L.SongId < 0 ? "встроенная" : "#" + L.SongId + " " + L.SongName), f, new RectangleF(box.X + 172, box.Y + 124, 600, 22), Color.FromArgb(220, 210, 225, 255), StringAlignment.Near, StringAlignment.Center, 2.2f);
+            Gd.Outlined(g, "автор: " + level.Author, f, new RectangleF(box.X + 172, box.Y + 72, 400, 22), Gd.Neon, StringAlignment.Near, StringAlignment.Center, 2.2f);
+            Gd.Outlined(g, $"сложность: {Difficulties.Label((Difficulty)level.Difficulty)}   ★ {level.Stars}   ♥ {level.Likes}   ↓ {level.Downloads}", f, new RectangleF(box.X + 172, box.Y + 98, 600, 22), Color.FromArgb(220, 210, 225, 255), StringAlignment.Near, StringAlignment.Center, 2.2f);
+            Gd.Outlined(g, "музыка: " + (level.SongId < 0 ? "встроенная" : "#" + level.SongId + " " + level.SongName), f, new RectangleF(box.X + 172, box.Y + 124, 600, 22), Color.FromArgb(220, 210, 225, 255), StringAlignment.Near, StringAlignment.Center, 2.2f);
             // Clamps to zero so a past deadline shows 0д 0ч 0м; 93784 seconds shows 1д 2ч 3м.
             var ts = TimeSpan.FromSeconds(Math.Max(0L, d.SecondsLeft));
             Gd.Outlined(g, $"сменится через {ts.Days}д {ts.Hours}ч {ts.Minutes}м", f, new RectangleF(box.X + 172, box.Y + 156, 600, 22), Gd.Gold, StringAlignment.Near, StringAlignment.Center, 2.2f);
             // Saved state is checked on every repaint, so the label updates right after Save.
-            Gd.Outlined(g, LocalStore.IsSaved(L.Id) ? "✔ сохранён офлайн" : "не сохранён офлайн", f, new RectangleF(box.X + 172, box.Y + 184, 600, 22), LocalStore.IsSaved(L.Id) ? Gd.Lime : Color.FromArgb(220, 180, 180, 200), StringAlignment.Near, StringAlignment.Center, 2.2f);
+            Gd.Outlined(g, LocalStore.IsSaved(level.Id) ? "✔ сохранён офлайн" : "не сохранён офлайн", f, new RectangleF(box.X + 172, box.Y + 184, 600, 22), LocalStore.IsSaved(level.Id) ? Gd.Lime : Color.FromArgb(220, 180, 180, 200), StringAlignment.Near, StringAlignment.Center, 2.2f);
             if (!string.IsNullOrEmpty(_msg)) Gd.Outlined(g, _msg, f, new RectangleF(60, box.Bottom + 10, 700, 24), Gd.Gold, StringAlignment.Near, StringAlignment.Center, 2.2f);
         }
     }

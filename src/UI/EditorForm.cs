@@ -126,7 +126,7 @@ public class EditorForm : Form
         // The canvas takes focus when the cursor enters it so it can receive wheel events.
         // KeyPreview lets the form's key handler run before the focused control's.
         _canvas.MouseEnter += (_, _) => _canvas.Focus();
-        KeyDown += Keys_;
+        KeyDown += EditorKeyDown;
         SetMode(Mode.Build);
     }
 
@@ -251,13 +251,13 @@ public class EditorForm : Form
                 break;
             }
             default:
-                foreach (var kv in ObjectCatalog.All.Values)
+                foreach (var def in ObjectCatalog.All.Values)
                 {
-                    bool show = kv.Category == cat;
+                    bool show = def.Category == cat;
                     // Portals, orbs, pads and triggers are skipped here because their own tabs
                     // list every variant.
-                    if (show && kv.Kind is ObjKind.Portal or ObjKind.Orb or ObjKind.Pad or ObjKind.Trigger) show = false;
-                    if (show) AddItem(new LevelObject { TypeId = kv.Id }, kv.Name);
+                    if (show && def.Kind is ObjKind.Portal or ObjKind.Orb or ObjKind.Pad or ObjKind.Trigger) show = false;
+                    if (show) AddItem(new LevelObject { TypeId = def.Id }, def.Name);
                 }
                 break;
         }
@@ -303,12 +303,12 @@ public class EditorForm : Form
             b.Click += (_, _) => { _said = false; act(); _canvas.Invalidate(); if (!_said) UpdateStatus(); };
             p.Controls.Add(b);
         }
-        var a1 = Color.FromArgb(150, 158, 200); var b2 = Color.FromArgb(60, 66, 110);
-        Small("", GdIcon.Back, 70, 70, 56, 56, a1, b2, () => MoveSel(-_step, 0));
-        Small("", GdIcon.Play, 198, 70, 56, 56, a1, b2, () => MoveSel(_step, 0));
+        var idle1 = Color.FromArgb(150, 158, 200); var idle2 = Color.FromArgb(60, 66, 110);
+        Small("", GdIcon.Back, 70, 70, 56, 56, idle1, idle2, () => MoveSel(-_step, 0));
+        Small("", GdIcon.Play, 198, 70, 56, 56, idle1, idle2, () => MoveSel(_step, 0));
         // Up adds +Y because world Y points up. The arrow keys follow the same rule.
-        Small("", GdIcon.Upload, 134, 12, 56, 56, a1, b2, () => MoveSel(0, _step));
-        Small("", GdIcon.Download, 134, 128, 56, 56, a1, b2, () => MoveSel(0, -_step));
+        Small("", GdIcon.Upload, 134, 12, 56, 56, idle1, idle2, () => MoveSel(0, _step));
+        Small("", GdIcon.Download, 134, 128, 56, 56, idle1, idle2, () => MoveSel(0, -_step));
         // шаг
         int sx = 272;
         foreach (var (label, val) in new (string, double)[] { ("0.5", 15), ("1", 30), ("5", 150) })
@@ -317,24 +317,24 @@ public class EditorForm : Form
             // A step button counts as active when _step matches its value within 0.01. The click
             // rebuilds the EDIT panel so the highlight follows the new step.
             bool on = Math.Abs(_step - v) < 0.01;
-            Small(label, GdIcon.None, sx, 12, 56, 46, on ? Color.FromArgb(120, 220, 255) : a1,
-                on ? Color.FromArgb(20, 110, 180) : b2, () => { _step = v; SetMode(Mode.Edit); });
+            Small(label, GdIcon.None, sx, 12, 56, 46, on ? Color.FromArgb(120, 220, 255) : idle1,
+                on ? Color.FromArgb(20, 110, 180) : idle2, () => { _step = v; SetMode(Mode.Edit); });
             sx += 62;
         }
         p.Controls.Add(new Label { Text = "шаг, клеток", Left = 272, Top = 62, Width = 180, Height = 18,
             ForeColor = Theme.Dim, BackColor = Color.Transparent });
         // повороты и зеркало
-        Small("↺", GdIcon.None, 272, 86, 56, 56, a1, b2, () => RotateSel(-90));
-        Small("↻", GdIcon.None, 334, 86, 56, 56, a1, b2, () => RotateSel(90));
-        Small("⇄", GdIcon.None, 396, 86, 56, 56, a1, b2, () => FlipSel(true));
-        Small("⇅", GdIcon.None, 458, 86, 56, 56, a1, b2, () => FlipSel(false));
+        Small("↺", GdIcon.None, 272, 86, 56, 56, idle1, idle2, () => RotateSel(-90));
+        Small("↻", GdIcon.None, 334, 86, 56, 56, idle1, idle2, () => RotateSel(90));
+        Small("⇄", GdIcon.None, 396, 86, 56, 56, idle1, idle2, () => FlipSel(true));
+        Small("⇅", GdIcon.None, 458, 86, 56, 56, idle1, idle2, () => FlipSel(false));
         // буфер и удаление
         Small("КОПИЯ", GdIcon.Copy, 540, 12, 118, 50, Color.FromArgb(200, 170, 255), Color.FromArgb(100, 60, 180), CopySel);
         Small("ВСТАВИТЬ", GdIcon.Plus, 540, 68, 118, 50, Color.FromArgb(160, 200, 255), Color.FromArgb(50, 90, 180), PasteSel);
         Small("УДАЛИТЬ", GdIcon.Trash, 540, 124, 118, 50, Color.FromArgb(240, 120, 120), Color.FromArgb(150, 40, 50), DeleteSel);
         Small("ПРАВИТЬ ОБЪЕКТ", GdIcon.Settings, 668, 12, 190, 50, Color.FromArgb(255, 200, 90), Color.FromArgb(170, 110, 10), EditObject);
         Small("ТРИГГЕР", GdIcon.Admin, 668, 68, 190, 50, Color.FromArgb(120, 190, 255), Color.FromArgb(30, 90, 190), EditTrigger);
-        Small("СНЯТЬ ВЫДЕЛЕНИЕ", GdIcon.Cross, 668, 124, 190, 50, a1, b2, () => _sel.Clear());
+        Small("СНЯТЬ ВЫДЕЛЕНИЕ", GdIcon.Cross, 668, 124, 190, 50, idle1, idle2, () => _sel.Clear());
         Small("СОХРАНИТЬ КАК КОНСТРУКЦИЮ", GdIcon.Save, 868, 124, 260, 50,
             Color.FromArgb(120, 255, 180), Color.FromArgb(20, 150, 100), SaveSelectionAsPiece);
         var swipe = new GdButton { Text = _swipe ? "СВАЙП: ВКЛ" : "СВАЙП: ВЫКЛ", Icon = GdIcon.Edit,
@@ -348,9 +348,9 @@ public class EditorForm : Form
             swipe.Invalidate();
             Status(_swipe ? "Свайп: веди мышью — выделяется всё под курсором" : "Свайп выключен: ЛКМ по пустому — рамка выделения"); };
         p.Controls.Add(swipe);
-        Small("ВЫДЕЛИТЬ ВСЁ", GdIcon.Check, 868, 12, 180, 50, a1, b2,
+        Small("ВЫДЕЛИТЬ ВСЁ", GdIcon.Check, 868, 12, 180, 50, idle1, idle2,
             () => { _sel.Clear(); for (int i = 0; i < _lv.Objects.Count; i++) _sel.Add(i); });
-        Small("ПО СЕТКЕ", GdIcon.Check, 868, 68, 180, 50, a1, b2, () =>
+        Small("ПО СЕТКЕ", GdIcon.Check, 868, 68, 180, 50, idle1, idle2, () =>
         {
             PushUndo();
             foreach (int i in _sel)
@@ -744,8 +744,8 @@ public class EditorForm : Form
             var id = GdDialog.Prompt(this, "Картинка", "Список не загрузился. Введи ID картинки с сайта:", "1");
             // Only a positive integer is accepted. Cancelling or entering anything else ends the
             // pick without changing the brush.
-            if (!int.TryParse((id ?? "").Trim(), out int mid) || mid <= 0) return;
-            _images.Add(new ImageInfo { Id = mid, Name = "Картинка " + mid });
+            if (!int.TryParse((id ?? "").Trim(), out int imageId) || imageId <= 0) return;
+            _images.Add(new ImageInfo { Id = imageId, Name = "Картинка " + imageId });
         }
         var labels = _images.Select(i => $"#{i.Id}  {i.Name}  ({i.Author})").ToArray();
         int choice = GdDialog.Choose(this, "Картинки с сайта", labels);
@@ -793,7 +793,7 @@ public class EditorForm : Form
         RebuildPreview();
     }
 
-    void Keys_(object? s, KeyEventArgs e)
+    void EditorKeyDown(object? s, KeyEventArgs e)
     {
         if (e.Control && e.KeyCode == Keys.Z) { Undo(); e.Handled = true; return; }
         if (e.Control && e.KeyCode == Keys.Y) { Redo(); e.Handled = true; return; }

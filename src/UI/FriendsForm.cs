@@ -15,8 +15,8 @@ public class FriendsForm : GdForm
 {
     private readonly ListView _friends, _requests;
     private readonly TextBox _add;
-    private List<FriendDto> _f = new();
-    private List<FriendRequestDto> _r = new();
+    private List<FriendDto> _friendList = new();
+    private List<FriendRequestDto> _requestList = new();
     private string _msg = "";
 
     public FriendsForm()
@@ -45,7 +45,7 @@ public class FriendsForm : GdForm
         Add("ПРОФИЛЬ ДРУГА", GdIcon.Profile, 24, 532, 220, 48,
             Color.FromArgb(150, 180, 230), Color.FromArgb(60, 80, 140),
             (s, e) => { if (_friends.SelectedIndices.Count > 0)
-                { using var f = new ProfileForm(_f[_friends.SelectedIndices[0]].Name); f.ShowDialog(this); } }, "");
+                { using var f = new ProfileForm(_friendList[_friends.SelectedIndices[0]].Name); f.ShowDialog(this); } }, "");
         Add("УДАЛИТЬ ИЗ ДРУЗЕЙ", GdIcon.Trash, 264, 532, 220, 48,
             Color.FromArgb(230, 110, 110), Color.FromArgb(140, 40, 50),
             async (s, e) => await Remove(), "");
@@ -85,15 +85,15 @@ public class FriendsForm : GdForm
         var fr = await ApiClient.FriendsAsync();
         var rq = await ApiClient.FriendRequestsAsync();
         // Null data leaves an empty list, so the selection indexing further down meets no null.
-        _f = fr.Data ?? new List<FriendDto>();
-        _r = rq.Data ?? new List<FriendRequestDto>();
-        // Rows are added in the same order as _f and _r, so a selected index maps directly into
-        // those lists; the two must be rebuilt together.
+        _friendList = fr.Data ?? new List<FriendDto>();
+        _requestList = rq.Data ?? new List<FriendRequestDto>();
+        // Rows are added in the same order as _friendList and _requestList, so a selected index maps
+        // directly into those lists; the two must be rebuilt together.
         _friends.Items.Clear();
-        foreach (var f in _f)
+        foreach (var f in _friendList)
             _friends.Items.Add(new ListViewItem(new[] { f.Name, f.Stars.ToString(), f.Since }));
         _requests.Items.Clear();
-        foreach (var r in _r)
+        foreach (var r in _requestList)
         {
             // A request is incoming when its recipient matches the local user name ignoring case;
             // any other request is shown as outgoing, addressed to r.To.
@@ -108,7 +108,7 @@ public class FriendsForm : GdForm
         // either list came from cache.
         _msg = msg ?? (fr.FromCache || rq.FromCache
             ? "Офлайн: показаны последние данные"
-            : $"друзей: {_f.Count}, запросов: {_r.Count}");
+            : $"друзей: {_friendList.Count}, запросов: {_requestList.Count}");
         Content.Invalidate();
     }
 
@@ -127,7 +127,7 @@ public class FriendsForm : GdForm
     private async Task Answer(bool accept)
     {
         if (_requests.SelectedIndices.Count == 0) return;
-        var r = _r[_requests.SelectedIndices[0]];
+        var r = _requestList[_requests.SelectedIndices[0]];
         // Only incoming requests can be answered; the reply goes to the sender, r.From.
         if (!string.Equals(r.To, AppConfig.Settings.UserName, StringComparison.OrdinalIgnoreCase))
         { _msg = "Это твой исходящий запрос"; Content.Invalidate(); return; }
@@ -140,7 +140,7 @@ public class FriendsForm : GdForm
     private async Task Remove()
     {
         if (_friends.SelectedIndices.Count == 0) return;
-        string n = _f[_friends.SelectedIndices[0]].Name;
+        string n = _friendList[_friends.SelectedIndices[0]].Name;
         // Removal asks for confirmation first; the name is read before the dialog so it matches
         // the row that was selected.
         if (!GdDialog.Confirm(this, "Друзья", "Удалить " + n + " из друзей?")) return;

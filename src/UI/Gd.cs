@@ -150,16 +150,16 @@ public static class Gd
         if (r.Width <= 0 || r.Height <= 0) return;
         // Scale factor relative to a 620 px tall area, clamped to 0.65..1.9. For example, 400 px
         // gives 0.645, which is raised to 0.65.
-        float movable = Math.Clamp(r.Height / 620f, 0.65f, 1.9f);
+        float scale = Math.Clamp(r.Height / 620f, 0.65f, 1.9f);
         // The background scrolls at 42 units per time unit and bobs vertically by up to 10 on a
         // slow sine wave.
-        GdBackdrop.DrawBackground(g, r, bgId, bg, t * 42, Math.Sin(t * 0.25) * 10, movable);
+        GdBackdrop.DrawBackground(g, r, bgId, bg, t * 42, Math.Sin(t * 0.25) * 10, scale);
         // The ground strip is 15.5% of the height but never under 56 px. For example, 300 px tall
         // gives 46.5, which is raised to 56.
         float h = Math.Max(r.Height * 0.155f, 56f);
         // The ground scrolls at 170 per time unit, about four times the background speed, which
         // gives parallax.
-        GdBackdrop.DrawGround(g, new RectangleF(r.X, r.Bottom - h, r.Width, h), groundId, ground, Color.White, t * 170, movable, false);
+        GdBackdrop.DrawGround(g, new RectangleF(r.X, r.Bottom - h, r.Width, h), groundId, ground, Color.White, t * 170, scale, false);
     }
 
     public static void Icon(Graphics g, GdIcon ic, RectangleF r, Color col)
@@ -189,7 +189,7 @@ public static class Gd
                 break;
             case GdIcon.Profile:
                 g.FillEllipse(brush, cx - s * 0.18f, cy - s * 0.32f, s * 0.36f, s * 0.36f);
-                g.FillPie(brush, cx - s * 0.32f, cy + s * 0f, s * 0.64f, s * 0.6f, 180, 180);
+                g.FillPie(brush, cx - s * 0.32f, cy, s * 0.64f, s * 0.6f, 180, 180);
                 break;
             case GdIcon.Friends:
                 g.FillEllipse(brush, cx - s * 0.34f, cy - s * 0.28f, s * 0.3f, s * 0.3f);
@@ -352,8 +352,8 @@ public static class Gd
             g.FillEllipse(eye, cx + s * 0.11f, eyeY - s * 0.05f, s * 0.11f, s * 0.13f);
             // The mouth depends on enum order. Values up to Easy smile, values up to Insane get a
             // flat line, and anything later frowns.
-            if ((int)d <= (int)Difficulty.Easy) g.DrawArc(mouth, cx - s * 0.2f, cy + s * 0f, s * 0.4f, s * 0.26f, 0, 180);
-            else if ((int)d <= (int)Difficulty.Insane) g.DrawLine(mouth, cx - s * 0.18f, cy + s * 0.18f, cx + s * 0.18f, cy + s * 0.18f);
+            if (d <= Difficulty.Easy) g.DrawArc(mouth, cx - s * 0.2f, cy, s * 0.4f, s * 0.26f, 0, 180);
+            else if (d <= Difficulty.Insane) g.DrawLine(mouth, cx - s * 0.18f, cy + s * 0.18f, cx + s * 0.18f, cy + s * 0.18f);
             else g.DrawArc(mouth, cx - s * 0.2f, cy + s * 0.12f, s * 0.4f, s * 0.26f, 180, 180);
         }
     }

@@ -70,7 +70,7 @@ public class LevelListForm : GdForm
 
     private void Button(int x, ref int y, string t, GdIcon ic, Color c1, Color c2, EventHandler h)
     {
-        var b = Add(t, ic, x, y, 260, 52, c1, c2, h);
+        Add(t, ic, x, y, 260, 52, c1, c2, h);
         y += 58;
     }
 

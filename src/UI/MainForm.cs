@@ -32,12 +32,12 @@ public class MainForm : GdForm
         MinimumSize = new Size(1000, 640);
         StartPosition = FormStartPosition.CenterScreen;
         BuildUi();
-        Resize += (_, _) => Layout2();
+        Resize += (_, _) => ArrangeButtons();
         // Startup runs on Shown, not in the constructor, so the window is already visible while
         // the soundtrack and levels are prepared.
-        // Layout2 runs again once the window is shown: before that every button reports Visible as
+        // ArrangeButtons runs again once the window is shown: before that every button reports Visible as
         // false, so the bottom row would be stacked in one slot.
-        Shown += async (_, _) => { Layout2(); await StartupAsync(); };
+        Shown += async (_, _) => { ArrangeButtons(); await StartupAsync(); };
         _poll.Tick += async (_, _) => { await RefreshAccountAsync(); await ShowNewsAsync(); };
         _poll.Start();
         // Sound resources are released only when the main window closes, because the main window
@@ -76,14 +76,14 @@ public class MainForm : GdForm
         // The admin button is created for everyone but shown only to admin users; Open() checks
         // again after each dialog, because logging in can change this.
         _bAdmin.Visible = AppConfig.IsAdminUser;
-        Layout2();
+        ArrangeButtons();
     }
 
     /// <summary>
     /// Called from BuildUi before every field is set, and on every resize, which is why the null
     /// checks are needed.
     /// </summary>
-    private void Layout2()
+    private void ArrangeButtons()
     {
         int cx = ClientSize.Width / 2;
         int cy = ClientSize.Height / 2 + 10;
@@ -167,7 +167,7 @@ public class MainForm : GdForm
         Sfx.Play("click");
         using (f) f.ShowDialog(this);
         _bAdmin.Visible = AppConfig.IsAdminUser;
-        Layout2();
+        ArrangeButtons();
         Content.Invalidate();
     }
 

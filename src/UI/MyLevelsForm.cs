@@ -29,12 +29,12 @@ public class MyLevelsForm : GdForm
         // With w = 230 and gap = 16 the row is 968 px wide, so left = 530 - 484 = 46.
         int left = ClientSize.Width / 2 - (w * 4 + gap * 3) / 2;   // центрирование
         Add("СОЗДАТЬ УРОВЕНЬ", GdIcon.Plus, left, y, w, 58, Color.FromArgb(120, 255, 170), Color.FromArgb(20, 150, 100), (s, e) => Create());
-        Add("РЕДАКТИРОВАТЬ", GdIcon.Edit, left + (w + gap) * 1, y, w, 58, Color.FromArgb(255, 180, 70), Color.FromArgb(175, 95, 10), (s, e) => Edit());
+        Add("РЕДАКТИРОВАТЬ", GdIcon.Edit, left + w + gap, y, w, 58, Color.FromArgb(255, 180, 70), Color.FromArgb(175, 95, 10), (s, e) => Edit());
         Add("ИГРАТЬ", GdIcon.Play, left + (w + gap) * 2, y, w, 58, Color.FromArgb(120, 220, 255), Color.FromArgb(20, 110, 180), (s, e) => Play(false));
         Add("ТРЕНИРОВКА", GdIcon.Check, left + (w + gap) * 3, y, w, 58, Color.FromArgb(160, 190, 255), Color.FromArgb(60, 80, 170), (s, e) => Play(true));
         y += 68;
         Add("НАСТРОЙКИ УРОВНЯ", GdIcon.Settings, left, y, w, 54, Color.FromArgb(170, 175, 210), Color.FromArgb(70, 76, 125), (s, e) => Settings());
-        Add("КОПИЯ", GdIcon.Copy, left + (w + gap) * 1, y, w, 54, Color.FromArgb(200, 170, 255), Color.FromArgb(100, 60, 180), (s, e) => Copy());
+        Add("КОПИЯ", GdIcon.Copy, left + w + gap, y, w, 54, Color.FromArgb(200, 170, 255), Color.FromArgb(100, 60, 180), (s, e) => Copy());
         Add("ОПУБЛИКОВАТЬ", GdIcon.Upload, left + (w + gap) * 2, y, w, 54, Color.FromArgb(255, 210, 90), Color.FromArgb(170, 120, 10), async (s, e) => await Upload());
         Add("УДАЛИТЬ", GdIcon.Trash, left + (w + gap) * 3, y, w, 54, Color.FromArgb(240, 120, 120), Color.FromArgb(150, 40, 50), (s, e) => Delete());
 
@@ -107,8 +107,8 @@ public class MyLevelsForm : GdForm
         MusicPlayer.Stop();
         // The game gets a deep clone, so anything the game session changes stays off the stored
         // level; only progress is read back after Reload.
-        using var g = new GameForm(lv.DeepClone(), practice, false);
-        g.ShowDialog(this);
+        using var game = new GameForm(lv.DeepClone(), practice, false);
+        game.ShowDialog(this);
         Reload();
     }
 

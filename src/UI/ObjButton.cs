@@ -65,11 +65,11 @@ namespace GEO_DASH.UI
             if (piece == null || piece.Objects.Count == 0) return;
             // Start at the extreme opposite values so the first object's bounds always replace
             // them.
-            double mnx = double.MaxValue, mny = double.MaxValue, mxx = double.MinValue, mxy = double.MinValue;
-            foreach (var o in piece.Objects) { var b = ObjectCatalog.Bounds(o); mnx = Math.Min(mnx, b.X); mny = Math.Min(mny, b.Y); mxx = Math.Max(mxx, b.X + b.Width); mxy = Math.Max(mxy, b.Y + b.Height); }
+            double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
+            foreach (var o in piece.Objects) { var b = ObjectCatalog.Bounds(o); minX = Math.Min(minX, b.X); minY = Math.Min(minY, b.Y); maxX = Math.Max(maxX, b.X + b.Width); maxY = Math.Max(maxY, b.Y + b.Height); }
             // Clamped to 1 so a piece whose bounds have zero width or height does not divide by
             // zero in the scale below.
-            double w = Math.Max(1, mxx - mnx), h = Math.Max(1, mxy - mny);
+            double w = Math.Max(1, maxX - minX), h = Math.Max(1, maxY - minY);
             // One uniform scale for both axes keeps the piece's proportions. Example: bounds
             // 120x30 in a 34x32 area gives s = min(34/120, 32/30) = 0.283, so the piece draws
             // about 34x8.5.
@@ -80,9 +80,9 @@ namespace GEO_DASH.UI
             {
                 var b = ObjectCatalog.Bounds(o);
                 // Y is flipped: a part's top edge (b.Y + b.Height) is measured down from the
-                // highest top mxy, so larger Y draws higher on screen. Each side is kept at least
+                // highest top maxY, so larger Y draws higher on screen. Each side is kept at least
                 // 2 px so thin parts stay visible after scaling.
-                var rr = new RectangleF(ox + (float)((b.X - mnx) * s), oy + (float)((mxy - (b.Y + b.Height)) * s), Math.Max(2, (float)(b.Width * s)), Math.Max(2, (float)(b.Height * s)));
+                var rr = new RectangleF(ox + (float)((b.X - minX) * s), oy + (float)((maxY - (b.Y + b.Height)) * s), Math.Max(2, (float)(b.Width * s)), Math.Max(2, (float)(b.Height * s)));
                 DrawObject(g, rr, o);
             }
         }

@@ -7,7 +7,7 @@ public class ObjectEditForm : Form
 {
     private readonly Panel _p;
     private readonly TextBox _groups, _text;
-    private NumericUpDown _rot, _sx, _sy, _z, _alpha, _c1, _c2, _tpY, _imageId;
+    private NumericUpDown _rot, _sx, _sy, _zOrder, _alpha, _colorChannel, _detailChannel, _tpY, _imageId;
     private readonly ComboBox _portal, _orb, _pad;
     private readonly LevelObject _src;
 
@@ -66,12 +66,12 @@ public class ObjectEditForm : Form
         _sx = Num(-10, 10, src.ScaleX, 2, 140, 16);
         _sy = Num(-10, 10, src.ScaleY, 2, 140, 168);
         L("Канал цвета / деталей");
-        _c1 = Num(1, 999, (double)src.BaseColorChannel, 0, 140, 16);
-        _c2 = Num(1, 999, (double)src.DetailColorChannel, 0, 140, 168);
+        _colorChannel = Num(1, 999, src.BaseColorChannel, 0, 140, 16);
+        _detailChannel = Num(1, 999, src.DetailColorChannel, 0, 140, 168);
         L("Прозрачность (0..1)");
         _alpha = Num(0, 1, src.Opacity, 2, 470, 16);
         L("Слой (Z)");
-        _z = Num(-20, 20, (double)src.ZOrder, 0, 470, 16);
+        _zOrder = Num(-20, 20, src.ZOrder, 0, 470, 16);
 
         if (def.Kind == ObjKind.Portal) { L("Вид портала"); _portal = Cb(Enum.GetNames<PortalKind>(), (int)src.Portal); }
         if (def.Kind == ObjKind.Orb) { L("Вид орба"); _orb = Cb(Enum.GetNames<OrbKind>(), (int)src.Orb); }
@@ -88,10 +88,10 @@ public class ObjectEditForm : Form
         o.Rotation = (double)_rot.Value;
         o.ScaleX = (double)_sx.Value == 0 ? 1 : (double)_sx.Value;
         o.ScaleY = (double)_sy.Value == 0 ? 1 : (double)_sy.Value;
-        o.BaseColorChannel = (int)_c1.Value;
-        o.DetailColorChannel = (int)_c2.Value;
+        o.BaseColorChannel = (int)_colorChannel.Value;
+        o.DetailColorChannel = (int)_detailChannel.Value;
         o.Opacity = (double)_alpha.Value;
-        o.ZOrder = (int)_z.Value;
+        o.ZOrder = (int)_zOrder.Value;
         if (_portal != null) o.Portal = (PortalKind)_portal.SelectedIndex;
         if (_orb != null) o.Orb = (OrbKind)_orb.SelectedIndex;
         if (_pad != null) o.Pad = (PadKind)_pad.SelectedIndex;

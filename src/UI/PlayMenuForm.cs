@@ -20,15 +20,15 @@ namespace GEO_DASH.UI
             _bPlay = Add("ИГРАТЬ", GdIcon.Play, 0, 0, 240, 68, Color.FromArgb(120, 255, 170), Color.FromArgb(20, 150, 100), (_, _) => Play(false));
             _bPractice = Add("ТРЕНИРОВКА", GdIcon.Check, 0, 0, 240, 56, Color.FromArgb(120, 190, 255), Color.FromArgb(30, 90, 190), (_, _) => Play(true));
             _bBack = Add("НАЗАД", GdIcon.Back, 20, 20, 150, 50, Color.FromArgb(160, 160, 190), Color.FromArgb(70, 70, 110), (_, _) => Close());
-            Resize += (_, _) => Layout2(); Layout2();
+            Resize += (_, _) => ArrangeButtons(); ArrangeButtons();
             // The preview starts on Shown rather than in the constructor, so music begins only
             // once the window is visible.
             Shown += (_, _) => PlayPreview();
         }
 
-        private void Layout2()
+        private void ArrangeButtons()
         {
-            // Layout2 runs from the Resize handler, which can fire while the base constructor sets
+            // ArrangeButtons runs from the Resize handler, which can fire while the base constructor sets
             // ClientSize, before the buttons exist; this guard skips that early call.
             if (_bPlay == null) return;
             int cx = ClientSize.Width / 2;

@@ -23,7 +23,7 @@ namespace GEO_DASH.UI
             Host(_list);
 
             int rx = 648, ry = 330;
-            void Add2(string t, GdIcon ic, Color c1, Color c2, EventHandler h)
+            void AddInColumn(string t, GdIcon ic, Color c1, Color c2, EventHandler h)
             {
                 Add(t, ic, rx, ry, 264, 50, c1, c2, h);
                 // Each added button moves the next one down by 56 pixels, a 50-pixel button plus a
@@ -34,11 +34,11 @@ namespace GEO_DASH.UI
             // The player's own profile, or an empty name, offers login; any other user offers a
             // friend request instead.
             if (string.IsNullOrEmpty(_user) || _user == AppConfig.Settings.UserName)
-                Add2("ВОЙТИ / СМЕНИТЬ АККАУНТ", GdIcon.Profile, Color.FromArgb(120, 190, 255), Color.FromArgb(30, 90, 190), async (_, _) => { using (var f = new LoginForm()) f.ShowDialog(this); _user = AppConfig.Settings.UserName; await Reload(); });
+                AddInColumn("ВОЙТИ / СМЕНИТЬ АККАУНТ", GdIcon.Profile, Color.FromArgb(120, 190, 255), Color.FromArgb(30, 90, 190), async (_, _) => { using (var f = new LoginForm()) f.ShowDialog(this); _user = AppConfig.Settings.UserName; await Reload(); });
             else
-                Add2("ДОБАВИТЬ В ДРУЗЬЯ", GdIcon.Friends, Color.FromArgb(255, 150, 200), Color.FromArgb(160, 50, 110), async (_, _) => { var r = await ApiClient.FriendRequestAsync(_user); _msg = r.Ok ? "Запрос отправлен" : r.Error; Content.Invalidate(); });
-            Add2("ОБНОВИТЬ", GdIcon.Refresh, Color.FromArgb(160, 170, 210), Color.FromArgb(70, 80, 130), async (_, _) => await Reload());
-            Add2("НАЗАД", GdIcon.Back, Color.FromArgb(160, 160, 190), Color.FromArgb(70, 70, 110), (_, _) => Close());
+                AddInColumn("ДОБАВИТЬ В ДРУЗЬЯ", GdIcon.Friends, Color.FromArgb(255, 150, 200), Color.FromArgb(160, 50, 110), async (_, _) => { var r = await ApiClient.FriendRequestAsync(_user); _msg = r.Ok ? "Запрос отправлен" : r.Error; Content.Invalidate(); });
+            AddInColumn("ОБНОВИТЬ", GdIcon.Refresh, Color.FromArgb(160, 170, 210), Color.FromArgb(70, 80, 130), async (_, _) => await Reload());
+            AddInColumn("НАЗАД", GdIcon.Back, Color.FromArgb(160, 160, 190), Color.FromArgb(70, 70, 110), (_, _) => Close());
 
             Load += async (_, _) => await Reload();
         }

@@ -252,12 +252,12 @@ public class SearchForm : GdForm
             }
         }
 
-        var reply2 = await ApiClient.LevelsAsync(q, sort, diff);
-        _levels = reply2.Data ?? new List<LevelDto>();
+        var found = await ApiClient.LevelsAsync(q, sort, diff);
+        _levels = found.Data ?? new List<LevelDto>();
         FillLevels();
-        _msg = reply2.Ok
-            ? (reply2.FromCache ? "офлайн: показан кэш" : $"найдено уровней: {_levels.Count}")
-            : reply2.Error;
+        _msg = found.Ok
+            ? (found.FromCache ? "офлайн: показан кэш" : $"найдено уровней: {_levels.Count}")
+            : found.Error;
         Content.Invalidate();
     }
 

@@ -28,11 +28,11 @@ public class SettingsForm : GdForm
 
         var s = AppConfig.Settings;
 
-        _host = Vl(110, s.ServerHost);
-        _port = Vl(150, s.ServerPort.ToString(), 120);
-        _site = Vl(190, s.SiteUrl, 380);
-        _music = Tr(230, s.MusicVolume);
-        _sfx = Tr(286, s.SfxVolume);
+        _host = TextField(110, s.ServerHost);
+        _port = TextField(150, s.ServerPort.ToString(), 120);
+        _site = TextField(190, s.SiteUrl, 380);
+        _music = Slider(230, s.MusicVolume);
+        _sfx = Slider(286, s.SfxVolume);
         _fpsCap = new ComboBox
         {
             Left = 280,
@@ -51,11 +51,11 @@ public class SettingsForm : GdForm
         }
 
         Host(_fpsCap);
-        _fps = Ck(380, "показывать FPS", s.ShowFps);
-        _hit = Ck(408, "показывать хитбоксы", s.ShowHitboxes);
-        _auto = Ck(436, "автообновление игры с GitHub", s.AutoUpdate);
-        _offline = Ck(464, "автоматически качать офлайн-уровни и музыку в assets", s.OfflineAutoDownload);
-        _full = Ck(492, "запускать игру в полноэкранном режиме", s.Fullscreen);
+        _fps = Toggle(380, "показывать FPS", s.ShowFps);
+        _hit = Toggle(408, "показывать хитбоксы", s.ShowHitboxes);
+        _auto = Toggle(436, "автообновление игры с GitHub", s.AutoUpdate);
+        _offline = Toggle(464, "автоматически качать офлайн-уровни и музыку в assets", s.OfflineAutoDownload);
+        _full = Toggle(492, "запускать игру в полноэкранном режиме", s.Fullscreen);
 
         Add("СОХРАНИТЬ", GdIcon.Save, 280, 530, 200, 50, Color.FromArgb(120, 255, 170), Color.FromArgb(20, 150, 100),
             (_, _) => Save());
@@ -66,7 +66,7 @@ public class SettingsForm : GdForm
 
         return;
 
-        CheckBox Ck(int y, string t, bool v)
+        CheckBox Toggle(int y, string t, bool v)
         {
             var c = new CheckBox
             {
@@ -84,7 +84,7 @@ public class SettingsForm : GdForm
             return c;
         }
 
-        TrackBar Tr(int y, double v)
+        TrackBar Slider(int y, double v)
         {
             var t = new TrackBar
             {
@@ -175,7 +175,7 @@ public class SettingsForm : GdForm
         }
     }
 
-    private TextBox Vl(int y, string val, int w = 240)
+    private TextBox TextField(int y, string val, int w = 240)
     {
         var t = new TextBox
         {

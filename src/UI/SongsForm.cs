@@ -45,26 +45,26 @@ public class SongsForm : GdForm
 
         // Buttons share the row at y=520. Each one starts its width plus a 12 px gap after the
         // previous: 30, 212, 344, 546, 708. The last ends at 858, inside the 960 px width.
-        int wf = 520, gx = 30;
-        const int bw = 170, bg = 12;
+        int rowY = 520, x = 30;
+        const int bw = 170, gap = 12;
 
-        Add("ПРОСЛУШАТЬ", GdIcon.Play, gx, wf, bw, 52, Color.FromArgb(120, 255, 170), Color.FromArgb(20, 150, 100),
+        Add("ПРОСЛУШАТЬ", GdIcon.Play, x, rowY, bw, 52, Color.FromArgb(120, 255, 170), Color.FromArgb(20, 150, 100),
             async (_, _) => await Play());
-        gx += bw + bg;
+        x += bw + gap;
 
-        Add("СТОП", GdIcon.Cross, gx, wf, 120, 52, Color.FromArgb(180, 150, 210), Color.FromArgb(90, 60, 145),
+        Add("СТОП", GdIcon.Cross, x, rowY, 120, 52, Color.FromArgb(180, 150, 210), Color.FromArgb(90, 60, 145),
             (_, _) => MusicPlayer.Stop());
-        gx += 120 + bg;
+        x += 120 + gap;
 
-        Add("СКАЧАТЬ ПО ID", GdIcon.Download, gx, wf, bw + 20, 52, Color.FromArgb(120, 200, 255), Color.FromArgb(25, 95, 185),
+        Add("СКАЧАТЬ ПО ID", GdIcon.Download, x, rowY, bw + 20, 52, Color.FromArgb(120, 200, 255), Color.FromArgb(25, 95, 185),
             async (_, _) => await DownloadNew());
-        gx += bw + 20 + bg;
+        x += bw + 20 + gap;
 
-        Add("УДАЛИТЬ", GdIcon.Trash, gx, wf, bw - 20, 52, Color.FromArgb(240, 120, 120), Color.FromArgb(150, 40, 50),
+        Add("УДАЛИТЬ", GdIcon.Trash, x, rowY, bw - 20, 52, Color.FromArgb(240, 120, 120), Color.FromArgb(150, 40, 50),
             (_, _) => Remove());
-        gx += bw - 20 + bg;
+        x += bw - 20 + gap;
 
-        Add("ОБНОВИТЬ", GdIcon.Refresh, gx, wf, bw - 20, 52, Color.FromArgb(150, 170, 220), Color.FromArgb(60, 70, 140),
+        Add("ОБНОВИТЬ", GdIcon.Refresh, x, rowY, bw - 20, 52, Color.FromArgb(150, 170, 220), Color.FromArgb(60, 70, 140),
             (_, _) => Reload());
 
         Add("НАЗАД", GdIcon.Back, 30, ClientSize.Height - 70, 160, 50, Color.FromArgb(170, 170, 200), Color.FromArgb(70, 70, 110),

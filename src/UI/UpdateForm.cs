@@ -49,9 +49,9 @@ public class UpdateForm : GdForm
         Status("Скачиваю обновление с GitHub…");
         // Progress callbacks are posted back to the UI thread that created them, so redraws here
         // do not cross threads.
-        var pp = new Progress<string>(s => Status(s));
-        var bp = new Progress<double>(v => { _bar = v; Content.Invalidate(); });
-        bool ok = await Updater.DownloadAndApplyAsync(_info, pp, bp);
+        var textProgress = new Progress<string>(s => Status(s));
+        var barProgress = new Progress<double>(v => { _bar = v; Content.Invalidate(); });
+        bool ok = await Updater.DownloadAndApplyAsync(_info, textProgress, barProgress);
         // The bar stays full even after a failure, so it remains drawn once _busy is cleared.
         _bar = 1;
         if (ok)
@@ -105,15 +105,15 @@ public class UpdateForm : GdForm
         }
         if (_busy || _bar > 0)
         {
-            var br = new RectangleF(card.X + 20, card.Bottom - 28, card.Width - 40, 18);
-            using (var bg = new SolidBrush(Color.FromArgb(150, 10, 8, 26))) g.FillRectangle(bg, br);
-            using (var fill = new LinearGradientBrush(br, Gd.Neon, Gd.Lime, LinearGradientMode.Horizontal))
-                g.FillRectangle(fill, new RectangleF(br.X, br.Y, (float)(br.Width * _bar), br.Height));
-            using (var pen = new Pen(Gd.Ink, 2.5f)) g.DrawRectangle(pen, br.X, br.Y, br.Width, br.Height);
+            var track = new RectangleF(card.X + 20, card.Bottom - 28, card.Width - 40, 18);
+            using (var bg = new SolidBrush(Color.FromArgb(150, 10, 8, 26))) g.FillRectangle(bg, track);
+            using (var fill = new LinearGradientBrush(track, Gd.Neon, Gd.Lime, LinearGradientMode.Horizontal))
+                g.FillRectangle(fill, new RectangleF(track.X, track.Y, (float)(track.Width * _bar), track.Height));
+            using (var pen = new Pen(Gd.Ink, 2.5f)) g.DrawRectangle(pen, track.X, track.Y, track.Width, track.Height);
         }
         if (!string.IsNullOrEmpty(_status))
-            using (var sf2 = Gd.Bold(10))
-                Gd.Outlined(g, _status, sf2, new RectangleF(40, 336, ClientSize.Width - 80, 22),
+            using (var font = Gd.Bold(10))
+                Gd.Outlined(g, _status, font, new RectangleF(40, 336, ClientSize.Width - 80, 22),
                     Gd.Gold, StringAlignment.Near, StringAlignment.Center, 2.2f);
     }
 }

@@ -17,7 +17,7 @@ public class GdButton : Control
     /// <summary> Подпись крупными буквами под иконкой (когда Text пуст). Иконка сдвигается вверх. </summary>
     public string Caption = "";
 
-    private readonly System.Windows.Forms.Timer _t = new() { Interval = 16 };
+    private readonly System.Windows.Forms.Timer _hoverTimer = new() { Interval = 16 };
     private bool _hover, _down;
     private float _anim;
 
@@ -27,7 +27,7 @@ public class GdButton : Control
         BackColor = Color.Transparent;
         Cursor = Cursors.Hand;
         Size = new Size(200, 52);
-        _t.Tick += (_, _) =>
+        _hoverTimer.Tick += (_, _) =>
         {
             float target = _hover ? 1f : 0f;
             // Eases a fraction of 0.3 of the remaining gap on each 16 ms tick, so the hover scale
@@ -37,13 +37,13 @@ public class GdButton : Control
             // Snaps to the target once within 0.01 and stops the timer, so an idle button costs no
             // repaints; without the snap the easing would never reach the target exactly and the
             // timer would run forever.
-            if (Math.Abs(target - _anim) < 0.01f) { _anim = target; _t.Stop(); }
+            if (Math.Abs(target - _anim) < 0.01f) { _anim = target; _hoverTimer.Stop(); }
             Invalidate();
         };
-        MouseEnter += (_, _) => { _hover = true; _t.Start(); };
-        MouseLeave += (_, _) => { _hover = false; _down = false; _t.Start(); };
-        MouseDown += (_, _) => { _down = true; _t.Start(); };
-        MouseUp += (_, _) => { _down = false; _t.Start(); };
+        MouseEnter += (_, _) => { _hover = true; _hoverTimer.Start(); };
+        MouseLeave += (_, _) => { _hover = false; _down = false; _hoverTimer.Start(); };
+        MouseDown += (_, _) => { _down = true; _hoverTimer.Start(); };
+        MouseUp += (_, _) => { _down = false; _hoverTimer.Start(); };
     }
 
     protected override void OnPaint(PaintEventArgs e)
@@ -74,12 +74,12 @@ public class GdButton : Control
         {
             // The icon size depends on the layout: 50% of the height with a caption, 62% for an
             // icon alone, 56% beside text, and never wider than 60% of the plate.
-            float is_ = Math.Min(r.Height * (noText ? (capped ? 0.5f : 0.62f) : 0.56f), r.Width * 0.6f);
+            float iconSize = Math.Min(r.Height * (noText ? (capped ? 0.5f : 0.62f) : 0.56f), r.Width * 0.6f);
             // With a caption the icon is top-anchored at 8% of the height to leave room below;
             // alone it is centred vertically.
             var ir = noText
-                ? new RectangleF(r.X + r.Width / 2 - is_ / 2, r.Y + r.Height * (capped ? 0.08f : 0.5f) - (capped ? 0 : is_ / 2), is_, is_)
-                : new RectangleF(r.X + 12, r.Y + r.Height / 2 - is_ / 2, is_, is_);
+                ? new RectangleF(r.X + r.Width / 2 - iconSize / 2, r.Y + r.Height * (capped ? 0.08f : 0.5f) - (capped ? 0 : iconSize / 2), iconSize, iconSize)
+                : new RectangleF(r.X + 12, r.Y + r.Height / 2 - iconSize / 2, iconSize, iconSize);
             Gd.Icon(g, Icon, ir, Gd.Paper);
         }
         if (capped)
@@ -104,7 +104,7 @@ public class GdButton : Control
         {
             // This offset repeats the icon size formula for the text layout, 0.62 of the height
             // capped at 0.6 of the width, plus a 14 px gap, so text starts just past the icon; it
-            // must change together with line 65.
+            // must change together with the icon size above.
             float textX = Icon == GdIcon.None ? r.X : r.X + Math.Min(r.Height * 0.62f, r.Width * 0.6f) + 14;
             // With a subtitle the title is nudged up by 8% of the height to make room for the
             // subtitle line at 52%.
@@ -278,8 +278,8 @@ public static class LevelThumb
         var s = lv.Settings;
         var bg = Color.FromArgb(s.BgColor);
         var ground = Color.FromArgb(s.GroundColor);
-        // The caller's clip is saved and restored at line 246 so the rounded clip doesn't leak
-        // into the rest of the card painting.
+        // The caller's clip is saved and restored after the objects so the rounded clip doesn't
+        // leak into the rest of the card painting.
         using var prev = g.Clip;
         using var clip = Gd.Round(r, 10);
         g.SetClip(clip, CombineMode.Intersect);

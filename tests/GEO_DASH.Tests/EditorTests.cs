@@ -17,7 +17,7 @@ public class EditorTests
 
     static LevelData Level(EditorForm f) => TestEnv.Field<LevelData>(f, "_lv");
 
-    static void Key(EditorForm f, Keys k) => Call(f, "Keys_", f, new KeyEventArgs(k));
+    static void Key(EditorForm f, Keys k) => Call(f, "EditorKeyDown", f, new KeyEventArgs(k));
 
     [Fact]
     public void EachUndoTakesBackOneEditAndRedoBringsThemBack()
@@ -73,7 +73,7 @@ public class EditorTests
         using (var o = new ObjectEditForm(new LevelObject { TypeId = 1 }))
         {
             Assert.Equal(TestEnv.Field<NumericUpDown>(o, "_sx").Top, TestEnv.Field<NumericUpDown>(o, "_sy").Top);
-            Assert.Equal(TestEnv.Field<NumericUpDown>(o, "_c1").Top, TestEnv.Field<NumericUpDown>(o, "_c2").Top);
+            Assert.Equal(TestEnv.Field<NumericUpDown>(o, "_colorChannel").Top, TestEnv.Field<NumericUpDown>(o, "_detailChannel").Top);
         }
         // The Spawn section's multi-trigger box is the one that is saved.
         using var t = new TriggerEditForm(new TriggerData { Type = TriggerType.Spawn });
