@@ -285,11 +285,7 @@ public class GameWorld
     public RectangleF ObjHit(int i)
     {
         var o = Level.Objects[i]; var s = St[i];
-        var d = ObjectCatalog.Get(o.TypeId);
-        double sx = o.ScaleX * s.SX, sy = o.ScaleY * s.SY;
-        // A negative scale mirrors the box inside the drawn bounds, as ObjectCatalog.Hitbox does.
-        double x = o.X + s.Dx + d.Hx * sx + Math.Min(0, d.Hw * sx), y = o.Y + s.Dy + d.Hy * sy + Math.Min(0, d.Hh * sy);
-        return new RectangleF((float)x, (float)y, (float)(d.Hw * Math.Abs(sx)), (float)(d.Hh * Math.Abs(sy)));
+        return ObjectCatalog.Hitbox(o, o.ScaleX * s.SX, o.ScaleY * s.SY, s.Dx, s.Dy);
     }
 
     /// <summary>

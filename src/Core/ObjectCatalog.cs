@@ -100,17 +100,20 @@ public static class ObjectCatalog
         return list;
     }
 
-    public static RectangleF Hitbox(LevelObject o)
+    public static RectangleF Hitbox(LevelObject o) => Hitbox(o, o.ScaleX, o.ScaleY, 0, 0);
+
+    /// <summary>The hitbox at scale (sx, sy), moved by (dx, dy); GameWorld passes the runtime ones.</summary>
+    public static RectangleF Hitbox(LevelObject o, double sx, double sy, double dx, double dy)
     {
         var d = Get(o.TypeId);
         // Size uses the absolute scale so a negative scale does not give a negative width or
         // height.
-        float w = (float)(d.Hw * Math.Abs(o.ScaleX));
-        float h = (float)(d.Hh * Math.Abs(o.ScaleY));
+        float w = (float)(d.Hw * Math.Abs(sx));
+        float h = (float)(d.Hh * Math.Abs(sy));
         // A negative scale mirrors the box inside the drawn bounds, which then end at X: with
         // ScaleX = -1 a spike's box is X - 19 .. X - 11 inside X - 30 .. X.
-        float x = (float)(o.X + d.Hx * o.ScaleX + Math.Min(0, d.Hw * o.ScaleX));
-        float y = (float)(o.Y + d.Hy * o.ScaleY + Math.Min(0, d.Hh * o.ScaleY));
+        float x = (float)(o.X + dx + d.Hx * sx + Math.Min(0, d.Hw * sx));
+        float y = (float)(o.Y + dy + d.Hy * sy + Math.Min(0, d.Hh * sy));
         return new RectangleF(x, y, w, h);
     }
 
