@@ -70,24 +70,24 @@ public class EditorForm : Form
 
         // кнопки в top
         int x = 8;
-        GdButton Tb(string text, GdIcon ic, int w, Color c1, Color c2, EventHandler h)
+        GdButton ToolButton(string text, GdIcon ic, int w, Color c1, Color c2, EventHandler h)
         {
             var b = new GdButton { Text = text, Icon = ic, Left = x, Top = 4, Width = w, Height = 44,
                 Color1 = c1, Color2 = c2, FontSize = 9.5f };
             b.Click += h; top.Controls.Add(b); x += w + 6; return b;
         }
-        Tb("ВЫХОД", GdIcon.Back, 110, Color.FromArgb(160, 160, 190), Color.FromArgb(70, 70, 110), (_, _) => { Save(); Close(); });
-        Tb("СОХР.", GdIcon.Save, 100, Color.FromArgb(120, 255, 170), Color.FromArgb(20, 150, 100), (_, _) => { Save(); Status("Сохранено"); });
-        Tb("ОТМЕНА", GdIcon.Back, 110, Color.FromArgb(170, 175, 210), Color.FromArgb(70, 76, 125), (_, _) => Undo());
-        Tb("ВЕРНУТЬ", GdIcon.Refresh, 112, Color.FromArgb(170, 175, 210), Color.FromArgb(70, 76, 125), (_, _) => Redo());
-        Tb("ТЕСТ", GdIcon.Play, 100, Color.FromArgb(120, 220, 255), Color.FromArgb(20, 110, 180), (_, _) => Playtest(false));
-        Tb("ТРЕНИР.", GdIcon.Check, 110, Color.FromArgb(150, 185, 255), Color.FromArgb(50, 80, 170), (_, _) => Playtest(true));
-        Tb("НАСТРОЙКИ", GdIcon.Settings, 130, Color.FromArgb(200, 170, 255), Color.FromArgb(100, 60, 180), (_, _) => OpenSettings());
-        Tb("МУЗЫКА", GdIcon.Music, 115, Color.FromArgb(255, 180, 230), Color.FromArgb(150, 60, 130), (_, _) => OpenMusic());
-        Tb("НА СЕРВЕР", GdIcon.Upload, 135, Color.FromArgb(255, 210, 90), Color.FromArgb(170, 120, 10), async (_, _) => await Upload());
+        ToolButton("ВЫХОД", GdIcon.Back, 110, Color.FromArgb(160, 160, 190), Color.FromArgb(70, 70, 110), (_, _) => { Save(); Close(); });
+        ToolButton("СОХР.", GdIcon.Save, 100, Color.FromArgb(120, 255, 170), Color.FromArgb(20, 150, 100), (_, _) => { Save(); Status("Сохранено"); });
+        ToolButton("ОТМЕНА", GdIcon.Back, 110, Color.FromArgb(170, 175, 210), Color.FromArgb(70, 76, 125), (_, _) => Undo());
+        ToolButton("ВЕРНУТЬ", GdIcon.Refresh, 112, Color.FromArgb(170, 175, 210), Color.FromArgb(70, 76, 125), (_, _) => Redo());
+        ToolButton("ТЕСТ", GdIcon.Play, 100, Color.FromArgb(120, 220, 255), Color.FromArgb(20, 110, 180), (_, _) => Playtest(false));
+        ToolButton("ТРЕНИР.", GdIcon.Check, 110, Color.FromArgb(150, 185, 255), Color.FromArgb(50, 80, 170), (_, _) => Playtest(true));
+        ToolButton("НАСТРОЙКИ", GdIcon.Settings, 130, Color.FromArgb(200, 170, 255), Color.FromArgb(100, 60, 180), (_, _) => OpenSettings());
+        ToolButton("МУЗЫКА", GdIcon.Music, 115, Color.FromArgb(255, 180, 230), Color.FromArgb(150, 60, 130), (_, _) => OpenMusic());
+        ToolButton("НА СЕРВЕР", GdIcon.Upload, 135, Color.FromArgb(255, 210, 90), Color.FromArgb(170, 120, 10), async (_, _) => await Upload());
         x += 14;
-        Tb("", GdIcon.Plus, 48, Color.FromArgb(140, 150, 190), Color.FromArgb(60, 66, 105), (_, _) => { _zoom = Math.Min(4, _zoom * 1.25); _canvas.Invalidate(); });
-        Tb("", GdIcon.Cross, 48, Color.FromArgb(140, 150, 190), Color.FromArgb(60, 66, 105), (_, _) => { _zoom = Math.Max(0.2, _zoom / 1.25); _canvas.Invalidate(); });
+        ToolButton("", GdIcon.Plus, 48, Color.FromArgb(140, 150, 190), Color.FromArgb(60, 66, 105), (_, _) => { _zoom = Math.Min(4, _zoom * 1.25); _canvas.Invalidate(); });
+        ToolButton("", GdIcon.Cross, 48, Color.FromArgb(140, 150, 190), Color.FromArgb(60, 66, 105), (_, _) => { _zoom = Math.Max(0.2, _zoom / 1.25); _canvas.Invalidate(); });
         var snap = new CheckBox { Text = "привязка", Left = x + 6, Top = 16, Width = 90, Checked = true,
             ForeColor = Gd.Paper, BackColor = Color.Transparent, FlatStyle = FlatStyle.Flat };
         snap.CheckedChanged += (_, _) => _snap = snap.Checked;
@@ -100,9 +100,9 @@ public class EditorForm : Form
         // модульки BUILD/EDIT/DELETE
         _modeBar = new Panel { Dock = DockStyle.Left, Width = 132, BackColor = Color.FromArgb(22, 20, 52) };
         _bottom.Controls.Add(_modeBar);
-        void ModeBtn(string text, GdIcon ic, int top2, Mode m, Color c1, Color c2)
+        void ModeBtn(string text, GdIcon ic, int buttonTop, Mode m, Color c1, Color c2)
         {
-            var b = new GdButton { Text = text, Icon = ic, Left = 8, Top = top2, Width = 116, Height = 68,
+            var b = new GdButton { Text = text, Icon = ic, Left = 8, Top = buttonTop, Width = 116, Height = 68,
                 Color1 = c1, Color2 = c2, FontSize = 10 };
             b.Click += (_, _) => SetMode(m);
             _modeBar.Controls.Add(b);

@@ -119,7 +119,7 @@ public class TriggerEditForm : Form
     /// Enum combo that uses the item index as the underlying value. Like the trigger-kind combo, it
     /// relies on T being numbered 0..n-1 in declaration order.
     /// </summary>
-    private void Enum2<T>(string label, Func<T> get, Action<T> set) where T : struct, Enum
+    private void EnumPick<T>(string label, Func<T> get, Action<T> set) where T : struct, Enum
     {
         Label(label);
         var cb = new ComboBox { Left = 276, Top = _y, Width = 240, DropDownStyle = ComboBoxStyle.DropDownList,
@@ -167,20 +167,20 @@ public class TriggerEditForm : Form
                 NumF("Сдвиг X (единиц)", () => d.MoveX, v => d.MoveX = v, -9000, 9000, 1);
                 NumF("Сдвиг Y (единиц)", () => d.MoveY, v => d.MoveY = v, -9000, 9000, 1);
                 NumF("Длительность, сек", () => d.Duration, v => d.Duration = v, 0, 60);
-                Enum2("Плавность", () => d.Easing, v => d.Easing = v);
+                EnumPick("Плавность", () => d.Easing, v => d.Easing = v);
                 NumF("Сила плавности", () => d.EaseRate, v => d.EaseRate = v, 0.1, 10, 1);
                 break;
             case TriggerType.Rotate:
                 NumF("Градусы", () => d.Degrees, v => d.Degrees = v, -3600, 3600, 1);
                 NumF("Длительность, сек", () => d.Duration, v => d.Duration = v, 0, 60);
                 NumI("Группа центра вращения", () => d.CenterGroup, v => d.CenterGroup = v, 0, 9999);
-                Enum2("Плавность", () => d.Easing, v => d.Easing = v);
+                EnumPick("Плавность", () => d.Easing, v => d.Easing = v);
                 break;
             case TriggerType.Scale:
                 NumF("Масштаб X", () => d.ScaleX, v => d.ScaleX = v, 0.05, 20, 2);
                 NumF("Масштаб Y", () => d.ScaleY, v => d.ScaleY = v, 0.05, 20, 2);
                 NumF("Длительность, сек", () => d.Duration, v => d.Duration = v, 0, 60);
-                Enum2("Плавность", () => d.Easing, v => d.Easing = v);
+                EnumPick("Плавность", () => d.Easing, v => d.Easing = v);
                 break;
             case TriggerType.Alpha:
                 NumF("Прозрачность (0..1)", () => d.Opacity, v => d.Opacity = v, 0, 1, 2);
@@ -271,7 +271,7 @@ public class TriggerEditForm : Form
                 NumF("Y назначения", () => d.TeleportY, v => d.TeleportY = v, -3000, 3000, 1);
                 Chk("сохранить скорость", () => d.TeleportSmooth, v => d.TeleportSmooth = v);
                 break;
-            case TriggerType.SpeedChange: Enum2("Скорость", () => d.Speed, v => d.Speed = v); break;
+            case TriggerType.SpeedChange: EnumPick("Скорость", () => d.Speed, v => d.Speed = v); break;
             case TriggerType.Gradient:
                 ColorPick("Цвет сверху", () => d.Color, v => d.Color = v);
                 ColorPick("Цвет снизу", () => d.Color2, v => d.Color2 = v);
@@ -303,7 +303,7 @@ public class TriggerEditForm : Form
                 NumF("Сдвиг X", () => d.MoveX, v => d.MoveX = v, -2000, 2000, 1);
                 NumF("Сдвиг Y", () => d.MoveY, v => d.MoveY = v, -2000, 2000, 1);
                 NumF("Длительность, сек", () => d.Duration, v => d.Duration = v, 0.05, 60);
-                Enum2("Плавность", () => d.Easing, v => d.Easing = v);
+                EnumPick("Плавность", () => d.Easing, v => d.Easing = v);
                 break;
             case TriggerType.AreaRotate:
                 NumF("Радиус, единиц", () => d.AreaRadius, v => d.AreaRadius = v, 30, 3000, 0);
@@ -392,7 +392,7 @@ public class TriggerEditForm : Form
                 break;
             case TriggerType.Options:
                 Chk("менять режим игры", () => d.OptChangeMode, v => d.OptChangeMode = v);
-                Enum2("Режим", () => d.OptMode, v => d.OptMode = v);
+                EnumPick("Режим", () => d.OptMode, v => d.OptMode = v);
                 Chk("мини", () => d.OptMini, v => d.OptMini = v);
                 Chk("дуал", () => d.OptDual, v => d.OptDual = v);
                 Chk("зеркально", () => d.OptMirror, v => d.OptMirror = v);

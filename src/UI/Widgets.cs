@@ -256,7 +256,7 @@ public class GdForm : Form
     /// <summary>
     /// BringToFront keeps a newly hosted control above the ones added earlier.
     /// </summary>
-    protected T2 Host<T2>(T2 c) where T2 : Control { Content.Controls.Add(c); c.BringToFront(); return c; }
+    protected TControl Host<TControl>(TControl c) where TControl : Control { Content.Controls.Add(c); c.BringToFront(); return c; }
 
     protected GdButton Add(string text, GdIcon ic, int x, int y, int w, int h, Color c1, Color c2, EventHandler click, string sub = "")
     {
