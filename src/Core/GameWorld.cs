@@ -554,7 +554,7 @@ public class GameWorld
             case OrbKind.Pink: p.Jump(Phys.OrbPink); break;
             case OrbKind.Red: p.Jump(Phys.OrbRed); break;
             case OrbKind.Blue: p.FlipGravity(); p.VY = 0; p.Jump(240); break;
-            case OrbKind.Green: p.FlipGravity(); p.Jump(661); break;
+            case OrbKind.Green: p.FlipGravity(); p.Jump(Phys.OrbYellow); break;
             case OrbKind.Black: p.VY = -900 * p.GravityDir; break;
             case OrbKind.Dash: p.VY = 0; p.Jump(0); break;
             case OrbKind.GravityDash: p.FlipGravity(); p.VY = 0; break;

@@ -98,10 +98,10 @@ public class TriggerEngine
             {
                 var idx=W.GroupIndices(t.TargetGroup); if(idx==null)break;
                 var a=new ActRot{Targets=idx,Deg=t.Degrees,Dur=Math.Max(0,t.Duration),Ease=t.Easing,TargetGroup=t.TargetGroup};
-                a.From=new double[idx.Count]; a.Cx=new double[idx.Count]; a.Cy=new double[idx.Count];
-                // Cx and Cy keep each target's offset at fire time. Orbiting around a centre is
-                // added to these, so earlier moves are kept.
-                for(int i=0;i<idx.Count;i++){a.From[i]=W.St[idx[i]].Rot;a.Cx[i]=W.St[idx[i]].Dx;a.Cy[i]=W.St[idx[i]].Dy;}
+                a.From=new double[idx.Count]; a.FromDx=new double[idx.Count]; a.FromDy=new double[idx.Count];
+                // FromDx and FromDy keep each target's offset at fire time. Orbiting around a
+                // centre is added to these, so earlier moves are kept.
+                for(int i=0;i<idx.Count;i++){a.From[i]=W.St[idx[i]].Rot;a.FromDx[i]=W.St[idx[i]].Dx;a.FromDy[i]=W.St[idx[i]].Dy;}
                 // Only the first object of the centre group sets the pivot. If that group is
                 // missing or empty, the targets just spin in place.
                 if(t.CenterGroup!=0){ var ci=W.GroupIndices(t.CenterGroup);
@@ -445,8 +445,8 @@ public class TriggerEngine
                 if(a.AroundCenter)
                 {
                     var b=ObjectCatalog.Bounds(W.Level.Objects[oi]);
-                    // The centre includes the offset the object had at fire time (Cx, Cy).
-                    double ox=b.Left+b.Width/2+a.Cx[i],oy=b.Top+b.Height/2+a.Cy[i];
+                    // The centre includes the offset the object had at fire time (FromDx, FromDy).
+                    double ox=b.Left+b.Width/2+a.FromDx[i],oy=b.Top+b.Height/2+a.FromDy[i];
                     // This turns each object's centre around the pivot by the angle eased so far.
                     // The change in position is added to the stored offset. At 90°, a point 10 to
                     // the right of the pivot ends up 10 below it: the offset moves by (-10, +10).
@@ -454,7 +454,7 @@ public class TriggerEngine
                     // повернуть точку вокруг центра
                     double nx=(ox-a.Center.X)*Math.Cos(ang)-(oy-a.Center.Y)*Math.Sin(ang);
                     double ny=(ox-a.Center.X)*Math.Sin(ang)+(oy-a.Center.Y)*Math.Cos(ang);
-                    st.Dx=a.Cx[i]+(nx-(ox-a.Center.X));st.Dy=a.Cy[i]+(ny-(oy-a.Center.Y));
+                    st.Dx=a.FromDx[i]+(nx-(ox-a.Center.X));st.Dy=a.FromDy[i]+(ny-(oy-a.Center.Y));
                 }
             }
             if(a.T>=a.Dur)_rots.RemoveAt(k);
@@ -626,7 +626,7 @@ public class TriggerEngine
     // ---- классы действий ----
     class ActMove{public List<int> Targets;public double[] FromX,FromY;public double Dx,Dy,Dur,T;public EasingType Ease;public double Rate;public int TargetGroup;}
     class ActRot{public List<int> Targets;public double[] From;public double Deg,Dur,T;public EasingType Ease;
-        public PointF Center;public bool AroundCenter;public double[] Cx,Cy;public int TargetGroup;}
+        public PointF Center;public bool AroundCenter;public double[] FromDx,FromDy;public int TargetGroup;}
     class ActScale{public List<int> Targets;public double[] FromX,FromY;public double ToX,ToY,Dur,T;public EasingType Ease;public int TargetGroup;}
     class ActAlpha{public List<int> Targets;public double[] From;public double To,Dur,T;public int TargetGroup;}
     class ActFollow{public List<int> Targets;public double Xm,Ym,Dur,T,LastPx,LastPy;public bool PlayerY;public double Delay,MaxSpeed;public int TargetGroup;}
