@@ -600,7 +600,7 @@ public static class Renderer
     public static Dr.PointF[] Diamond(Dr.RectangleF r) => new[]
     { new Dr.PointF(r.X, r.Y + r.Height / 2), new Dr.PointF(r.X + r.Width / 2, r.Y), new Dr.PointF(r.Right, r.Y + r.Height / 2), new Dr.PointF(r.X + r.Width / 2, r.Bottom) };
 
-    public static Dr.RectangleF Inflate(Dr.RectangleF r, float d) { var rr = r; rr.Inflate(d, d); return rr; }
+    public static Dr.RectangleF Inflate(Dr.RectangleF r, float d) { r.Inflate(d, d); return r; }
 
     /// <summary>The same rectangle with its sides put in order, so a negative width or height becomes positive.</summary>
     public static Dr.RectangleF Ordered(Dr.RectangleF b) => Dr.RectangleF.FromLTRB(Math.Min(b.Left, b.Right), Math.Min(b.Top, b.Bottom), Math.Max(b.Left, b.Right), Math.Max(b.Top, b.Bottom));
