@@ -132,7 +132,7 @@ public static class Soundtrack
         // keep the deepest dip.
         for (int i = 0; i < totalSamples; i++) duck[i] = 1;
 
-        int[] padScale = { 0, 2, 4, 6 };
+        int[] chordSteps = { 0, 2, 4, 6 };
 
         for (int st = 0; st < steps; st++)
         {
@@ -212,7 +212,7 @@ public static class Soundtrack
                     // Chord voicing takes scale steps 0, 2, 4 and 6 above the bar degree; in full
                     // sections the fourth step is a seventh, and steps 4 and up are raised an
                     // octave.
-                    int idx = padScale[v % padScale.Length];
+                    int idx = chordSteps[v % chordSteps.Length];
                     int midi = d.Root + d.Scale[(deg + idx) % d.Scale.Length] + (idx >= 4 ? 12 : 0);
                     Voice(ducked, t, padLen, Freq(midi), padAmp, fullBoom ? 3 : 0, fullBoom ? 0.01 : 0.12,
                         .55, 2400 * d.Bright, 900 * d.Bright, 0);
